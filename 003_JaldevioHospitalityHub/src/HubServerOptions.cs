@@ -1,0 +1,6 @@
+namespace Jaldevio.Hospitality.Hub;
+
+/// <summary>
+/// Default listening port when none is configured.
+/// </summary>
+public sealed record HubServerOptions(int Port = 47821);
