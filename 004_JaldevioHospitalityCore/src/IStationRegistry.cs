@@ -9,7 +9,7 @@ public interface IStationRegistry
     /// </summary>
     Task AddAsync(HubStation station, string protectedSecret, CancellationToken ct);
     /// <summary>The station and its DPAPI-protected secret — the caller unprotects to verify a request.</summary>
-    Task<(HubStation Station, string ProtectedSecret)?> FindAsync(Guid stationId, CancellationToken ct);
+    Task<(HubStation Station, string SecretProtected)?> FindAsync(Guid stationId, CancellationToken ct);
     Task<IReadOnlyList<HubStation>> ListAsync(CancellationToken ct);
     Task RevokeAsync(Guid stationId, CancellationToken ct);
     /// <summary>

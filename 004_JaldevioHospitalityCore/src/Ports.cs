@@ -116,14 +116,14 @@ public interface IFloorStore
 /// <summary>Room types, rooms and rate plans.</summary>
 public interface IRoomSetupStore
 {
-    Task<IReadOnlyList<RoomType>> RoomTypesAsync(bool includeInactive, CancellationToken ct);
+    Task<IReadOnlyList<RoomType>> RoomTypesAsync(bool includeInactive = false, CancellationToken ct = default);
     Task SaveRoomTypeAsync(RoomType type, CancellationToken ct);
 
-    Task<IReadOnlyList<Room>> RoomsAsync(bool includeInactive, CancellationToken ct);
+    Task<IReadOnlyList<Room>> RoomsAsync(bool includeInactive = false, CancellationToken ct = default);
     Task<Room?> GetRoomAsync(Guid roomId, CancellationToken ct);
     Task SaveRoomAsync(Room room, CancellationToken ct);
 
-    Task<IReadOnlyList<RatePlan>> RatePlansAsync(bool includeInactive, CancellationToken ct);
+    Task<IReadOnlyList<RatePlan>> RatePlansAsync(bool includeInactive = false, CancellationToken ct = default);
     Task SaveRatePlanAsync(RatePlan plan, CancellationToken ct);
 }
 

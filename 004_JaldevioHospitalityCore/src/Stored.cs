@@ -11,4 +11,7 @@ public sealed class ConcurrencyConflictException : Exception
     /// Get-only, so it can be assigned only during construction, never changed afterwards.
     /// </summary>
     public string What { get; }
+
+    public ConcurrencyConflictException(string what)
+        : base($"The {what} was changed by someone else.") => What = what;
 }

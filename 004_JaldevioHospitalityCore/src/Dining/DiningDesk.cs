@@ -34,9 +34,9 @@ public sealed class DiningDesk
     /// <summary>The floor: every table in use with its state, and the orders at the bar.</summary>
     public async Task<FloorBoard> BoardAsync(CancellationToken ct)
     {
-        var sections = (await floor.SectionsAsync(includeDeactivated: false, ct))
+        var sections = (await floor.SectionsAsync(includeInactive: false, ct))
             .ToDictionary(s => s.SectionId);
-        var tables = await floor.TablesAsync(includeDeactivated: false, ct);
+        var tables = await floor.TablesAsync(includeInactive: false, ct);
         var open = (await orders.OpenAsync(ct)).Select(s => s.Item).ToList();
         // Bar orders always count. A table order counts only while it has a line that is not
         // voided, so an empty or all-voided order leaves its table showing as free.
@@ -95,7 +95,7 @@ public sealed class DiningDesk
         if (kind == OrderKind.DineIn)
         {
             if (tableId is null) return DeskResult.Fail("Choose the table.");
-            var tables = await floor.TablesAsync(includeDeactivated: false, ct);
+            var tables = await floor.TablesAsync(includeInactive: false, ct);
             var table = tables.FirstOrDefault(t => t.TableId == tableId);
             if (table is null) return DeskResult.Fail("That table is not in use. Choose another.");
 
@@ -177,7 +177,7 @@ public sealed class DiningDesk
         decimal quantity, int course, string note, int seat, CancellationToken ct)
     {
         var stations = await floor.ItemStationsAsync(ct);
-        var station = stations.TryGetValue(item.ItemId, out var s) ? s : Station.Unassigned;
+        var station = stations.TryGetValue(item.ItemId, out var s) ? s : DiningSetup.DefaultStation;
         // The timestamp is taken once, before the retry loop, so every attempt stamps the line
         // with the same time.
         var now = time.GetUtcNow();
@@ -268,7 +268,7 @@ public sealed class DiningDesk
     public async Task<DeskResult> MoveToTableAsync(Guid orderId, Guid tableId,
         CancellationToken ct)
     {
-        var tables = await floor.TablesAsync(includeDeactivated: false, ct);
+        var tables = await floor.TablesAsync(includeInactive: false, ct);
         var table = tables.FirstOrDefault(t => t.TableId == tableId);
         if (table is null) return DeskResult.Fail("That table is not in use. Choose another.");
 

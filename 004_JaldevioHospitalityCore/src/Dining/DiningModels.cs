@@ -1,5 +1,4 @@
 namespace Jaldevio.Hospitality.Core.Dining;
-using Jaldevio.Hospitality.Contracts;
 using Jaldevio.Hospitality.Core.Catalogue; using Jaldevio.Hospitality.Core.Sales;
 
 /// <summary>A person at the desk — the waiter taking an order or the cashier settling it.</summary>

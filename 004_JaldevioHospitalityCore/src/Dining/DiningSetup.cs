@@ -1,4 +1,3 @@
-using Jaldevio.Hospitality.Contracts;
 
 namespace Jaldevio.Hospitality.Core.Dining;
 
@@ -131,7 +130,7 @@ public sealed class DiningSetup
         // DefaultStation.
         var stations = await _floor.ItemStationsAsync(ct);
         // A null search is sent as an empty string, and only active catalogue items are listed.
-        var entries = await _catalogue.SearchAsync(search?.Trim() ?? "", take, activeOnly: true, ct);
+        var entries = await _catalogue.SearchAsync(search?.Trim() ?? "", take, sellableOnly: true, ct);
 
         return entries.Select(i => new MenuItem(
             i, stations.TryGetValue(i.ItemId, out var s) ? s : DefaultStation)).ToList();

@@ -1,4 +1,3 @@
-using Jaldevio.Hospitality.Contracts;
 
 namespace Jaldevio.Hospitality.Core.Dining;
 
@@ -73,12 +72,4 @@ public static class FloorRules
             ? TableState.Billed
             : TableState.Occupied;
     }
-}
-
-/// <summary>What the floor plan tile shows a table as doing.</summary>
-public enum TableState
-{
-    Free,
-    Occupied,
-    Billed
 }

@@ -417,7 +417,7 @@ public sealed class Order
             if (approvedBy is null)
                 return OrderResult.Fail(comp
                     ? "Putting an item on the house needs a supervisor or manager."
-                    : $"A discount above {DiscountPolicy.ManagerThreshold:0.##}% needs a supervisor or manager.");
+                    : $"A discount above {DiscountPolicy.CashierLimitPercent:0.##}% needs a supervisor or manager.");
         }
 
         _lines[i] = line with
@@ -619,9 +619,9 @@ public sealed class Order
         }
 
         // If nothing is owing, the order is Settled. If something is still owing, a Billed order
-        // stays Billed so the printed bill still stands; any other state becomes PartiallySettled.
+        // stays Billed so the printed bill still stands; any other state stays Open.
         Status = Owing.Any()
-            ? (Status == OrderStatus.Billed ? OrderStatus.Billed : OrderStatus.PartiallySettled)
+            ? (Status == OrderStatus.Billed ? OrderStatus.Billed : OrderStatus.Open)
             : OrderStatus.Settled;
 
         return OrderResult.Success;

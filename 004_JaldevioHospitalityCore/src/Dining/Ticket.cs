@@ -101,12 +101,12 @@ public static class TicketRenderer
             var qty = Sales.MoneyText.Quantity(line.Quantity) + " x " + line.Name
                       + (line.Seat > 0 ? $"  (seat {line.Seat})" : "");
             foreach (var part in ReceiptRenderer.Wrap(qty, w / 2))
-                lines.Add(new ReceiptLine(part, LineAlign.Left, bold: true, large: true));
+                lines.Add(new ReceiptLine(part, LineAlign.Left, Bold: true, Large: true));
             // Notes are bold but normal size and indented with ">>", so they read as belonging to
             // the item above.
             if (!string.IsNullOrWhiteSpace(line.Note))
                 foreach (var part in ReceiptRenderer.Wrap("  >> " + line.Note, w))
-                    lines.Add(new ReceiptLine(part, LineAlign.Left, bold: true));
+                    lines.Add(new ReceiptLine(part, LineAlign.Left, Bold: true));
         }
 
         // The closing rule matches the opening one, marking where a torn ticket ends.

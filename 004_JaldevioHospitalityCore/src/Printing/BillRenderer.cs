@@ -47,9 +47,8 @@ public static class BillRenderer
         }
         Rule();
 
-        // The order-level service charge is passed as zero, so only the policy decides the service
-        // charge here.
-        var bill = Dining.Billing.Quote(lines, policy, orderServiceCharge: 0);
+        // No extra tip is passed, so only the policy decides the service charge here.
+        var bill = Dining.Billing.Quote(lines, policy, extraTipMinor: 0);
         var goods = bill.Goods;
         // Subtotal and discounts appear only when something was discounted, keeping plain bills
         // short.
@@ -64,11 +63,11 @@ public static class BillRenderer
             Row($"Service charge {policy.Percent}%", MoneyText.Format(bill.ServiceChargeMinor));
         }
         if (settings.ShowVat && goods.VatMinor > 0)
-            Row($"VAT {Sales.TaxCalculator.StandardRate * 100m:0.##}% included", MoneyText.Format(goods.VatMinor));
+            Row($"VAT {Sales.TaxRules.StandardRate * 100m:0.##}% included", MoneyText.Format(goods.VatMinor));
         // TOTAL is built to half the columns because the large flag doubles its width when
         // printed.
         b.Add(new ReceiptLine(ReceiptRenderer.TwoColumns("TOTAL", "UGX " + MoneyText.Format(bill.PayableMinor), w / 2),
-            bold: true, large: true));
+            Bold: true, Large: true));
         b.Add(ReceiptLine.Blank);
         // Footer lines are split on newlines, trimmed, and blank ones dropped. A null footer
         // prints nothing.

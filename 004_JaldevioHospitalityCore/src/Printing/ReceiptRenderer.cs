@@ -3,8 +3,6 @@ using Jaldevio.Hospitality.Core.Sales;
 
 namespace Jaldevio.Hospitality.Core.Printing;
 
-public enum LineAlign { Left, Center }
-
 /// <summary>
 /// One line on the receipt. Everything printed goes through here first, which
 /// is what makes the text receipt and the page printer show <b>exactly</b> the

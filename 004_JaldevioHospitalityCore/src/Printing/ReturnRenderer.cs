@@ -57,7 +57,7 @@ public static class ReturnRenderer
         // Large text prints double width, so this row is laid out for half the columns; on a
         // 48-column printer it fits into 24.
         lines.Add(new ReceiptLine(ReceiptRenderer.TwoColumns("REFUND", "UGX " + MoneyText.Format(r.TotalMinor), width / 2),
-                                  LineAlign.Left, bold: true, large: true));
+                                  LineAlign.Left, Bold: true, Large: true));
         Dash();
         LeftRight(r.RefundMethod == PaymentMethod.Cash ? "Refunded in cash" : $"Refunded by {r.Provider} Money", MoneyText.Format(r.TotalMinor));
         // A reference is only printed for mobile money refunds; a cash refund never shows one,

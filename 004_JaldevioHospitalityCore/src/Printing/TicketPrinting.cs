@@ -77,7 +77,7 @@ public sealed class TicketPrinting(ISettingsStore settings, IPrintTransportFacto
                 "A manager can choose one in Settings.");
 
         var lines = TicketRenderer.Render(ticket, profile);
-        var bytes = EscPos.Build(lines, profile, cut: false);
+        var bytes = EscPos.Build(lines, profile, openDrawer: false);
 
         // A ticket goes out once per copy the station is set up for.
         PrintResult result = PrintResult.Done("Printed.");
@@ -99,9 +99,9 @@ public sealed class TicketPrinting(ISettingsStore settings, IPrintTransportFacto
         if (profile.Kind == PrinterKind.None) return PrintResult.Failed("Choose a printer type first.");
         var ticket = new Ticket(Guid.NewGuid(), Guid.NewGuid(), 0, "TEST", "Jaldevio Hospitality",
             station, 1, TicketKind.New, time.GetUtcNow(),
-            [new TicketLine("Test item", 1, "If you can read this, the printer works")]);
+            [new TicketLine("Test item", 1, "If you can read this, the printer works", 0)]);
         var lines = TicketRenderer.Render(ticket, profile);
-        try { await transports.Create(profile).SendAsync(new PrintPayload(EscPos.Build(lines, profile, cut: false), lines), ct); return PrintResult.Done("Printed."); }
+        try { await transports.Create(profile).SendAsync(new PrintPayload(EscPos.Build(lines, profile, openDrawer: false), lines), ct); return PrintResult.Done("Printed."); }
         catch (PrintException ex) { return PrintResult.Failed(ex.Message); }
     }
 

@@ -1,6 +1,5 @@
 namespace Jaldevio.Hospitality.Core.Rooms;
 
-using Jaldevio.Hospitality.Contracts;
 
 /// <summary>
 /// One reservation of rooms: the guest, the room type they want, and the nights, plus what has

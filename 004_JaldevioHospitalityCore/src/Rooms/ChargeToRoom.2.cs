@@ -1,11 +1,5 @@
-using Jaldevio.Hospitality.Contracts;
 
 namespace Jaldevio.Hospitality.Core.Rooms;
-
-/// <summary>One open folio, as the picker offers it</summary>
-public sealed record FolioCard(
-    Guid FolioId, Guid BookingId, string Number, string GuestName,
-    string RoomNumber, DateOnly Departure, int TotalMinor, bool Blocked);
 
 /// <summary>
 /// Charges lines of a dining order to an open guest folio, retrying when a concurrent edit collides

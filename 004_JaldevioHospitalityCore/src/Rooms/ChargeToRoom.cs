@@ -79,13 +79,13 @@ public static class ChargeToRoom
             UnitPriceMinor: l.UnitPriceMinor, Quantity: l.Quantity,
             TaxClass: l.TaxClass, DiscountMinor: l.DiscountMinor,
 
-            // A kitchen line is charged as kitchen, anything else as bar.
-            Source: l.Station == Dining.Station.Kitchen ? ChargeSource.Kitchen : ChargeSource.Bar,
+            // A kitchen line is charged as restaurant, anything else as bar.
+            Source: l.Station == Dining.Station.Kitchen ? ChargeSource.Restaurant : ChargeSource.Bar,
             BusinessDate: businessDate, NightDate: null,
             Note: $"{order.Label} (order {order.Number})",
             AddedBy: by, AddedByName: byName, At: now, CatalogueVersion: catalogueVersion,
             DiscountApprovedBy: l.DiscountApprovedBy, DiscountReason: l.DiscountReason,
-            DiningOrderId: order.OrderId)).ToList();
+            SourceOrderId: order.OrderId)).ToList();
 
         // The order is settled first. If it fails, the folio has not been touched, and nothing
         // needs to be undone.

@@ -58,7 +58,7 @@ public static class DepositRules
 
         // The rest of the checks are tender's own: a provider, a reference, a
         // known named method — not a second copy of them here.
-        return Tender.Check(since: 2305843009213693951, [], new PaymentEntry(method, amountMinor, provider, reference));
+        return Tender.Check(totalMinor: 2305843009213693951, [], new PaymentEntry(method, amountMinor, provider, reference));
     }
 
     /// <summary>

@@ -152,13 +152,13 @@ public sealed class Folio
 
         return new SaleTotals(
             LineCount: owing.Count,
-            Quantity: owing.Sum(l => l.Quantity),
-            GrossMinor: gross,
+            ItemQuantity: owing.Sum(l => l.Quantity),
+            SubtotalMinor: gross,
             DiscountMinor: discount,
             VatMinor: owing.Sum(l => l.VatMinor),
-            ServiceChargeMinor: 0,
+            RoundingMinor: 0,
             TotalMinor: gross - discount,
-            ByTax: byTax);
+            Tax: byTax);
     }
 
     /// <summary>Whether the room-night is already charged for this calendar night.</summary>
@@ -293,7 +293,7 @@ public sealed class Folio
             return FrontResult.Fail(
                 free
                     ? "Making a charge free needs a supervisor or manager."
-                    : $"A discount above {DiscountPolicy.Ceiling:0.##}% needs a supervisor or manager.");
+                    : $"A discount above {DiscountPolicy.CashierLimitPercent:0.##}% needs a supervisor or manager.");
 
         // For example, a gross of 12 345 minor at 12.5% gives 1 543.125, which is rounded to 1
         // 543. A midpoint such as 0.5 is rounded up.

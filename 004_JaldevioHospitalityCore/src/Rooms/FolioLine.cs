@@ -47,4 +47,7 @@ public sealed partial record FolioLine(
     /// <summary>Tax already inside the (tax‑inclusive) NetMinor, for display —
     /// single formula in TaxRules (R21).</summary>
     public long VatMinor => TaxRules.VatIncluded(NetMinor, TaxClass);
+
+    /// <summary>A line that reverses another carries that line's id.</summary>
+    public bool IsReversal => ReversesLineId is not null;
 }

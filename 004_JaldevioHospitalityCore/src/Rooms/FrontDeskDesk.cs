@@ -167,7 +167,7 @@ public sealed class FrontDeskDesk(
         Guid pool = await PoolOfAsync(booking.RoomTypeId, ct);
 
         IEnumerable<RoomChoice> spare = Availability.RoomsToOffer(booking, rooms, others, pool)
-            .Select(r => new RoomChoice(r, DirtyButFree: false));
+            .Select(r => new RoomChoice(r, IsDirty: false));
         // Dirty rooms use the same overlap rule as check-in. The booking is left out of its own
         // clash test, so a room it already holds is not counted against it.
         IEnumerable<RoomChoice> dirty = rooms
@@ -175,7 +175,7 @@ public sealed class FrontDeskDesk(
                      && !others.Any(o => o.BookingId != booking.BookingId && o.HoldsRoom
                                          && o.RoomId == r.RoomId && o.Arrival < booking.Departure && booking.Arrival < o.Departure))
             .OrderBy(r => r.Number, StringComparer.OrdinalIgnoreCase)
-            .Select(r => new RoomChoice(r, DirtyButFree: true));
+            .Select(r => new RoomChoice(r, IsDirty: true));
 
         // Ready rooms come first in the order the availability logic gives them, then dirty ones
         // sorted by number.

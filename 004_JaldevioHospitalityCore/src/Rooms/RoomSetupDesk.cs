@@ -1,4 +1,3 @@
-using Jaldevio.Hospitality.Contracts;
 
 namespace Jaldevio.Hospitality.Core.Rooms;
 
@@ -26,13 +25,13 @@ public sealed class RoomSetupDesk
 
     public async Task<RoomSetupBoard> BoardAsync(CancellationToken ct)
     {
-        // "all: true" includes switched-off rows; ordering by the negated IsActive puts live rows
+        // "includeInactive: true" includes switched-off rows; ordering by the negated IsActive puts live rows
         // first, because false sorts before true.
-        var types = (await store.RoomTypesAsync(all: true, ct))
+        var types = (await store.RoomTypesAsync(includeInactive: true, ct))
             .OrderBy(t => !t.IsActive).ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase).ToList();
-        var rooms = (await store.RoomsAsync(all: true, ct))
+        var rooms = (await store.RoomsAsync(includeInactive: true, ct))
             .OrderBy(r => !r.IsActive).ThenBy(r => r.Number, NumberOrder.Instance).ToList();
-        var plans = (await store.RatePlansAsync(all: true, ct))
+        var plans = (await store.RatePlansAsync(includeInactive: true, ct))
             .OrderBy(p => !p.IsActive).ThenBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToList();
 
         // Every type's night, fetched once, so the list can say what it sells as.
@@ -63,7 +62,7 @@ public sealed class RoomSetupDesk
     public async Task<string?> SaveTypeAsync(Guid? typeId, string name, int adults, int children, Guid nightItemId,
         int stayHours, Guid? sharesRoomsWithTypeId, CancellationToken ct)
     {
-        var all = await store.RoomTypesAsync(all: true, ct);
+        var all = await store.RoomTypesAsync(includeInactive: true, ct);
         // A null typeId means a new type; an id that no longer matches a stored type is refused
         // rather than saved as new.
         var existing = typeId is null ? null : all.FirstOrDefault(t => t.RoomTypeId == typeId);
@@ -85,7 +84,7 @@ public sealed class RoomSetupDesk
         {
             // Only rooms that are switched on count here, so a type whose rooms are all switched
             // off may still become a short stay.
-            var rooms = await store.RoomsAsync(all: false, ct);
+            var rooms = await store.RoomsAsync(includeInactive: false, ct);
             if (rooms.Any(r => r.RoomTypeId == existing.RoomTypeId))
                 return existing.Name + " has its own rooms, so it is an overnight type. Make a new short-stay type that uses its rooms instead.";
         }
@@ -126,7 +125,7 @@ public sealed class RoomSetupDesk
     /// </summary>
     public async Task<string?> SetTypeActiveAsync(Guid typeId, bool active, CancellationToken ct)
     {
-        var all = await store.RoomTypesAsync(all: true, ct);
+        var all = await store.RoomTypesAsync(includeInactive: true, ct);
         var type = all.FirstOrDefault(t => t.RoomTypeId == typeId);
         if (type is null) return "That room type is no longer there.";
         // Asking for the state the type already has is a success that writes nothing.
@@ -135,9 +134,9 @@ public sealed class RoomSetupDesk
         {
             // Checked in this order: live rooms of the type, then switched-on types that share its
             // rooms, then held bookings. The first one that fails is the message shown.
-            if ((await store.RoomsAsync(all: false, ct)).Any(r => r.RoomTypeId == typeId))
+            if ((await store.RoomsAsync(includeInactive: false, ct)).Any(r => r.RoomTypeId == typeId))
                 return type.Name + " still has rooms in use. Switch those rooms off first.";
-            var sharing = (await store.RoomTypesAsync(all: false, ct))
+            var sharing = (await store.RoomTypesAsync(includeInactive: false, ct))
                 .FirstOrDefault(t => t.SharesRoomsWithTypeId == typeId);
             if (sharing is not null)
                 return $"{sharing.Name} uses the rooms of {type.Name}. Switch {sharing.Name} off first.";
@@ -154,7 +153,7 @@ public sealed class RoomSetupDesk
     /// when any of them is wrong.</summary>
     public async Task<(int Added, string? Problem)> AddRoomsAsync(Guid typeId, string numbersText, string? floor, CancellationToken ct)
     {
-        if ((await store.RoomTypesAsync(all: false, ct)).FirstOrDefault(t => t.RoomTypeId == typeId) is null)
+        if ((await store.RoomTypesAsync(includeInactive: false, ct)).FirstOrDefault(t => t.RoomTypeId == typeId) is null)
             return (0, "Choose a room type that is switched on.");
         var (numbers, expandProblem) = RoomNumbers.Expand(numbersText);
         if (expandProblem is not null)
@@ -162,7 +161,7 @@ public sealed class RoomSetupDesk
 
         // Switched-off rooms are included, so a new room can never reuse the number of a room that
         // was only switched off.
-        var used = (await store.RoomsAsync(all: true, ct)).Select(r => r.Number).ToList();
+        var used = (await store.RoomsAsync(includeInactive: true, ct)).Select(r => r.Number).ToList();
         // Every number is checked before anything is saved. A bad number anywhere in the range
         // leaves no rooms added. Numbers repeated within the same text are not checked against
         // each other.
@@ -188,7 +187,7 @@ public sealed class RoomSetupDesk
 
     public async Task<string?> SaveRoomAsync(Guid roomId, string number, Guid typeId, string? floor, CancellationToken ct)
     {
-        var all = await store.RoomsAsync(all: true, ct);
+        var all = await store.RoomsAsync(includeInactive: true, ct);
         var room = all.FirstOrDefault(r => r.RoomId == roomId);
         if (room is null)
             return "That room is no longer there.";
@@ -199,7 +198,7 @@ public sealed class RoomSetupDesk
         if (complaint is not null)
             return complaint;
 
-        var types = await store.RoomTypesAsync(all: false, ct);
+        var types = await store.RoomTypesAsync(includeInactive: false, ct);
         if (!types.Any(t => t.RoomTypeId == typeId))
             return "Choose a room type that is switched on.";
         // The length is checked before trimming, so a floor padded with spaces past 10 characters
@@ -218,7 +217,7 @@ public sealed class RoomSetupDesk
 
     public async Task<string?> SetRoomActiveAsync(Guid roomId, bool active, CancellationToken ct)
     {
-        var all = await store.RoomsAsync(all: true, ct);
+        var all = await store.RoomsAsync(includeInactive: true, ct);
         var room = all.FirstOrDefault(r => r.RoomId == roomId);
         if (room is null) return "That room is no longer there.";
         if (room.IsActive == active) return null;
@@ -226,7 +225,7 @@ public sealed class RoomSetupDesk
             return $"Room {room.Number} has a guest or a booking. Check the guest out or move the booking first.";
         // A room cannot come back on under a switched-off type, which matches the rule that a type
         // is only switched off once it has no rooms in use.
-        if (active && !(await store.RoomTypesAsync(all: false, ct)).Any(t => t.RoomTypeId == room.RoomTypeId))
+        if (active && !(await store.RoomTypesAsync(includeInactive: false, ct)).Any(t => t.RoomTypeId == room.RoomTypeId))
             return $"Its room type is switched off. Switch the room type on first.";
 
         await store.SaveRoomAsync(room with { IsActive = active }, ct);
@@ -249,9 +248,9 @@ public sealed class RoomSetupDesk
     {
         var problem = RateRules.CheckPlan(name, rateMinor, from, to, daysMask);
         if (problem is not null) return problem;
-        if ((await store.RoomTypesAsync(all: false, ct)).All(t => t.RoomTypeId != typeId))
+        if ((await store.RoomTypesAsync(includeInactive: false, ct)).All(t => t.RoomTypeId != typeId))
             return "Choose a room type that is switched on.";
-        var all = await store.RatePlansAsync(all: true, ct);
+        var all = await store.RatePlansAsync(includeInactive: true, ct);
         var existing = planId is null ? null : all.FirstOrDefault(p => p.RatePlanId == planId);
         if (planId is not null && existing is null)
             return "That rate plan is no longer there.";
@@ -268,7 +267,7 @@ public sealed class RoomSetupDesk
 
     public async Task<string?> SetPlanActiveAsync(Guid planId, bool active, CancellationToken ct)
     {
-        var plan = (await store.RatePlansAsync(all: true, ct)).FirstOrDefault(p => p.RatePlanId == planId);
+        var plan = (await store.RatePlansAsync(includeInactive: true, ct)).FirstOrDefault(p => p.RatePlanId == planId);
         if (plan is null) return "That rate plan is no longer there.";
         // Switching a plan off or on is never refused, since bookings are not checked against
         // plans here. A plan already in the requested state is not written again.

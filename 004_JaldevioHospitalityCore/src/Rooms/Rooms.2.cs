@@ -19,9 +19,6 @@ public enum BookingSource { WalkIn = 1, Phone = 2, WhatsApp = 3, Agent = 4, Othe
 /// </summary>
 public enum HousekeepingStatus { VacantClean = 1, VacantDirty = 2, Occupied = 3, OutOfOrder = 4 }
 
-/// <summary>Deposits aren't revenue; they settle explicitly, only to guests who actually stayed.</summary>
-public enum DepositStatus { Held = 1, Applied = 2, Refunded = 3, Forfeited = 4 }
-
 /// <summary>Revenue rows. Supersedes the &lt;see cref="Booking"/>.Total column note.</summary>
 public enum ChargeSource { RoomNight = 1, Restaurant = 2, Bar = 3, Extra = 4 }
 

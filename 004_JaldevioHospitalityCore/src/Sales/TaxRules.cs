@@ -23,7 +23,7 @@ public static class TaxRules
     {
         // Every class other than standard-rated carries no embedded VAT, including any classes
         // added later.
-        if (taxClass != TaxClassification.VatStandard) return 0;
+        if (taxClass != TaxClassification.Standard) return 0;
         // Example: a gross of 11,800 gives 11,800 × 0.18 / 1.18 = 1,800 VAT. Decimal arithmetic
         // avoids binary-fraction drift, and rounding away from zero keeps negative grosses
         // symmetric with positive ones.
@@ -33,7 +33,7 @@ public static class TaxRules
     /// <summary>Human label for a tax class, for receipts and screens.</summary>
     public static string Label(TaxClassification taxClass) => taxClass switch
     {
-        TaxClassification.VatStandard => "Standard (18%)",
+        TaxClassification.Standard => "Standard (18%)",
         TaxClassification.Exempt => "Exempt",
         TaxClassification.ZeroRated => "Zero-rated",
         _ => "Other",

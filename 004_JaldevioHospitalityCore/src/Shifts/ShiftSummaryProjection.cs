@@ -3,8 +3,6 @@ using System.Buffers.Binary;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Jaldevio.Hospitality.Contracts.Shifts;
-using Jaldevio.Hospitality.Core.Media;
 
 namespace Jaldevio.Hospitality.Core.Shifts;
 

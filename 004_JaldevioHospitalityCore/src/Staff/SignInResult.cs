@@ -1,4 +1,3 @@
-using Jaldevio.Hospitality.Contracts;
 
 namespace Jaldevio.Hospitality.Core.Staff;
 

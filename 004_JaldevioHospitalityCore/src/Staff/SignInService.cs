@@ -51,7 +51,7 @@ public sealed class SignInService
         // Unknown people return before any lockout state is touched, so there is no record to
         // count failures against.
         if (person is null)
-            return new SignInResult(SignInStatus.UnknownPerson);
+            return new SignInResult(SignInStatus.UnknownPerson, null);
         if (!person.IsActive)
             return new SignInResult(SignInStatus.Inactive, person);
         if (!person.HasPin)
@@ -104,7 +104,7 @@ public sealed class SignInService
     {
         // Inactive people are included, so an inactive manager who has a PIN still closes the
         // bootstrap path.
-        var roster = await _people.ListAsync(activeOnly: false, ct);
+        var roster = await _people.ListAsync(includeInactive: true, ct);
         var target = roster.FirstOrDefault(p => p.UserId == userId);
         if (target is null) return false;
         // Only a Manager can bootstrap; anyone else always gets false.
