@@ -21,13 +21,13 @@ public sealed class PrintTransportFactory : IPrintTransportFactory
                 var (host, port) = PrinterTarget.ParseNetwork(profile.Target)!.Value;
                 return new NetworkTransport(host, port);
 
-            // Bluetooth profiles are served by the serial transport, since paired printers appear
-            // as COM ports.
-            case PrinterKind.Bluetooth:
+            // Serial profiles serve Bluetooth printers too, since paired printers appear as COM
+            // ports.
+            case PrinterKind.Serial:
                 var serial = PrinterTarget.ParseSerial(profile.Target)!.Value;
-                return new SerialTransport(serial.PortName, serial.Baud);
+                return new SerialTransport(serial.Port, serial.Baud);
 
-            case PrinterKind.WindowsRaw:
+            case PrinterKind.WindowsPrinter:
                 // The raw name is trimmed here but the page name is not; OpenPrinter needs an
                 // exact match.
                 return new WindowsRawTransport(profile.Target.Trim());

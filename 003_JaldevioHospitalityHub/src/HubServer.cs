@@ -16,6 +16,9 @@ using Microsoft.Extensions.Logging;
 
 namespace Jaldevio.Hospitality.Hub;
 
+/// <summary>What pairing gives back. The secret crosses the wire exactly once.</summary>
+internal sealed record HubPaired(Guid StationId, string Secret, string Name);
+
 /// <summary>Serves the hub's shared service over HTTPS.</summary>
 /// <remarks>
 /// <para><c>GET /hub/ping</c> answers with a fixed text so a station can tell it has reached a hub.</para>
@@ -62,9 +65,6 @@ public sealed class HubServer : IAsyncDisposable
 
     /// <summary>A station's request to pair.</summary>
     private sealed record PairRequest(string? Code, string? Name);
-
-    /// <summary>What pairing gives back. The secret crosses the wire exactly once.</summary>
-    private sealed record PairReply(Guid StationId, string Secret);
 
     /// <param name="services">The hub's own services, which supply the implementations a station's calls run against.</param>
     /// <param name="registry">Paired stations, with their secrets protected as the hub's own.</param>
@@ -225,7 +225,7 @@ public sealed class HubServer : IAsyncDisposable
         await _registry.AddAsync(new HubStation(id, name, now, null, false), _protector.Protect(secret), ctx.RequestAborted);
         if (_audit is not null)
             await _audit.WriteAsync("hub.station_paired", null, name, now, ctx.RequestAborted);
-        await Reply(ctx, StatusCodes.Status200OK, JsonSerializer.SerializeToUtf8Bytes(new PairReply(id, secret), HubJson.Options));
+        await Reply(ctx, StatusCodes.Status200OK, JsonSerializer.SerializeToUtf8Bytes(new HubPaired(id, secret, name), HubJson.Options));
     }
 
     /// <summary>Checks a station's signature, moves <c>last seen</c> along, and hands on. Anything that cannot be verified is refused before <paramref name="next"/> runs.</summary>
