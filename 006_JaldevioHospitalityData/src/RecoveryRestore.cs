@@ -4,9 +4,6 @@ using Microsoft.Data.Sqlite;
 
 namespace Jaldevio.Hospitality.Data;
 
-/// <summary>What happened when the manager went to restore the till from backup.</summary>
-public sealed record RecoveryRestoreResult(bool ok, string message, DateTimeOffset? backupMadeAt);
-
 /// <summary>
 /// Turn the till back on after its computer is gone, using the two things kept
 /// off the device: the USB backups and the recovery key on paper. The manager

@@ -51,13 +51,13 @@ public sealed class BookingStore : IBookingStore
     }
 
     /// <summary>
-    /// Only Reserved and ArrivedLate bookings count as holding.
+    /// Only Reserved and CheckedIn bookings count as holding.
     /// </summary>
     public async Task<IReadOnlyList<Booking>> HoldingAsync(CancellationToken ct)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
         var rows = await db.Bookings.AsNoTracking()
-            .Where(b => b.Status == (int)BookingStatus.Reserved || b.Status == (int)BookingStatus.ArrivedLate)
+            .Where(b => b.Status == (int)BookingStatus.Reserved || b.Status == (int)BookingStatus.CheckedIn)
             .ToListAsync(ct);
         return rows.Select(Map.ToBooking).ToList();
     }

@@ -12,12 +12,12 @@ public sealed class BusinessDayStore : IBusinessDayStore
     private readonly IDbContextFactory<HospitalityDbContext> _factory;
     public BusinessDayStore(IDbContextFactory<HospitalityDbContext> factory) => _factory = factory;
 
-    public async Task<BusinessDay?> GetAsync(CancellationToken ct)
+    public async Task<BusinessDay> GetAsync(CancellationToken ct)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
         // No row means the business date has never been started.
         var row = await db.BusinessDays.AsNoTracking().FirstOrDefaultAsync(ct);
-        return row is null ? null : new BusinessDay(row.CurrentDate, row.LastAudited);
+        return row is null ? null! : new BusinessDay(row.CurrentDate, row.LastAudited);
     }
 
     public async Task StartAsync(DateOnly first, CancellationToken ct)

@@ -2,6 +2,7 @@ using Jaldevio.Contracts.Application;
 using Jaldevio.Contracts.Domain;
 using Jaldevio.Hospitality.Core;
 using Jaldevio.Hospitality.Core.Catalogue;
+using Jaldevio.Hospitality.Core.Outbox;
 using Jaldevio.Hospitality.Core.Sales;
 using Microsoft.EntityFrameworkCore;
 
@@ -60,7 +61,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
         foreach (var change in changes)
         {
             var action = CatalogueMerge.Decide(change);
-            if (action == MergeAction.UpsertFull)
+            if (action == MergeAction.Store)
             {
                 var dto = change.Item!;
                 if (!rows.TryGetValue(dto.ItemId, out var row))
@@ -72,7 +73,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
                 Fill(row, dto, change.Version);
                 if (dto.IsActive) upserted++; else deactivated++;
             }
-            else if (action == MergeAction.Deactivate)
+            else if (action == MergeAction.SwitchOff)
             {
                 // A deactivation for an item not held locally is ignored, and no row is created
                 // for it.
@@ -252,7 +253,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
         // of the SQL query.
         var pending = (await db.Outbox.AsNoTracking().Where(o => o.Kind == "pos-close")
             .Select(o => new { o.Key, o.Status, o.UpdatedAt }).ToListAsync(ct))
-            .Where(c => !StockRules.InAdvice(c.Status == OutboxStatus.Processed, c.UpdatedAt, adviceAt))
+            .Where(c => !StockRules.InAdvice(c.Status == (int)OutboxStatus.Sent, c.UpdatedAt, adviceAt))
             .Select(c => c.Key).ToList();
         var openShifts = await db.Shifts.AsNoTracking().Where(s => s.ClosedAt == null).Select(s => s.ShiftId).ToListAsync(ct);
         // Open shift ids are added to the same list as the outbox keys, and both are matched

@@ -56,7 +56,7 @@ public sealed class OrderStore(IDbContextFactory<HospitalityDbContext> factory, 
     {
         await using var db = await factory.CreateDbContextAsync(ct);
         var rows = await db.Orders.AsNoTracking()
-            .Where(o => o.Status == (int)OrderStatus.Open || o.Status == (int)OrderStatus.OnHold)
+            .Where(o => o.Status == (int)OrderStatus.Open || o.Status == (int)OrderStatus.Billed)
             .OrderBy(o => o.Number)
             .ToListAsync(ct);
         return rows.Select(r => new Stored<Order>(Map.ToOrder(r), r.Version)).ToList();
@@ -66,7 +66,7 @@ public sealed class OrderStore(IDbContextFactory<HospitalityDbContext> factory, 
     {
         await using var db = await factory.CreateDbContextAsync(ct);
         var rows = await db.Orders.AsNoTracking()
-            .Where(o => o.Status != (int)OrderStatus.Open && o.Status != (int)OrderStatus.OnHold)
+            .Where(o => o.Status != (int)OrderStatus.Open && o.Status != (int)OrderStatus.Billed)
             .OrderByDescending(o => o.Number)
             .Take(Math.Clamp(take, 1, 500))
             .ToListAsync(ct);

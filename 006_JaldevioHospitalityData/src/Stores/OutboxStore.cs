@@ -15,7 +15,7 @@ public sealed class OutboxStore(IDbContextFactory<HospitalityDbContext> factory)
         // DateTimeOffset comparison and ordering do not translate on SQLite, so the due check and
         // the sort are done in memory.
         var rows = await db.Outbox.AsNoTracking()
-            .Where(o => o.Status == (int)OutboxStatus.Pending || o.Status == (int)OutboxStatus.Retry)
+            .Where(o => o.Status == (int)OutboxStatus.Pending || o.Status == (int)OutboxStatus.Held)
             .ToListAsync(ct);
         // Oldest first, so a retry that becomes due does not jump ahead of earlier messages.
         return rows.Where(o => o.NextAttemptAt <= now)
@@ -40,7 +40,7 @@ public sealed class OutboxStore(IDbContextFactory<HospitalityDbContext> factory)
     public async Task<int> CountPendingAsync(CancellationToken ct)
     {
         await using var db = await factory.CreateDbContextAsync(ct);
-        // Counts only Pending; rows waiting in Retry are not included.
+        // Counts only Pending; rows waiting in Held are not included.
         return await db.Outbox.CountAsync(o => o.Status == (int)OutboxStatus.Pending, ct);
     }
 
@@ -62,10 +62,10 @@ public sealed class OutboxStore(IDbContextFactory<HospitalityDbContext> factory)
     public async Task MakeDueAsync(Guid id, DateTimeOffset now, CancellationToken ct)
     {
         await using var db = await factory.CreateDbContextAsync(ct);
-        // Only Pending or Retry rows can be brought forward; finished or failed entries are left
+        // Only Pending or Held rows can be brought forward; finished or failed entries are left
         // alone and the call quietly does nothing.
         var row = await db.Outbox.FirstOrDefaultAsync(
-            o => o.Id == id && (o.Status == (int)OutboxStatus.Pending || o.Status == (int)OutboxStatus.Retry), ct);
+            o => o.Id == id && (o.Status == (int)OutboxStatus.Pending || o.Status == (int)OutboxStatus.Held), ct);
         if (row is null) return;
         row.NextAttemptAt = now;
         row.UpdatedAt = now;

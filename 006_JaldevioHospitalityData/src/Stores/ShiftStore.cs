@@ -41,7 +41,7 @@ public sealed class ShiftStore : IShiftStore
         return row is null ? null : ToRecord(row);
     }
 
-    public async Task<ShiftRecord> OpenAsync(Guid openedBy, string openedByName, long openingFloatMinor, DateTimeOffset now,
+    public async Task<ShiftRecord> OpenAsync(Guid openedBy, string? openedByName, long openingFloatMinor, DateTimeOffset now,
         DateOnly businessDate, CancellationToken ct)
     {
         // A zero float is allowed. Only a negative one is rejected.
@@ -69,7 +69,7 @@ public sealed class ShiftStore : IShiftStore
             BusinessDate = businessDate,
             OpenedAt = now,
             OpenedBy = openedBy,
-            OpenedByName = openedByName,
+            OpenedByName = openedByName ?? "",
             OpeningFloatMinor = openingFloatMinor,
             OpenFlag = 1,
         };
@@ -115,8 +115,8 @@ public sealed class ShiftStore : IShiftStore
         return rows.Select(m => new CashMovementRecord(m.ShiftId, m.No, m.EventType, m.AmountMinor, m.Narration, m.At, m.By)).ToList();
     }
 
-    public async Task<ShiftRecord> CloseAsync(string shiftId, Guid closedBy, string closedByName, long? countedCashMinor,
-        DateTimeOffset now, OutboxEntry? outbox, CancellationToken ct)
+    public async Task<ShiftRecord> CloseAsync(string shiftId, Guid closedBy, string? closedByName, long? countedCashMinor,
+        DateTimeOffset now, OutboxEntry outbox, CancellationToken ct)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
         var row = await db.Shifts.FirstOrDefaultAsync(s => s.ShiftId == shiftId, ct)

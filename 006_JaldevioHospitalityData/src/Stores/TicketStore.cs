@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Jaldevio.Hospitality.Core;
-using Jaldevio.Hospitality.Contracts;
 using Jaldevio.Hospitality.Core.Dining;
 
 namespace Jaldevio.Hospitality.Data.Stores;
@@ -13,17 +12,16 @@ public sealed class TicketStore : ITicketStore
     public async Task<IReadOnlyList<StoredTicket>> ActiveAsync(Station? station, CancellationToken ct)
     {
         await using var db = await factory.CreateDbContextAsync(ct);
-        // a ticket still belongs on a screen only while neither side is finished with it — neither
-        // printed on the till nor cancelled. No resurrection: once made, a ticket only steps forward
-        // (0 New → 1 Printed → 2 Ready), with Cancelled and Done the ways out.
+        // a ticket still belongs on a screen only while the kitchen is not finished with it: New or
+        // Ready (1 New → 2 Ready), with Done the way out.
         int? st = station.HasValue ? (int?)station : default;   // explicit widening to EF's translatable type
-        const int settled = (int)OrderStatus.Settled, written = (int)OrderStatus.Written, cancelled = (int)OrderStatus.Cancelled;
+        const int settled = (int)OrderStatus.Settled, written = (int)OrderStatus.WrittenOff, cancelled = (int)OrderStatus.Cancelled;
         const int kindNew = (int)TicketKind.New;
         var over = db.Orders.Where(o => o.Status == settled || o.Status == written || o.Status == cancelled).Select(o => new { o.OrderId, o.Status });
         // Drops tickets whose order is settled, written or cancelled. A cancelled order hides only
-        // its New tickets, so other kinds stay listed. The status filter keeps just 0 and 1.
+        // its New tickets, so other kinds stay listed. The status filter keeps just New and Ready.
         var rows = await db.Tickets.AsNoTracking()
-            .Where(t => (t.Status == 0 || t.Status == 1)
+            .Where(t => (t.Status == (int)TicketStatus.New || t.Status == (int)TicketStatus.Ready)
                         && (st == null || t.Station == st))
             .Where(t => !over.Any(o => o.OrderId == t.OrderId && (o.Status != cancelled || t.Kind == kindNew)))   // a refire keeps its ticket even across a session cancellation (see cancellation = remake)
             .ToListAsync(ct);
@@ -36,8 +34,8 @@ public sealed class TicketStore : ITicketStore
     {
         await using var db = await factory.CreateDbContextAsync(ct);
         // A ticket that has not been printed stays listed even after it moves past New. Only a
-        // cancelled ticket is dropped.
-        var rows = await db.Tickets.AsNoTracking().Where(t => t.PrintedAt == null && t.Status != (int)TicketStatus.Cancelled).ToListAsync(ct);
+        // done ticket is dropped.
+        var rows = await db.Tickets.AsNoTracking().Where(t => t.PrintedAt == null && t.Status != (int)TicketStatus.Done).ToListAsync(ct);
         return rows.OrderBy(r => r.At).Select(Map.ToStored).ToList();
     }
 
