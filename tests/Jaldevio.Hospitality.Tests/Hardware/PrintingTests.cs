@@ -4,18 +4,12 @@ using Jaldevio.Contracts.Domain;
 using Jaldevio.Hospitality.Core.Printing;
 using Jaldevio.Hospitality.Core.Sales;
 using Jaldevio.Hospitality.Hardware;
+using Jaldevio.Hospitality.Tests.Support;
 
 namespace Jaldevio.Hospitality.Tests.Hardware;
 
 public class PrintingTests
 {
-    sealed class Settings : ISettingsStore
-    {
-        readonly Dictionary<string, string> _values = new();
-        public Task<string?> GetAsync(string key, CancellationToken ct) => Task.FromResult(_values.GetValueOrDefault(key));
-        public Task SetAsync(string key, string value, CancellationToken ct) { _values[key] = value; return Task.CompletedTask; }
-    }
-
     static readonly SaleRecord Sale = new(Guid.NewGuid(), "001-000001", 1, DateTimeOffset.UnixEpoch, Guid.NewGuid(), "Amina",
         [new SaleLineRecord(Guid.NewGuid(), Guid.NewGuid(), "Coffee", "COF", "cup", 5000, 2, TaxClassification.Standard, 0, 0, 10000, 1525, null)],
         new SaleTotals(1, 2, 10000, 0, 1525, 0, 10000, []),
@@ -24,11 +18,12 @@ public class PrintingTests
     [Fact]
     public async Task A_receipt_reaches_a_network_printer_byte_for_byte()
     {
+        using var db = new TestDatabase();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         try
         {
-            var printing = new ReceiptPrinting(new Settings(), new PrintTransportFactory());
+            var printing = new ReceiptPrinting(db.Get<ISettingsStore>(), new PrintTransportFactory());
             var profile = new PrinterProfile(PrinterKind.Network, $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", OpenDrawerOnCash: true);
             await printing.SaveProfileAsync(profile, default);
 
