@@ -35,7 +35,7 @@ public interface ICatalogueStore
         int skip, 
         int take,
         bool sellableOnly, 
-        CancellationToken ct);
+        CancellationToken ct = default);
 
     /// <summary>How many entries the cache holds.</summary>
     Task<int> CountAsync(bool sellableOnly, CancellationToken ct);
@@ -50,7 +50,7 @@ public interface ICatalogueStore
         int take,
         bool sellableOnly, 
         IReadOnlyCollection<Guid> exclude,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // The filter runs after paging, so a page can hold fewer than take items while the total
         // still counts excluded items; this keeps skip offsets aligned with SearchPageAsync.

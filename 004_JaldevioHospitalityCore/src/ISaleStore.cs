@@ -12,15 +12,15 @@ public interface ISaleStore
     /// here, not from the draft.
     /// </summary>
     Task<SaleRecord> SaveAsync(SaleDraft draft, CancellationToken ct);
-    Task<SaleRecord?> GetAsync(string receiptNo, CancellationToken ct);
-    Task<IReadOnlyList<SaleSummary>> RecentAsync(int take, CancellationToken ct);
-    Task<IReadOnlyList<SaleSummary>> SearchAsync(string text, int skip, int take, CancellationToken ct);
-    Task MarkPrintedAsync(Guid saleId, CancellationToken ct);
+    Task<SaleRecord?> GetAsync(string receiptNo, CancellationToken ct = default);
+    Task<IReadOnlyList<SaleSummary>> RecentAsync(int take, CancellationToken ct = default);
+    Task<IReadOnlyList<SaleSummary>> SearchAsync(string text, int skip, int take, CancellationToken ct = default);
+    Task MarkPrintedAsync(Guid saleId, CancellationToken ct = default);
     /// <summary>
     /// Voided sales come from a separate query, so a shift report can total sales and voids apart.
     /// </summary>
-    Task<IReadOnlyList<SaleRecord>> SalesForShiftAsync(string shiftId, CancellationToken ct);
-    Task<IReadOnlyList<SaleRecord>> VoidedForShiftAsync(string shiftId, CancellationToken ct);
+    Task<IReadOnlyList<SaleRecord>> SalesForShiftAsync(string shiftId, CancellationToken ct = default);
+    Task<IReadOnlyList<SaleRecord>> VoidedForShiftAsync(string shiftId, CancellationToken ct = default);
     /// <summary>Records a manager's void — flips status and the reason; fiscal fields are untouched.</summary>
-    Task<SaleRecord> VoidAsync(Guid saleId, string reason, Guid approvedBy, string voidedByName, DateTimeOffset at, CancellationToken ct);
+    Task<SaleRecord> VoidAsync(Guid saleId, string reason, Guid approvedBy, string voidedByName, DateTimeOffset at, CancellationToken ct = default);
 }

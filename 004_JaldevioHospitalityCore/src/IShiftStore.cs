@@ -6,7 +6,7 @@ namespace Jaldevio.Hospitality.Core;
 /// <summary>Persistence for the cashier's shifts and the cash movements inside them.</summary>
 public interface IShiftStore
 {
-    Task<ShiftRecord?> GetOpenAsync(CancellationToken ct);
+    Task<ShiftRecord?> GetOpenAsync(CancellationToken ct = default);
     Task<ShiftRecord?> GetAsync(string shiftId, CancellationToken ct);
     /// <summary>
     /// Amounts are in minor units as long, so no rounding enters the float; the business date is
@@ -18,7 +18,7 @@ public interface IShiftStore
         long openingFloatMinor,
         DateTimeOffset now,
         DateOnly businessDate,
-        CancellationToken ct);
+        CancellationToken ct = default);
     /// <summary>
     /// Every cash movement names its shift and who made it, so a drawer count can be rebuilt from
     /// these rows.
@@ -30,8 +30,8 @@ public interface IShiftStore
         string? narration,
         DateTimeOffset at,
         Guid by,
-        CancellationToken ct);
-    Task<IReadOnlyList<CashMovementRecord>> MovementsAsync(string shiftId, CancellationToken ct);
+        CancellationToken ct = default);
+    Task<IReadOnlyList<CashMovementRecord>> MovementsAsync(string shiftId, CancellationToken ct = default);
 
     /// <summary>Closes the shift and stages its outbox entry in one transaction — the close and its
     /// queued server notification can only commit together, so a crash can't close without reporting.</summary>
@@ -42,7 +42,7 @@ public interface IShiftStore
         long? countedCashMinor,
         DateTimeOffset now,
         OutboxEntry outbox,
-        CancellationToken ct);
+        CancellationToken ct = default);
 
     /// <summary>
     /// A null counted cash on close means the drawer was not counted, which is distinct from a

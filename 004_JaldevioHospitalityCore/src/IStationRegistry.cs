@@ -10,8 +10,8 @@ public interface IStationRegistry
     Task AddAsync(HubStation station, string protectedSecret, CancellationToken ct);
     /// <summary>The station and its DPAPI-protected secret — the caller unprotects to verify a request.</summary>
     Task<(HubStation Station, string SecretProtected)?> FindAsync(Guid stationId, CancellationToken ct);
-    Task<IReadOnlyList<HubStation>> ListAsync(CancellationToken ct);
-    Task RevokeAsync(Guid stationId, CancellationToken ct);
+    Task<IReadOnlyList<HubStation>> ListAsync(CancellationToken ct = default);
+    Task RevokeAsync(Guid stationId, CancellationToken ct = default);
     /// <summary>
     /// Touch records last contact time only; it leaves trust and revocation alone.
     /// </summary>

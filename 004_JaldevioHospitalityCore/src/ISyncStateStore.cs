@@ -6,6 +6,6 @@ public interface ISyncStateStore
     /// <summary>
     /// One state object holds every cursor, so a save writes them together.
     /// </summary>
-    Task<SyncState> GetAsync(CancellationToken ct);
+    Task<SyncState> GetAsync(CancellationToken ct = default);
     Task SaveAsync(SyncState state, CancellationToken ct);
 }

@@ -13,7 +13,7 @@ public interface ITicketStore
     /// Active tickets for a station screen, oldest first, lines included.
     /// A ticket qualifies if ≥1 line is for that station (§5.13's per-ticket station set).
     /// </summary>
-    Task<IReadOnlyList<StoredTicket>> ActiveAsync(Station? station, CancellationToken ct);
+    Task<IReadOnlyList<StoredTicket>> ActiveAsync(Station? station, CancellationToken ct = default);
 
     /// <summary>Undigested dispatches, oldest first — the startup reconcile backstop.</summary>
     Task<IReadOnlyList<StoredTicket>> UnprintedAsync(CancellationToken ct);
@@ -26,7 +26,7 @@ public interface ITicketStore
 
     /// <summary>KDS "ready" / "done" — tap a card out. Marks every active dispatch of the product's
     /// order for that station, so one tap dispatches the whole course.</summary>
-    Task SetStatusAsync(Guid ticketId, TicketStatus status, DateTimeOffset at, CancellationToken ct);
+    Task SetStatusAsync(Guid ticketId, TicketStatus status, DateTimeOffset at, CancellationToken ct = default);
 }
 
 /// <summary>KDS card state. New and Ready are the active set; Done archives.</summary>

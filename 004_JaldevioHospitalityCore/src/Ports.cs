@@ -40,7 +40,7 @@ public interface IOutboxStore
     /// Returns up to take entries whose next attempt is due at or before now.
     /// </summary>
     Task<IReadOnlyList<OutboxEntry>> DueAsync(DateTimeOffset now, int take, CancellationToken ct);
-    Task<IReadOnlyList<OutboxEntry>> ListAsync(int take, CancellationToken ct);
+    Task<IReadOnlyList<OutboxEntry>> ListAsync(int take, CancellationToken ct = default);
     Task<int> CountPendingAsync(CancellationToken ct);
     /// <summary>
     /// Writes back the outcome of one attempt: new status, attempt count, when to retry, and any
@@ -52,7 +52,7 @@ public interface IOutboxStore
     /// Makes an entry due at now, so the next DueAsync picks it up without waiting for its retry
     /// time.
     /// </summary>
-    Task MakeDueAsync(Guid id, DateTimeOffset now, CancellationToken ct);
+    Task MakeDueAsync(Guid id, DateTimeOffset now, CancellationToken ct = default);
 }
 
 /// <summary>Trail of sensitive till actions.</summary>
@@ -61,14 +61,14 @@ public interface IAuditLog
     /// <summary>
     /// The userId is null when no signed-in cashier did the action.
     /// </summary>
-    Task WriteAsync(string kind, Guid? userId, string detail, DateTimeOffset at, CancellationToken ct);
+    Task WriteAsync(string kind, Guid? userId, string detail, DateTimeOffset at, CancellationToken ct = default);
     Task<IReadOnlyList<AuditEntry>> LatestAsync(int take, CancellationToken ct);
 }
 
 /// <summary>The till's cashiers, synced from the server and holding their PIN hashes.</summary>
 public interface ICashierStore
 {
-    Task<IReadOnlyList<CashierRecord>> ListAsync(bool includeInactive, CancellationToken ct);
+    Task<IReadOnlyList<CashierRecord>> ListAsync(bool includeInactive = false, CancellationToken ct = default);
     Task<CashierRecord?> GetAsync(Guid userId, CancellationToken ct);
     /// <summary>
     /// The hash is kept apart from CashierRecord, so listing cashiers never carries PIN hashes.
@@ -90,7 +90,7 @@ public interface ICashierStore
 /// <summary>Device identity and join state.</summary>
 public interface IDeviceStore
 {
-    Task<DeviceInfo?> GetAsync(CancellationToken ct);
+    Task<DeviceInfo?> GetAsync(CancellationToken ct = default);
     /// <summary>
     /// The device record and its secret are saved together in one call.
     /// </summary>
@@ -98,7 +98,7 @@ public interface IDeviceStore
     /// <summary>
     /// Null until the device has joined and a secret has been saved.
     /// </summary>
-    Task<string?> GetSecretAsync(CancellationToken ct);
+    Task<string?> GetSecretAsync(CancellationToken ct = default);
 }
 
 /// <summary>The floor plan as the till knows it.</summary>
@@ -178,7 +178,7 @@ public interface IBusinessDayStore
     /// <summary>
     /// Returns the current business day that sales and audits are dated to.
     /// </summary>
-    Task<BusinessDay> GetAsync(CancellationToken ct);
+    Task<BusinessDay> GetAsync(CancellationToken ct = default);
     /// <summary>Set the first business day.</summary>
     Task StartAsync(DateOnly first, CancellationToken ct);
     Task<IReadOnlyList<NightAuditRecord>> AuditsAsync(int take, CancellationToken ct);
@@ -211,13 +211,13 @@ public interface IReturnStore
     /// <summary>
     /// The store gives the draft its return number and returns the saved record.
     /// </summary>
-    Task<ReturnRecord> SaveAsync(ReturnDraft draft, CancellationToken ct);
+    Task<ReturnRecord> SaveAsync(ReturnDraft draft, CancellationToken ct = default);
     Task<ReturnRecord?> GetAsync(string returnNo, CancellationToken ct);
-    Task<IReadOnlyList<ReturnRecord>> ForSaleAsync(Guid saleId, CancellationToken ct);
-    Task<IReadOnlyList<ReturnRecord>> ForShiftAsync(string shiftId, CancellationToken ct);
+    Task<IReadOnlyList<ReturnRecord>> ForSaleAsync(Guid saleId, CancellationToken ct = default);
+    Task<IReadOnlyList<ReturnRecord>> ForShiftAsync(string shiftId, CancellationToken ct = default);
     Task<IReadOnlyList<ReturnSummary>> RecentAsync(int take, CancellationToken ct);
     /// <summary>
     /// Marks a return as printed, keyed by its id rather than its return number.
     /// </summary>
-    Task MarkPrintedAsync(Guid returnId, CancellationToken ct);
+    Task MarkPrintedAsync(Guid returnId, CancellationToken ct = default);
 }

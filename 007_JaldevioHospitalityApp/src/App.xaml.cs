@@ -44,7 +44,7 @@ public partial class App : global::System.Windows.Application
     /// <summary>
     /// The role this till plays, read from the mode file when it starts.
     /// </summary>
-    private static global::Jaldevio.Hospitality.Hub.ModeSettings _mode = new(global::Jaldevio.Hospitality.Hub.TillMode.Standalone, 47821);
+    private static global::Jaldevio.Hospitality.Hub.ModeSettings _mode = new(global::Jaldevio.Hospitality.Hub.TillMode.Single, 47821);
 
     /// <summary>
     /// How this station reaches its hub, read once when the till starts.

@@ -32,7 +32,7 @@ public sealed class DiningDesk
         o.Totals().TotalMinor, o.HasPending);
 
     /// <summary>The floor: every table in use with its state, and the orders at the bar.</summary>
-    public async Task<FloorBoard> BoardAsync(CancellationToken ct)
+    public async Task<FloorBoard> BoardAsync(CancellationToken ct = default)
     {
         var sections = (await floor.SectionsAsync(includeInactive: false, ct))
             .ToDictionary(s => s.SectionId);
@@ -73,7 +73,7 @@ public sealed class DiningDesk
         => orders.RecentClosedAsync(take, ct);
 
     /// <summary>One order, freshly read, with the version to save against.</summary>
-    public async Task<DeskResult> GetAsync(Guid orderId, CancellationToken ct)
+    public async Task<DeskResult> GetAsync(Guid orderId, CancellationToken ct = default)
     {
         var stored = await orders.GetAsync(orderId, ct);
         return stored is null
@@ -89,7 +89,7 @@ public sealed class DiningDesk
     /// starts on the bar, labelled by who it is for.
     /// </summary>
     public async Task<DeskResult> OpenAsync(OrderKind kind, Guid? tableId, string label,
-        int covers, Actor by, CancellationToken ct)
+        int covers, Actor by, CancellationToken ct = default)
     {
         var name = (label ?? "").Trim();
         if (kind == OrderKind.DineIn)
@@ -174,7 +174,7 @@ public sealed class DiningDesk
 
     /// <summary>Add a catalogue item, resolving its station from the kitchen map.</summary>
     public async Task<DeskResult> AddAsync(Guid orderId, CatalogueEntry item,
-        decimal quantity, int course, string note, int seat, CancellationToken ct)
+        decimal quantity, int course, string note, int seat, CancellationToken ct = default)
     {
         var stations = await floor.ItemStationsAsync(ct);
         var station = stations.TryGetValue(item.ItemId, out var s) ? s : DiningSetup.DefaultStation;
@@ -185,44 +185,44 @@ public sealed class DiningDesk
     }
 
     /// <summary>Change a line's quantity (0 voids it, with its ticket).</summary>
-    public Task<DeskResult> SetQuantityAsync(Guid orderId, Guid lineId, decimal quantity, CancellationToken ct)
+    public Task<DeskResult> SetQuantityAsync(Guid orderId, Guid lineId, decimal quantity, CancellationToken ct = default)
         => Simple(orderId, o => o.SetQuantity(lineId, quantity), ct);
 
     /// <summary>Write or clear a line's special note.</summary>
-    public Task<DeskResult> SetNoteAsync(Guid orderId, Guid lineId, string? note, CancellationToken ct)
+    public Task<DeskResult> SetNoteAsync(Guid orderId, Guid lineId, string? note, CancellationToken ct = default)
         => Simple(orderId, o => o.SetNote(lineId, note), ct);
 
     /// <summary>Change the cover count (at least one).</summary>
-    public Task<DeskResult> SetCoversAsync(Guid orderId, int covers, CancellationToken ct)
+    public Task<DeskResult> SetCoversAsync(Guid orderId, int covers, CancellationToken ct = default)
         => Simple(orderId, o => o.SetCovers(covers), ct);
 
     /// <summary>A comp, or the discount the desk lets one person decide alone.</summary>
     public Task<DeskResult> SetDiscountAsync(Guid orderId, Guid lineId, decimal percent,
-        Guid? approvedBy, string reason, CancellationToken ct)
+        Guid? approvedBy, string reason, CancellationToken ct = default)
         => Simple(orderId, o => o.SetDiscount(lineId, percent, approvedBy, reason), ct);
 
     /// <summary>A 100% comp, which always needs a reason and someone to say yes.</summary>
     public Task<DeskResult> CompAsync(Guid orderId, Guid lineId, string reason,
-        Guid? approvedBy, CancellationToken ct)
+        Guid? approvedBy, CancellationToken ct = default)
         => Simple(orderId, o => o.Comp(lineId, reason, approvedBy), ct);
 
     /// <summary>The guest asked for the bill.</summary>
-    public Task<DeskResult> RequestBillAsync(Guid orderId, CancellationToken ct)
+    public Task<DeskResult> RequestBillAsync(Guid orderId, CancellationToken ct = default)
         => Simple(orderId, o => o.RequestBill(), ct);
 
     /// <summary>Walk an order away before anything was charged or cooked.</summary>
-    public Task<DeskResult> CancelAsync(Guid orderId, string? reason, Guid? approvedBy, CancellationToken ct)
+    public Task<DeskResult> CancelAsync(Guid orderId, string? reason, Guid? approvedBy, CancellationToken ct = default)
         => Simple(orderId, o => o.Cancel(reason, approvedBy), ct);
 
     /// <summary>The unpaid bill was worth writing off.</summary>
-    public Task<DeskResult> WriteOffAsync(Guid orderId, string? reason, Guid? approvedBy, CancellationToken ct)
+    public Task<DeskResult> WriteOffAsync(Guid orderId, string? reason, Guid? approvedBy, CancellationToken ct = default)
         => Simple(orderId, o => o.WriteOff(reason, approvedBy), ct);
 
     /// <summary>
     /// Send the pending lines. The aggregate decides what is pending; this turns
     /// that into tickets at the time the desk's clock reads now.
     /// </summary>
-    public Task<DeskResult> SendAsync(Guid orderId, CancellationToken ct)
+    public Task<DeskResult> SendAsync(Guid orderId, CancellationToken ct = default)
     {
         // Read once outside the retries, so tickets built on a retry carry the same time as the
         // first try.
@@ -244,7 +244,7 @@ public sealed class DiningDesk
     /// to print; when it had not, there is nothing for the kitchen to do.
     /// </summary>
     public Task<DeskResult> VoidAsync(Guid orderId, Guid lineId, string reason,
-        Guid? approvedBy, CancellationToken ct)
+        Guid? approvedBy, CancellationToken ct = default)
     {
         var now = time.GetUtcNow();
         return ChangeAsync(orderId, o =>
@@ -266,7 +266,7 @@ public sealed class DiningDesk
     /// every one of them went.
     /// </summary>
     public async Task<DeskResult> MoveToTableAsync(Guid orderId, Guid tableId,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var tables = await floor.TablesAsync(includeInactive: false, ct);
         var table = tables.FirstOrDefault(t => t.TableId == tableId);
@@ -302,7 +302,7 @@ public sealed class DiningDesk
     public async Task<SettleOutcome> SettleAsync(Guid orderId,
         IReadOnlyCollection<Guid> lineIds, ServiceChargePolicy policy,
         long extraTipMinor, IReadOnlyList<Jaldevio.Hospitality.Core.Sales.PaymentEntry> payments,
-        string shiftId, long catalogueVersion, Actor by, CancellationToken ct)
+        string shiftId, long catalogueVersion, Actor by, CancellationToken ct = default)
     {
         var stored = await orders.GetAsync(orderId, ct);
         if (stored is null) return new SettleOutcome(null, "That order no longer exists.");
@@ -357,7 +357,7 @@ public sealed class DiningSettings
 
     public DiningSettings(Printing.ISettingsStore settings) => this.settings = settings;
 
-    public async Task<ServiceChargePolicy> GetServiceChargeAsync(CancellationToken ct)
+    public async Task<ServiceChargePolicy> GetServiceChargeAsync(CancellationToken ct = default)
     {
         var raw = await settings.GetAsync("service_charge", ct);
         // Anything missing or not an integer reads as no service charge.
@@ -366,14 +366,14 @@ public sealed class DiningSettings
         return policy.Validate() is null ? policy : ServiceChargePolicy.None;
     }
 
-    public async Task<bool> TipsEnabledAsync(CancellationToken ct)
+    public async Task<bool> TipsEnabledAsync(CancellationToken ct = default)
         => string.Equals((await settings.GetAsync("tips_enabled", ct))?.Trim(), "1", StringComparison.Ordinal);
 
-    public async Task SaveTipsEnabledAsync(bool on, CancellationToken ct)
+    public async Task SaveTipsEnabledAsync(bool on, CancellationToken ct = default)
         => await settings.SetAsync("tips_enabled", on ? "1" : "0", ct);
 
     /// <summary>Save the service charge percentage; null on success, else what is wrong.</summary>
-    public async Task<string?> SaveServiceChargeAsync(ServiceChargePolicy policy, CancellationToken ct)
+    public async Task<string?> SaveServiceChargeAsync(ServiceChargePolicy policy, CancellationToken ct = default)
     {
         // Validated before writing, so the store only ever receives a percentage that reads back
         // as itself rather than as none.

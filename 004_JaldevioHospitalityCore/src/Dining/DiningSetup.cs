@@ -18,7 +18,7 @@ public sealed class DiningSetup
     public DiningSetup(IFloorStore floor, IOrderStore orders, ICatalogueStore catalogue)
     { _floor = floor; _orders = orders; _catalogue = catalogue; }
 
-    public async Task<SetupSnapshot> LoadAsync(CancellationToken ct)
+    public async Task<SetupSnapshot> LoadAsync(CancellationToken ct = default)
     {
         var sections = await _floor.SectionsAsync(includeInactive: true, ct);
         var orderedSections = sections
@@ -35,7 +35,7 @@ public sealed class DiningSetup
 
     /// <summary>Returns null on success, otherwise the reason to show the person.</summary>
     public async Task<string?> SaveSectionAsync(Guid? sectionId, string name,
-        int sortOrder, CancellationToken ct)
+        int sortOrder, CancellationToken ct = default)
     {
         // All sections are read, switched-off ones too, so a new or renamed section cannot take
         // the name of one that is switched off.
@@ -60,7 +60,7 @@ public sealed class DiningSetup
     }
 
     /// <summary>A section with tables still in it cannot be switched off.</summary>
-    public async Task<string?> SetSectionActiveAsync(Guid sectionId, bool active, CancellationToken ct)
+    public async Task<string?> SetSectionActiveAsync(Guid sectionId, bool active, CancellationToken ct = default)
     {
         var section = (await _floor.SectionsAsync(includeInactive: true, ct))
             .FirstOrDefault(s => s.SectionId == sectionId);
@@ -79,7 +79,7 @@ public sealed class DiningSetup
     // --- tables --------------------------------------------------------
 
     public async Task<string?> SaveTableAsync(Guid? tableId, Guid? sectionId, string name,
-        int seats, CancellationToken ct)
+        int seats, CancellationToken ct = default)
     {
         // Names are unique across every table, switched-off ones too, not just within one section.
         var all = await _floor.TablesAsync(includeInactive: true, ct);
@@ -104,7 +104,7 @@ public sealed class DiningSetup
     }
 
     /// <summary>A table with an open order cannot be switched off.</summary>
-    public async Task<string?> SetTableActiveAsync(Guid tableId, bool active, CancellationToken ct)
+    public async Task<string?> SetTableActiveAsync(Guid tableId, bool active, CancellationToken ct = default)
     {
         var table = (await _floor.TablesAsync(includeInactive: true, ct))
             .FirstOrDefault(t => t.TableId == tableId);
@@ -124,7 +124,7 @@ public sealed class DiningSetup
     /// The menu items with the station each prints to. Items that have never
     /// been moved show <see cref="DefaultStation"/>.
     /// </summary>
-    public async Task<IReadOnlyList<MenuItem>> MenuAsync(string? search, int take, CancellationToken ct)
+    public async Task<IReadOnlyList<MenuItem>> MenuAsync(string? search, int take, CancellationToken ct = default)
     {
         // Only items whose station was set have an entry. Every other item falls back to
         // DefaultStation.
@@ -137,7 +137,7 @@ public sealed class DiningSetup
     }
 
     public async Task SetStationAsync(IEnumerable<Guid> itemIds, Station station,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Distinct stops a repeated id from being written twice. Each item is a separate store
         // call, so a failure partway through leaves the earlier items already moved.

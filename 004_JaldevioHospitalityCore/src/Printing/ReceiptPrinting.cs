@@ -25,21 +25,21 @@ public sealed class ReceiptPrinting
     /// <summary>
     /// The "printer" and "receipt" keys used here must match the ones the save methods write under.
     /// </summary>
-    public async Task<PrinterProfile> GetProfileAsync(CancellationToken ct)
+    public async Task<PrinterProfile> GetProfileAsync(CancellationToken ct = default)
         => PrinterProfile.FromJson(await _settings.GetAsync("printer", ct));
 
-    public async Task<ReceiptSettings> GetReceiptSettingsAsync(CancellationToken ct)
+    public async Task<ReceiptSettings> GetReceiptSettingsAsync(CancellationToken ct = default)
         => ReceiptSettings.FromJson(await _settings.GetAsync("receipt", ct));
 
-    public Task SaveProfileAsync(PrinterProfile p, CancellationToken ct)
+    public Task SaveProfileAsync(PrinterProfile p, CancellationToken ct = default)
         => _settings.SetAsync("printer", PrinterProfile.ToJson(p), ct);
 
-    public Task SaveReceiptSettingsAsync(ReceiptSettings s, CancellationToken ct)
+    public Task SaveReceiptSettingsAsync(ReceiptSettings s, CancellationToken ct = default)
         => _settings.SetAsync("receipt", ReceiptSettings.ToJson(s), ct);
 
     /// <summary>What the receipt layout looks like - for the preview pane and tests.</summary>
     public async Task<IReadOnlyList<ReceiptLine>> LayoutAsync(
-        SaleRecord sale, string tillName, bool reprint, CancellationToken ct)
+        SaleRecord sale, string tillName, bool reprint = false, CancellationToken ct = default)
     {
         var receipt = await GetReceiptSettingsAsync(ct);
         var profile = await GetProfileAsync(ct);
@@ -51,7 +51,7 @@ public sealed class ReceiptPrinting
     /// so staff and the manager can act.
     /// </summary>
     public async Task<PrintResult> PrintSaleAsync(
-        SaleRecord sale, string? tillName, bool reprint, CancellationToken ct)
+        SaleRecord sale, string? tillName, bool reprint = false, CancellationToken ct = default)
     {
         var profile = await GetProfileAsync(ct);
         // This check happens before the receipt settings load, so a till with no printer never
@@ -70,7 +70,7 @@ public sealed class ReceiptPrinting
 
     /// <summary>What a bill looks like - for the preview and for tests. Not <b>paid</b>.</summary>
     public async Task<IReadOnlyList<ReceiptLine>> LayoutBillAsync(
-        Order order, ServiceChargePolicy policy, string? tillName, CancellationToken ct)
+        Order order, ServiceChargePolicy policy, string? tillName, CancellationToken ct = default)
     {
         var receipt = await GetReceiptSettingsAsync(ct);
         var profile = await GetProfileAsync(ct);
@@ -82,7 +82,7 @@ public sealed class ReceiptPrinting
     /// on <b>what happened</b>, which is never that the customer has paid.
     /// </summary>
     public async Task<PrintResult> PrintBillAsync(
-        Order order, ServiceChargePolicy policy, string? tillName, CancellationToken ct)
+        Order order, ServiceChargePolicy policy, string? tillName, CancellationToken ct = default)
     {
         var profile = await GetProfileAsync(ct);
         if (profile.Kind == PrinterKind.None)
@@ -95,7 +95,7 @@ public sealed class ReceiptPrinting
 
     /// <summary>The refund slip - for the preview pane and for tests.</summary>
     public async Task<IReadOnlyList<ReceiptLine>> LayoutReturnAsync(
-        ReturnRecord r, string? tillName, bool reprint, CancellationToken ct)
+        ReturnRecord r, string? tillName, bool reprint, CancellationToken ct = default)
     {
         var receipt = await GetReceiptSettingsAsync(ct);
         var profile = await GetProfileAsync(ct);
@@ -104,7 +104,7 @@ public sealed class ReceiptPrinting
 
     /// <summary>Print the refund slip a manager signs and a customer keeps.</summary>
     public async Task<PrintResult> PrintReturnAsync(
-        ReturnRecord r, string? tillName, bool reprint, CancellationToken ct)
+        ReturnRecord r, string? tillName, bool reprint, CancellationToken ct = default)
     {
         var profile = await GetProfileAsync(ct);
         if (profile.Kind == PrinterKind.None)
@@ -121,7 +121,7 @@ public sealed class ReceiptPrinting
 
     /// <summary>What a Z report looks like - for the preview and for tests.</summary>
     public async Task<IReadOnlyList<ReceiptLine>> LayoutShiftReportAsync(
-        ShiftRecord shift, ShiftSummary summary, long? counted, string? tillName, CancellationToken ct)
+        ShiftRecord shift, ShiftSummary summary, long? counted, string? tillName, CancellationToken ct = default)
     {
         var receipt = await GetReceiptSettingsAsync(ct);
         var profile = await GetProfileAsync(ct);
@@ -134,7 +134,7 @@ public sealed class ReceiptPrinting
     /// </summary>
     public async Task<PrintResult> PrintShiftReportAsync(
         ShiftRecord shift, ShiftSummary summary, long? counted, string? tillName,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var profile = await GetProfileAsync(ct);
         if (profile.Kind == PrinterKind.None)
@@ -147,7 +147,7 @@ public sealed class ReceiptPrinting
 
     /// <summary>A short sheet proving the printer works. For the Settings page.</summary>
     public async Task<PrintResult> PrintTestAsync(
-        PrinterProfile profile, string? tillName, CancellationToken ct)
+        PrinterProfile profile, string? tillName, CancellationToken ct = default)
     {
         // The profile is checked before its kind, so a bad profile shows its own message even when
         // no printer is chosen. The profile passed in is tested without being saved.
@@ -165,7 +165,7 @@ public sealed class ReceiptPrinting
     /// a fix. Only a real receipt printer can do this; a page printer
     /// cannot, and saying so is more honest than a silent 'done'.
     /// </summary>
-    public async Task<PrintResult> OpenDrawerAsync(CancellationToken ct)
+    public async Task<PrintResult> OpenDrawerAsync(CancellationToken ct = default)
     {
         var profile = await GetProfileAsync(ct);
         // A page printer has no drawer port, so it is refused here just like having no printer at

@@ -35,7 +35,7 @@ public sealed class TicketPrinting(ISettingsStore settings, IPrintTransportFacto
     private readonly SemaphoreSlim _one = new(1, 1);
 
     /// <summary>This station's own printer — possibly <c>None</c>, and never falls back.</summary>
-    public async Task<PrinterProfile> GetOwnProfileAsync(Station station, CancellationToken ct)
+    public async Task<PrinterProfile> GetOwnProfileAsync(Station station, CancellationToken ct = default)
     {
         var key = KeyFor(station);
         return key is null
@@ -58,7 +58,7 @@ public sealed class TicketPrinting(ISettingsStore settings, IPrintTransportFacto
     /// Saving a station's printer deliberately saves that station's own — if it is None, it
     /// stays None and the station goes on borrowing the shared printer.
     /// </summary>
-    public Task SaveProfileAsync(Station station, PrinterProfile profile, CancellationToken ct)
+    public Task SaveProfileAsync(Station station, PrinterProfile profile, CancellationToken ct = default)
     {
         // Only Kitchen and Bar have a key; saving for any other station throws, since it has
         // nowhere to be stored.
@@ -94,7 +94,7 @@ public sealed class TicketPrinting(ISettingsStore settings, IPrintTransportFacto
     }
 
     /// <summary>Print a test ticket to the given printer.</summary>
-    public async Task<PrintResult> PrintTestAsync(Station station, PrinterProfile profile, CancellationToken ct)
+    public async Task<PrintResult> PrintTestAsync(Station station, PrinterProfile profile, CancellationToken ct = default)
     {
         if (profile.Kind == PrinterKind.None) return PrintResult.Failed("Choose a printer type first.");
         var ticket = new Ticket(Guid.NewGuid(), Guid.NewGuid(), 0, "TEST", "Jaldevio Hospitality",

@@ -37,7 +37,7 @@ public sealed class RoomChargeDesk
     /// Folios that could be charged. Filtering them is a list; whether one of them may actually be
     /// charged is decided by <see cref="ChargeToRoom.Charge"/>, so the two cannot disagree.
     /// </summary>
-    public async Task<IReadOnlyList<FolioCard>> GuestsAsync(string text, CancellationToken ct)
+    public async Task<IReadOnlyList<FolioCard>> GuestsAsync(string text, CancellationToken ct = default)
     {
         var open = await folios.OpenAsync(ct);
         var held = (await bookings.HoldingAsync(ct)).ToDictionary(b => b.BookingId);
@@ -65,7 +65,7 @@ public sealed class RoomChargeDesk
     /// receptionist picks again.
     /// </summary>
     public async Task<string?> ChargeAsync(Guid orderId, Guid folioId, IReadOnlyCollection<Guid> lineIds,
-        Guid? approvedBy, Jaldevio.Hospitality.Core.Dining.Actor by, CancellationToken ct)
+        Guid? approvedBy, Jaldevio.Hospitality.Core.Dining.Actor by, CancellationToken ct = default)
     {
         for (var attempt = 1; attempt <= Attempts; attempt++)
         {

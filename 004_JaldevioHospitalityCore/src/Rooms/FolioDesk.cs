@@ -34,7 +34,7 @@ public sealed class FolioDesk
     }
 
     /// <summary>Open folios with the guest's name and room, ordered by room number.</summary>
-    public async Task<IReadOnlyList<FolioCard>> InHouseAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<FolioCard>> InHouseAsync(CancellationToken ct = default)
     {
         IReadOnlyList<Stored<Folio>> open = await folios.OpenAsync(ct);
         IReadOnlyList<Booking> held = await bookings.HoldingAsync(ct);
@@ -55,14 +55,14 @@ public sealed class FolioDesk
     }
 
     /// <summary>A folio joined to its booking, its deposits and what is settleable.</summary>
-    public async Task<FolioDetail?> DetailAsync(Guid folioId, CancellationToken ct)
+    public async Task<FolioDetail?> DetailAsync(Guid folioId, CancellationToken ct = default)
     {
         Stored<Folio>? stored = await folios.GetAsync(folioId, ct);
         return await BuildAsync(stored, ct);
     }
 
     /// <summary>A booking's folio, if it has one.</summary>
-    public async Task<FolioDetail?> DetailForBookingAsync(Guid bookingId, CancellationToken ct)
+    public async Task<FolioDetail?> DetailForBookingAsync(Guid bookingId, CancellationToken ct = default)
     {
         Stored<Folio>? stored = await folios.ForBookingAsync(bookingId, ct);
         return await BuildAsync(stored, ct);
@@ -113,7 +113,7 @@ public sealed class FolioDesk
     /// Catalogue items to add as extras, never the room types' night items: a
     /// posted night is for what the desk prices.
     /// </summary>
-    public async Task<IReadOnlyList<CatalogueEntry>> SearchExtrasAsync(string text, CancellationToken ct)
+    public async Task<IReadOnlyList<CatalogueEntry>> SearchExtrasAsync(string text, CancellationToken ct = default)
     {
         IReadOnlyList<RoomType> types = await setup.RoomTypesAsync(true, ct);
         HashSet<Guid> night = types.Select(t => t.NightItemId).ToHashSet();
@@ -128,7 +128,7 @@ public sealed class FolioDesk
     /// <summary>A counter extra against an open folio — a mini bar, a laundry item,
     /// a room extra.</summary>
     public async Task<string?> AddExtraAsync(Guid folioId, CatalogueEntry item,
-        decimal quantity, string? note, Actor by, CancellationToken ct)
+        decimal quantity, string? note, Actor by, CancellationToken ct = default)
     {
         SyncState st = await state.GetAsync(ct);
         // The catalogue version is recorded with the line so the price can be traced to the
@@ -143,7 +143,7 @@ public sealed class FolioDesk
     /// Post a stay night by hand, priced from the booking's room type and rate
     /// plan. Refuses posting against a folio that is missing.
     /// </summary>
-    public async Task<string?> PostNightAsync(Guid folioId, DateOnly night, Actor by, CancellationToken ct)
+    public async Task<string?> PostNightAsync(Guid folioId, DateOnly night, Actor by, CancellationToken ct = default)
     {
         FolioDetail? detail = await DetailAsync(folioId, ct);
         if (detail == null) return "That folio no longer exists.";
@@ -161,7 +161,7 @@ public sealed class FolioDesk
     }
 
     /// <summary>Post the arrival night of a checked-in stay if the folio does not carry it yet.</summary>
-    public async Task<string?> PostArrivalChargeAsync(Guid bookingId, Actor by, CancellationToken ct)
+    public async Task<string?> PostArrivalChargeAsync(Guid bookingId, Actor by, CancellationToken ct = default)
     {
         FolioDetail? detail = await DetailForBookingAsync(bookingId, ct);
         // Returns null, meaning nothing to do, when there is no folio, the stay is not checked in,
@@ -176,7 +176,7 @@ public sealed class FolioDesk
     /// asking for it to be forgotten.
     /// </summary>
     public async Task<string?> ReverseAsync(Guid folioId, Guid lineId, string reason,
-        Guid? approvedBy, Actor by, CancellationToken ct)
+        Guid? approvedBy, Actor by, CancellationToken ct = default)
     {
         DateOnly day = await DayAsync(ct);
         // Reverse returns a pair; its second value is the problem text.
@@ -232,7 +232,7 @@ public sealed class FolioDesk
     /// deposits applied, the stay completed and the room vacated.
     /// </summary>
     public async Task<CheckOutOutcome> CheckOutAsync(Guid folioId, IReadOnlyList<PaymentEntry> payments,
-        string? shiftId, Actor by, CancellationToken ct)
+        string? shiftId, Actor by, CancellationToken ct = default)
     {
         FolioDetail? detail = await DetailAsync(folioId, ct);
         if (detail == null) return new CheckOutOutcome(null, "That folio no longer exists.");
@@ -274,7 +274,7 @@ public sealed class FolioDesk
     /// manager who approved it, then check out and vacate the room.
     /// </summary>
     public async Task<CheckOutOutcome> WriteOffAsync(Guid folioId, IReadOnlyList<PaymentEntry> payments,
-        string? shiftId, string reason, Guid? approvedBy, Actor by, CancellationToken ct)
+        string? shiftId, string reason, Guid? approvedBy, Actor by, CancellationToken ct = default)
     {
         // A reason and an approval are always required.
         if (string.IsNullOrWhiteSpace(reason))

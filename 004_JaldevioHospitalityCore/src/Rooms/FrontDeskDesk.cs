@@ -39,7 +39,7 @@ public sealed class FrontDeskDesk(
     }
 
     /// <summary>The whole picture: one call, and the service has all of it at once.</summary>
-    public async Task<DeskBoard> BoardAsync(CancellationToken ct)
+    public async Task<DeskBoard> BoardAsync(CancellationToken ct = default)
     {
         DateOnly day = await DayAsync(ct);
         var types = await setup.RoomTypesAsync(ct: ct);
@@ -79,7 +79,7 @@ public sealed class FrontDeskDesk(
         => rooms.FirstOrDefault(r => r.RoomId == b.RoomId)?.Number ?? "";
 
     /// <summary>Would these nights fit, before anyone is asked to pay for a room that isn't there.</summary>
-    public async Task<AvailabilityResult> QuoteAsync(Guid roomTypeId, DateOnly arrival, DateOnly departure, CancellationToken ct)
+    public async Task<AvailabilityResult> QuoteAsync(Guid roomTypeId, DateOnly arrival, DateOnly departure, CancellationToken ct = default)
     {
         RoomType? type = (await setup.RoomTypesAsync(includeInactive: true, ct: ct))
             .FirstOrDefault(t => t.RoomTypeId == roomTypeId);
@@ -95,7 +95,7 @@ public sealed class FrontDeskDesk(
     public async Task<BookingAnswer> ReserveAsync(
         string guestName, string? phone, string? email, DateOnly arrival, DateOnly departure,
         Guid roomTypeId, int adults, int children, Guid? ratePlanId, BookingSource source, string? notes,
-        Guid? overbookApprovedBy, CancellationToken ct)
+        Guid? overbookApprovedBy, CancellationToken ct = default)
     {
         DateOnly day = await DayAsync(ct);
         RoomType? type = (await setup.RoomTypesAsync(includeInactive: true, ct: ct))
@@ -120,11 +120,11 @@ public sealed class FrontDeskDesk(
     }
 
     /// <summary>Calls a booking off.</summary>
-    public Task<string?> CancelAsync(Guid bookingId, string? reason, Guid? approvedBy, CancellationToken ct)
+    public Task<string?> CancelAsync(Guid bookingId, string? reason, Guid? approvedBy, CancellationToken ct = default)
         => ChangeAsync(bookingId, b => b.Cancel(reason, approvedBy), ct);
 
     /// <summary>The guest did not arrive and never cancelled.</summary>
-    public async Task<string?> NoShowAsync(Guid bookingId, string? reason, Guid? approvedBy, CancellationToken ct)
+    public async Task<string?> NoShowAsync(Guid bookingId, string? reason, Guid? approvedBy, CancellationToken ct = default)
     {
         DateOnly day = await DayAsync(ct);
         return await ChangeAsync(bookingId, b => b.NoShow(day, reason, approvedBy), ct);
@@ -156,7 +156,7 @@ public sealed class FrontDeskDesk(
     }
 
     /// <summary>Rooms they could be put in — the asked-for kind first, dirty ones last and clearly marked.</summary>
-    public async Task<IReadOnlyList<RoomChoice>> RoomsForAsync(Guid bookingId, CancellationToken ct)
+    public async Task<IReadOnlyList<RoomChoice>> RoomsForAsync(Guid bookingId, CancellationToken ct = default)
     {
         Stored<Booking>? stored = await bookings.GetAsync(bookingId, ct);
         if (stored is null) return Array.Empty<RoomChoice>();
@@ -187,7 +187,7 @@ public sealed class FrontDeskDesk(
 
     /// <summary>Lands a guest in a room — and opens the folio that carries their charges.</summary>
     public async Task<string?> CheckInAsync(
-        Guid bookingId, Guid roomId, GuestRegistration registration, Guid? dirtyRoomApprovedBy, CancellationToken ct)
+        Guid bookingId, Guid roomId, GuestRegistration registration, Guid? dirtyRoomApprovedBy, CancellationToken ct = default)
     {
         DateOnly day = await DayAsync(ct);
         for (int attempt = 1; ; attempt++)

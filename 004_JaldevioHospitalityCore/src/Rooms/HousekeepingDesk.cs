@@ -17,7 +17,7 @@ namespace Jaldevio.Hospitality.Core.Rooms
             IBusinessDayStore days, TimeProvider time)
         { this.setup = setup; this.bookings = bookings; this.days = days; this.time = time; }
 
-        public async Task<HousekeepingBoard> BoardAsync(CancellationToken ct)
+        public async Task<HousekeepingBoard> BoardAsync(CancellationToken ct = default)
         {
             // With no stored business day yet, the board falls back to today's local date from the
             // clock.
@@ -45,7 +45,7 @@ namespace Jaldevio.Hospitality.Core.Rooms
         /// <summary>Change a room's status. <paramref name="isSupervisor"/> lets cleaning back
         /// into service; everyone can say a room is dirty or out of order.</summary>
         public async Task<string?> SetAsync(Guid roomId, HousekeepingStatus to, string? note,
-            bool isSupervisor, CancellationToken ct)
+            bool isSupervisor, CancellationToken ct = default)
         {
             var room = await setup.GetRoomAsync(roomId, ct);
             if (room is null || !room.IsActive) return "That room no longer exists.";

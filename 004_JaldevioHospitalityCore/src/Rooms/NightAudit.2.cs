@@ -87,7 +87,7 @@ public sealed class NightAuditDesk
     /// It stops, and says what stopped it, when a night has rooms that cannot be priced or a
     /// rate sheet that does not price one. It leaves nothing silently uncharged.
     /// </summary>
-    public async Task<AutoAuditOutcome> RunIfForgottenAsync(TimeOnly checkOut, DateTime nowLocal, CancellationToken ct)
+    public async Task<AutoAuditOutcome> RunIfForgottenAsync(TimeOnly checkOut, DateTime nowLocal, CancellationToken ct = default)
     {
         var ran = new List<NightAuditResult>();
         // Each pass audits one night and moves the date forward by one; 31 passes caps the
@@ -118,14 +118,14 @@ public sealed class NightAuditDesk
     }
 
     /// <summary>The runs already made, newest first, for the page that lists them.</summary>
-    public async Task<IReadOnlyList<NightAuditRecord>> HistoryAsync(int take, CancellationToken ct)
+    public async Task<IReadOnlyList<NightAuditRecord>> HistoryAsync(int take, CancellationToken ct = default)
         => await days.AuditsAsync(take, ct);
 
     /// <summary>
     /// The thing the button asks about, without pressing it. Its wording is settled in Core,
     /// so every edition says the same about the same night.
     /// </summary>
-    public async Task<AuditPreview> PreviewAsync(CancellationToken ct)
+    public async Task<AuditPreview> PreviewAsync(CancellationToken ct = default)
     {
         var day = await DayAsync(ct);
         var booked = await bookings.HoldingAsync(ct);
@@ -145,7 +145,7 @@ public sealed class NightAuditDesk
     /// <summary>
     /// Runs the night, as <paramref name="by"/>. The write is the store's one transaction.
     /// </summary>
-    public async Task<AuditOutcome> RunAsync(Jaldevio.Hospitality.Core.Dining.Actor by, CancellationToken ct)
+    public async Task<AuditOutcome> RunAsync(Jaldevio.Hospitality.Core.Dining.Actor by, CancellationToken ct = default)
     {
         var day = await DayAsync(ct);
         var booked = await bookings.HoldingAsync(ct);

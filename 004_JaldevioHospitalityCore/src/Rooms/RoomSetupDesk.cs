@@ -23,7 +23,7 @@ public sealed class RoomSetupDesk
 
     // --- the board: the three lists side by side, switched-off rows after the live ones --
 
-    public async Task<RoomSetupBoard> BoardAsync(CancellationToken ct)
+    public async Task<RoomSetupBoard> BoardAsync(CancellationToken ct = default)
     {
         // "includeInactive: true" includes switched-off rows; ordering by the negated IsActive puts live rows
         // first, because false sorts before true.
@@ -42,7 +42,7 @@ public sealed class RoomSetupDesk
 
     /// <summary>Ticked Jaldevio Books items to choose as the nights. Empty text shows the
     /// first page, so the picker is useful before anything is typed.</summary>
-    public Task<IReadOnlyList<CatalogueEntry>> SearchItemsAsync(string text, CancellationToken ct)
+    public Task<IReadOnlyList<CatalogueEntry>> SearchItemsAsync(string text, CancellationToken ct = default)
         => catalogue.SearchServicesAsync((text ?? "").Trim(), 20, ct);
 
     /// <summary>The shop's catalogue keeps stock, and a room night is not something it has
@@ -56,11 +56,11 @@ public sealed class RoomSetupDesk
 
     // --- room types -----------------------------------------------------------------
 
-    public Task<string?> SaveTypeAsync(Guid? typeId, string name, int adults, int children, Guid nightItemId, CancellationToken ct)
+    public Task<string?> SaveTypeAsync(Guid? typeId, string name, int adults, int children, Guid nightItemId, CancellationToken ct = default)
         => SaveTypeAsync(typeId, name, adults, children, nightItemId, stayHours: 0, sharesRoomsWithTypeId: null, ct);
 
     public async Task<string?> SaveTypeAsync(Guid? typeId, string name, int adults, int children, Guid nightItemId,
-        int stayHours, Guid? sharesRoomsWithTypeId, CancellationToken ct)
+        int stayHours, Guid? sharesRoomsWithTypeId, CancellationToken ct = default)
     {
         var all = await store.RoomTypesAsync(includeInactive: true, ct);
         // A null typeId means a new type; an id that no longer matches a stored type is refused
@@ -123,7 +123,7 @@ public sealed class RoomSetupDesk
     /// rooms are not bookable. Refused while a room still has that type, so nothing that
     /// exists points at a type nobody can choose any more.
     /// </summary>
-    public async Task<string?> SetTypeActiveAsync(Guid typeId, bool active, CancellationToken ct)
+    public async Task<string?> SetTypeActiveAsync(Guid typeId, bool active, CancellationToken ct = default)
     {
         var all = await store.RoomTypesAsync(includeInactive: true, ct);
         var type = all.FirstOrDefault(t => t.RoomTypeId == typeId);
@@ -151,7 +151,7 @@ public sealed class RoomSetupDesk
 
     /// <summary>One room by hand, or several from <c>1-3, 7, 9-10</c>. Nothing is written
     /// when any of them is wrong.</summary>
-    public async Task<(int Added, string? Problem)> AddRoomsAsync(Guid typeId, string numbersText, string? floor, CancellationToken ct)
+    public async Task<(int Added, string? Problem)> AddRoomsAsync(Guid typeId, string numbersText, string? floor, CancellationToken ct = default)
     {
         if ((await store.RoomTypesAsync(includeInactive: false, ct)).FirstOrDefault(t => t.RoomTypeId == typeId) is null)
             return (0, "Choose a room type that is switched on.");
@@ -185,7 +185,7 @@ public sealed class RoomSetupDesk
         return (numbers.Count, null);
     }
 
-    public async Task<string?> SaveRoomAsync(Guid roomId, string number, Guid typeId, string? floor, CancellationToken ct)
+    public async Task<string?> SaveRoomAsync(Guid roomId, string number, Guid typeId, string? floor, CancellationToken ct = default)
     {
         var all = await store.RoomsAsync(includeInactive: true, ct);
         var room = all.FirstOrDefault(r => r.RoomId == roomId);
@@ -215,7 +215,7 @@ public sealed class RoomSetupDesk
         return null;
     }
 
-    public async Task<string?> SetRoomActiveAsync(Guid roomId, bool active, CancellationToken ct)
+    public async Task<string?> SetRoomActiveAsync(Guid roomId, bool active, CancellationToken ct = default)
     {
         var all = await store.RoomsAsync(includeInactive: true, ct);
         var room = all.FirstOrDefault(r => r.RoomId == roomId);
@@ -244,7 +244,7 @@ public sealed class RoomSetupDesk
     // --- rate plans -----------------------------------------------------------------
 
     public async Task<string?> SavePlanAsync(Guid? planId, Guid typeId, string name, long rateMinor,
-        DateOnly? from, DateOnly? to, int daysMask, CancellationToken ct)
+        DateOnly? from, DateOnly? to, int daysMask, CancellationToken ct = default)
     {
         var problem = RateRules.CheckPlan(name, rateMinor, from, to, daysMask);
         if (problem is not null) return problem;
@@ -265,7 +265,7 @@ public sealed class RoomSetupDesk
         return null;
     }
 
-    public async Task<string?> SetPlanActiveAsync(Guid planId, bool active, CancellationToken ct)
+    public async Task<string?> SetPlanActiveAsync(Guid planId, bool active, CancellationToken ct = default)
     {
         var plan = (await store.RatePlansAsync(includeInactive: true, ct)).FirstOrDefault(p => p.RatePlanId == planId);
         if (plan is null) return "That rate plan is no longer there.";

@@ -28,7 +28,7 @@ public sealed class SignInService
     /// Approve an override as ANOTHER person (manager-on-duty model): validates that person's PIN
     /// (which carries their own role) without opening a shift for them.
     /// </summary>
-    public async Task<SignInResult> ApproveAsync(Guid approverId, string pin, CancellationToken ct)
+    public async Task<SignInResult> ApproveAsync(Guid approverId, string pin, CancellationToken ct = default)
     {
         var approver = await _people.GetAsync(approverId, ct);
         // A missing or inactive approver skips the role check and goes through the normal checks,
@@ -100,7 +100,7 @@ public sealed class SignInService
     /// while no manager on the till's roster has a PIN, a manager may set theirs without one.
     /// Once a manager has a PIN, every change re-authenticates.
     /// </summary>
-    public async Task<bool> CanBootstrapAsync(Guid userId, CancellationToken ct)
+    public async Task<bool> CanBootstrapAsync(Guid userId, CancellationToken ct = default)
     {
         // Inactive people are included, so an inactive manager who has a PIN still closes the
         // bootstrap path.
@@ -118,7 +118,7 @@ public sealed class SignInService
     /// first-time bootstrap path is allowed (<see cref="CanBootstrapAsync"/>).
     /// </summary>
     public async Task<SetPinResult> SetPinAsync(
-        Guid? actorUserId, Guid targetUserId, string pin, CancellationToken ct)
+        Guid? actorUserId, Guid targetUserId, string pin, CancellationToken ct = default)
     {
         var target = await _people.GetAsync(targetUserId, ct);
         // Inactive targets are reported as UnknownPerson, the same as people not on the list.

@@ -12,7 +12,7 @@ public sealed class StationSync(TimeProvider clock, string hubName) : ITillSyncS
     /// The first outcome is stamped at construction, before any round has run.
     /// </summary>
     public SyncOutcome Latest { get; private set; } =
-        new(SyncHealth.Healthy, $"Working through the hub ({hubName})", clock.GetUtcNow(), 0);
+        new(SyncHealth.Ok, $"Working through the hub ({hubName})", clock.GetUtcNow(), 0);
     public event Action<SyncOutcome>? Changed;
 
     /// <summary>Reports the hub link as healthy; there is no round of its own to run.</summary>
@@ -26,5 +26,5 @@ public sealed class StationSync(TimeProvider clock, string hubName) : ITillSyncS
     }
 
     private static SyncOutcome Healthy(TimeProvider clock, string hub) =>
-        new(SyncHealth.Healthy, $"Working through the hub ({hub}). The hub syncs with Jaldevio Books.", clock.GetUtcNow(), 0);
+        new(SyncHealth.Ok, $"Working through the hub ({hub}). The hub syncs with Jaldevio Books.", clock.GetUtcNow(), 0);
 }

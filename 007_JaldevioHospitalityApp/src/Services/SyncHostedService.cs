@@ -3,10 +3,15 @@ using Microsoft.Extensions.Hosting;
 
 namespace Jaldevio.Hospitality.App.Services;
 
-public sealed class SyncHostedService(SyncLoop loop) : BackgroundService
+public sealed class SyncHostedService(SyncLoop loop, UpdateCheckService updates) : BackgroundService
 {
     /// <summary>
-    /// Cancellation on host shutdown is handed straight to the loop.
+    /// Cancellation on host shutdown is handed straight to the loop. The update check hooks on
+    /// first, so it asks after each sync round.
     /// </summary>
-    protected override Task ExecuteAsync(CancellationToken stoppingToken) => loop.RunAsync(stoppingToken);
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        updates.Start();
+        return loop.RunAsync(stoppingToken);
+    }
 }

@@ -44,7 +44,7 @@ public sealed record GuestRow(Guid BookingId, string Title, string RoomText,
         // rather than "Booking #412  ·  ".
         string contact = string.Join("  ·  ",
             new[] { $"Booking #{b.Number}", b.Phone }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        bool pending = b.Status == BookingStatus.Reservation;
+        bool pending = b.Status == BookingStatus.Reserved;
         return new GuestRow(b.BookingId, b.GuestName ?? "",
             no is null ? (type.Length > 0 ? type + ", no room yet" : "No room yet")
                 : "Room " + no + (type.Length > 0 ? "  ·  " + type : ""),
@@ -64,8 +64,8 @@ public sealed record RoomTileRow(Guid RoomId, string Number, string TypeName,
         // Any status not listed, including future values, falls to out of order.
         var (key, text) = c.Room.Status switch
         {
-            HousekeepingStatus.Clean => ("clean", "Ready"),
-            HousekeepingStatus.Dirty => ("dirty", "Needs cleaning"),
+            HousekeepingStatus.VacantClean => ("clean", "Ready"),
+            HousekeepingStatus.VacantDirty => ("dirty", "Needs cleaning"),
             HousekeepingStatus.Occupied => ("occupied", "Occupied"),
             _ => ("ooo", "Out of order"),
         };

@@ -499,15 +499,15 @@ public sealed partial class DiningSetupViewModel : ObservableObject
 
     public IReadOnlyList<KindOption> Kinds { get; } =
     [
-        new KindOption(PrinterKind.UseReceiptPrinter, "Use the receipt printer",
+        new KindOption(PrinterKind.None, "Use the receipt printer",
             "Tickets print on the receipt printer set up in Settings. Fine for a small place with one printer."),
-        new KindOption(PrinterKind.UsbOrBluetoothPrinter, "USB or Bluetooth printer (installed in Windows)",
+        new KindOption(PrinterKind.WindowsPrinter, "USB or Bluetooth printer (installed in Windows)",
             "Install the printer in Windows first, then choose it here."),
-        new KindOption(PrinterKind.NetworkEscPos, "Network printer (cable or Wi-Fi)",
+        new KindOption(PrinterKind.Network, "Network printer (cable or Wi-Fi)",
             "Type the printer's IP address, for example 192.168.1.60. The usual port 9100 is assumed."),
-        new KindOption(PrinterKind.SerialComPort, "Serial / COM port",
+        new KindOption(PrinterKind.Serial, "Serial / COM port",
             "For USB-serial and Bluetooth printers that show up as a COM port, for example COM5 or COM5@19200."),
-        new KindOption(PrinterKind.NormalPageWindows, "Normal page printer (laser, office, PDF)",
+        new KindOption(PrinterKind.WindowsPage, "Normal page printer (laser, office, PDF)",
             "Prints the ticket as an ordinary page."),
     ];
 
@@ -555,21 +555,21 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     public string Help => Kind?.Help ?? "";
 
     /// <summary>True when the connector needs a place chosen or typed in, that is anything but the receipt printer.</summary>
-    public bool NeedsTarget => Kind is { Kind: not PrinterKind.UseReceiptPrinter };
+    public bool NeedsTarget => Kind is { Kind: not PrinterKind.None };
 
     /// <summary>True for a connector whose choices live in Windows rather than being typed: a printer already installed,
     /// or a serial port the operating system shows (plan Phase 9).</summary>
-    public bool TargetIsList => Kind?.Kind is PrinterKind.UsbOrBluetoothPrinter or PrinterKind.SerialComPort
-        or PrinterKind.NormalPageWindows;
+    public bool TargetIsList => Kind?.Kind is PrinterKind.WindowsPrinter or PrinterKind.Serial
+        or PrinterKind.WindowsPage;
 
     /// <summary>True for an ESC/POS connector, which needs the paper width and can cut the paper.</summary>
-    public bool IsEscPos => Kind?.Kind is PrinterKind.NetworkEscPos or PrinterKind.UsbOrBluetoothPrinter or PrinterKind.SerialComPort;
+    public bool IsEscPos => Kind?.Kind is PrinterKind.Network or PrinterKind.WindowsPrinter or PrinterKind.Serial;
 
     public string TargetLabel => Kind?.Kind switch
     {
-        PrinterKind.NetworkEscPos => "Printer address",
-        PrinterKind.SerialComPort => "COM port",
-        PrinterKind.NormalPageWindows => "Printer (empty = the Windows default)",
+        PrinterKind.Network => "Printer address",
+        PrinterKind.Serial => "COM port",
+        PrinterKind.WindowsPage => "Printer (empty = the Windows default)",
         _ => "Printer",
     };
 
@@ -583,8 +583,8 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         // from Windows", because a cashier cannot be expected to know a printer's name). The choice is still editable.
         var choices = Kind?.Kind switch
         {
-            PrinterKind.UsbOrBluetoothPrinter or PrinterKind.NormalPageWindows => _discovery.WindowsPrinters(),
-            PrinterKind.SerialComPort => _discovery.SerialPorts(),
+            PrinterKind.WindowsPrinter or PrinterKind.WindowsPage => _discovery.WindowsPrinters(),
+            PrinterKind.Serial => _discovery.SerialPorts(),
             _ => (IReadOnlyList<string>)[],
         };
         foreach (var name in choices)
@@ -608,8 +608,8 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         Copies = p.Copies;
     }
 
-    private PrinterProfile Profile() => new(Kind?.Kind ?? PrinterKind.UseReceiptPrinter,
-        (Target ?? "").Trim(), Paper, CutPaper, PrintInDotNet: false, Copies);
+    private PrinterProfile Profile() => new(Kind?.Kind ?? PrinterKind.None,
+        (Target ?? "").Trim(), Paper, CutPaper, Copies: Copies);
 
     [RelayCommand]
     private async Task SavePrinterAsync()
@@ -618,7 +618,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         var problem = profile.Validate();
         if (problem is not null) { Say(problem, error: true); return; }
         await _tickets.SaveProfileAsync(SelectedStation.Station, profile);
-        Say(profile.Kind == PrinterKind.UseReceiptPrinter
+        Say(profile.Kind == PrinterKind.None
             ? $"Saved. The {SelectedStation.Title.ToLowerInvariant()} will use the receipt printer."
             : "Saved.");
     }
@@ -630,7 +630,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         var problem = profile.Validate();
         if (problem is not null) { Say(problem, error: true); return; }
         // The receipt printer is tested from Settings, so this test needs a connector of its own.
-        if (profile.Kind == PrinterKind.UseReceiptPrinter) { Say("Choose a printer type first. (To test the receipt printer, use Settings.)", error: true); return; }
+        if (profile.Kind == PrinterKind.None) { Say("Choose a printer type first. (To test the receipt printer, use Settings.)", error: true); return; }
         // Busy is set before the await so the page can block a second test while one is printing.
         Busy = true; Say("Printing a test ticket...");
         var result = await _tickets.PrintTestAsync(SelectedStation.Station, profile);

@@ -38,7 +38,7 @@ public sealed record TileRow(
         var stateText = t.State switch
         {
             TableState.Free => "Free",
-            TableState.BillAsked => "Bill asked",
+            TableState.Billed => "Bill asked",
             _ => "Busy",
         };
         // Singular only for exactly one seat; zero reads "0 seats".
@@ -102,8 +102,8 @@ public sealed record TabRow(
         c.Label,
         $"#{c.Number}  ·  {c.WaiterName}  ·  {TileRow.Since(c.OpenedAt, now)}",
         MoneyText.Format(c.OwingMinor),
-        c.Status == OrderStatus.BillAsked ? "Bill asked" : "Open",
-        c.Status == OrderStatus.BillAsked);
+        c.Status == OrderStatus.Billed ? "Bill asked" : "Open",
+        c.Status == OrderStatus.Billed);
 }
 
 /// <summary>A single chip in the filter strip.</summary>

@@ -1,17 +1,14 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Jaldevio.Hospitality.App.Security;
 using Jaldevio.Hospitality.App.Services;
 using Jaldevio.Hospitality.Core;
 using Jaldevio.Hospitality.Core.Dining;
-using Jaldevio.Hospitality.Core.Payments;
 using Jaldevio.Hospitality.Core.Printing;
 using Jaldevio.Hospitality.Core.Rooms;
 using Jaldevio.Hospitality.Core.Sales;
 using Jaldevio.Hospitality.Core.Staff;
 using Jaldevio.Hospitality.Data;
 using Jaldevio.Hospitality.Hub;
-using Jaldevio.Hospitality.Hub.Catalogue;
 
 namespace Jaldevio.Hospitality.App.ViewModels;
 
@@ -89,7 +86,7 @@ public sealed partial class FloorViewModel : ObservableObject
                 : "Type a name for the tab, for example the guest's name.";
             return;
         }
-        var kind = NewTabIsTakeaway ? OrderKind.Takeaway : OrderKind.Tab;
+        var kind = NewTabIsTakeaway ? OrderKind.Takeaway : OrderKind.BarTab;
         var ok = await RunAsync(() => _desk.OpenAsync(kind, null, NewTabName, 0, Me));
         if (ok)
         {
@@ -126,11 +123,11 @@ public sealed partial class FloorViewModel : ObservableObject
         // search excludes the same set and the total stays consistent.
         if (skip == 0)
         {
-            var types = await _rooms.RoomTypesAsync(onSaleOnly: true);
+            var types = await _rooms.RoomTypesAsync(includeInactive: false);
             _nightItems = types.Select(t => t.NightItemId).ToHashSet();
         }
-        var page = await _catalogue.SearchPageExceptAsync(text, skip, MenuPage, onSaleOnly: true,
-            excludedItems: _nightItems.ToList());
+        var page = await _catalogue.SearchPageExceptAsync(text, skip, MenuPage, sellableOnly: true,
+            exclude: _nightItems.ToList());
         // The search awaited two calls, so the box may have changed or the order closed meanwhile;
         // a stale page is dropped rather than mixed into the list.
         if (text != SearchText.Trim() || (_order is null && _draft is null)) return;
@@ -183,7 +180,7 @@ public sealed partial class FloorViewModel : ObservableObject
 
     private async Task<DeskResult> OpenThenAddAsync(TileRow tile, int guests, ProductRow row)
     {
-        var opened = await _desk.OpenAsync(OrderKind.TableService, tile.TableId, null, guests, Me);
+        var opened = await _desk.OpenAsync(OrderKind.DineIn, tile.TableId, null, guests, Me);
         if (!opened.Ok) return opened;
         var order = opened.Order!;
         // Covers are corrected only while the order has no lines; if the table was already opened
@@ -319,7 +316,7 @@ public sealed partial class FloorViewModel : ObservableObject
         Approvers.Clear();
         // Approvers are listed whether or not they are on shift, so a supervisor off the floor can
         // still type their PIN; only people with a PIN and an approving role appear.
-        foreach (var person in await _people.ListAsync(onShiftOnly: false))
+        foreach (var person in await _people.ListAsync(includeInactive: false))
         {
             if (TillRoles.CanApproveOverrides(TillRoles.Parse(person.Role)) && person.HasPin)
                 Approvers.Add(person);
@@ -361,13 +358,13 @@ public sealed partial class FloorViewModel : ObservableObject
         // The PIN is cleared straight after the check, whatever the outcome, so it never stays in
         // memory for a retry.
         Pin.Clear();
-        if (verified.Status != SignInStatus.Verified)
+        if (verified.Status != SignInStatus.Ok)
         {
             ApproveMessage = verified.Status switch
             {
                 SignInStatus.WrongPin => $"Wrong PIN. {verified.TriesLeft} tries left.",
                 SignInStatus.Locked => $"Locked for {Math.Ceiling(verified.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
-                SignInStatus.RoleNotAllowed => "Only a supervisor or manager can approve this.",
+                SignInStatus.NotAllowed => "Only a supervisor or manager can approve this.",
                 _ => "That approval was not accepted.",
             };
             return;

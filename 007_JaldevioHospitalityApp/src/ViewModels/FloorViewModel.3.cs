@@ -3,14 +3,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jaldevio.Hospitality.Core.Sync;
 using Jaldevio.Hospitality.Core.Dining;
-using Jaldevio.Hospitality.Core.Observability;
 using Jaldevio.Hospitality.Core.Printing;
 using Jaldevio.Hospitality.Core.Sales;
 using Jaldevio.Hospitality.Core.Staff;
-using Jaldevio.Hospitality.Core.Till;
-using Jaldevio.Hospitality.Core.Time;
 using Jaldevio.Hospitality.Core.Rooms;
-using Jaldevio.Hospitality.Data.Printing;
 using Jaldevio.Hospitality.Sync;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -459,7 +455,7 @@ public sealed partial class FloorViewModel : ObservableObject
             SignInStatus.WrongPin => $"Wrong PIN. {result.TriesLeft} tries left.",
             SignInStatus.Locked => $"Locked for {Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s) " +
                                    "after too many wrong PINs.",
-            SignInStatus.NotEntitled => notAllowed,
+            SignInStatus.NotAllowed => notAllowed,
             _ => "That approval was not accepted.",
         });
     }

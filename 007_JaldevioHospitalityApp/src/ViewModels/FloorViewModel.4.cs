@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jaldevio.Hospitality.App.Services;
 using Jaldevio.Hospitality.Core.Dining;
-using Jaldevio.Hospitality.Core.Ordering;
-using Jaldevio.Hospitality.Core.Sellable;
 using Jaldevio.Hospitality.Hardware;
 
 namespace Jaldevio.Hospitality.App.ViewModels;

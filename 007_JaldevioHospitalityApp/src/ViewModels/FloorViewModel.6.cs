@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Jaldevio.Hospitality.Core;
-using Jaldevio.Hospitality.Sync.Posters;
 
 namespace Jaldevio.Hospitality.App.ViewModels;
 
@@ -19,7 +18,7 @@ public sealed partial class FloorViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(DiscountNeedsApproval))]
     [NotifyPropertyChangedFor(nameof(DiscountSavesText))]
-    public partial string DiscountPercentText { get; set; } = SalesViewModel.DefaultDiscountPercent.ToString();
+    public partial string DiscountPercentText { get; set; } = "";
     [ObservableProperty] public partial string DiscountNote { get; set; }
     [ObservableProperty] public partial string DiscountMessage { get; set; }
     [ObservableProperty] public partial bool DiscountHasCurrent { get; set; }
@@ -56,10 +55,6 @@ public sealed partial class FloorViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] public partial string PayScopeText { get; set; } = ScopeCurrent;
 
-    /// <summary>
-    /// Seat numbering starts at 1.
-    /// </summary>
-    [ObservableProperty] public partial int CurrentSeat { get; set; } = 1;
     [ObservableProperty] public partial bool HasSeatChips { get; set; }
 
     // Move view sub-state.
@@ -111,4 +106,8 @@ public sealed partial class FloorViewModel : ObservableObject
 
     /// <summary>Reloads the in-house guests for the new search text.</summary>
     partial void OnRoomSearchTextChanged(string value) => LoadRoomGuestsAsync();
+
+    partial void OnPayScopeTextChanged(string value) => OnPropertyChanged(nameof(HasPayScope));
+
+    partial void OnMoveSearchChanged(string value) => RebuildMove();
 }

@@ -459,8 +459,8 @@ public sealed partial class FolioViewModel : ObservableObject
                 ReverseError = ok.Status switch
                 {
                     SignInStatus.WrongPin => $"Wrong PIN. {ok.TriesLeft} tries left.",
-                    SignInStatus.LockedOut => $"Locked for {Math.Ceiling(ok.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
-                    SignInStatus.InsufficientPrivilege => "Only a supervisor or manager can approve this.",
+                    SignInStatus.Locked => $"Locked for {Math.Ceiling(ok.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                    SignInStatus.NotAllowed => "Only a supervisor or manager can approve this.",
                     _ => "That approval was not accepted.",
                 };
                 return;
@@ -726,8 +726,8 @@ public sealed partial class FolioViewModel : ObservableObject
             WriteOffMessage = approval.Status switch
             {
                 SignInStatus.WrongPin => $"Wrong PIN. {approval.TriesLeft} tries left.",
-                SignInStatus.LockedOut => $"Locked for {Math.Ceiling(approval.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
-                SignInStatus.InsufficientPrivilege => "Only a manager can write off a guest's bill.",
+                SignInStatus.Locked => $"Locked for {Math.Ceiling(approval.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                SignInStatus.NotAllowed => "Only a manager can write off a guest's bill.",
                 _ => "That approval was not accepted.",
             };
             return;

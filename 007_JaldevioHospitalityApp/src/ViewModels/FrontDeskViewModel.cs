@@ -226,8 +226,8 @@ public sealed partial class FrontDeskViewModel : ObservableObject
     public ObservableCollection<PlanOption> BookPlans { get; } = new();
     public IReadOnlyList<SourceOption> Sources { get; } = new SourceOption[]
     {
-        new(BookingSource.Walkin, "Walk-in"), new(BookingSource.PhoneCall, "Phone call"),
-        new(BookingSource.WhatsApp, "WhatsApp"), new(BookingSource.AgentSite, "Agent or website"),
+        new(BookingSource.WalkIn, "Walk-in"), new(BookingSource.Phone, "Phone call"),
+        new(BookingSource.WhatsApp, "WhatsApp"), new(BookingSource.Agent, "Agent or website"),
         new(BookingSource.Other, "Other"),
     };
 
@@ -256,7 +256,7 @@ public sealed partial class FrontDeskViewModel : ObservableObject
     public ObservableCollection<RoomChoiceRow> RoomChoices { get; } = new();
     public IReadOnlyList<IdOption> IdTypes { get; } = new IdOption[]
     {
-        new(IdType.National, "National ID"), new(IdType.Passport, "Passport"),
+        new(IdType.NationalId, "National ID"), new(IdType.Passport, "Passport"),
         new(IdType.DrivingPermit, "Driving permit"), new(IdType.Other, "Other"),
     };
 
@@ -535,9 +535,9 @@ public sealed partial class FrontDeskViewModel : ObservableObject
             if (await RunAsync(async () => { choices = await _desk.RoomsForAsync(created.BookingId); return null; }) is null
                 && choices.FirstOrDefault(c => !c.IsDirty) is { } clean)
             {
-                var anon = new GuestRegistration("", "", IdType.National, "", "", null, null, created.Departure);
+                var anon = new GuestRegistration("", "", IdType.NationalId, "", "", null, null, created.Departure);
 
-                if (await RunAsync(() => _desk.CheckInAsync(created.BookingId, clean.Room.RoomId, anon)) is null)
+                if (await RunAsync(() => _desk.CheckInAsync(created.BookingId, clean.Room.RoomId, anon, null)) is null)
                 {
                     await ChargeOnArrivalAsync(created.BookingId);
                     Tab = "inhouse";
@@ -613,7 +613,7 @@ public sealed partial class FrontDeskViewModel : ObservableObject
     private async Task CheckInAsync(Guid? approver)
     {
         var b = _checkInBooking!;
-        var reg = new GuestRegistration(RegName, RegNationality, RegIdType?.Type ?? IdType.National, RegIdNumber,
+        var reg = new GuestRegistration(RegName, RegNationality, RegIdType?.Type ?? IdType.NationalId, RegIdNumber,
             RegPhone, string.IsNullOrWhiteSpace(RegAddress) ? null : RegAddress.Trim(),
             string.IsNullOrWhiteSpace(RegVehicle) ? null : RegVehicle.Trim(), b.Departure);
 
@@ -666,8 +666,8 @@ public sealed partial class FrontDeskViewModel : ObservableObject
         { ReasonError = "Say why the booking is cancelled."; return; }
 
         var problem = await RunAsync(() => _reasonIsNoShow
-            ? _desk.NoShowAsync(_reasonBooking, ReasonText)
-            : _desk.CancelAsync(_reasonBooking, ReasonText));
+            ? _desk.NoShowAsync(_reasonBooking, ReasonText, null)
+            : _desk.CancelAsync(_reasonBooking, ReasonText, null));
         if (problem is not null) { ReasonError = problem; return; }
 
         Stage = DeskStage.Board;
@@ -719,7 +719,7 @@ public sealed partial class FrontDeskViewModel : ObservableObject
             {
                 SignInStatus.WrongPin => $"Wrong PIN. {result.TriesLeft} tries left.",
                 SignInStatus.Locked => $"Locked for {Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
-                SignInStatus.NoPermission => "Only a supervisor or manager can approve this.",
+                SignInStatus.NotAllowed => "Only a supervisor or manager can approve this.",
                 _ => "That approval was not accepted.",
             };
             return;

@@ -136,8 +136,8 @@ public sealed partial class HousekeepingViewModel : ObservableObject
 
         var wanted = Filter switch
         {
-            "dirty" => HousekeepingStatus.Dirty,
-            "clean" => HousekeepingStatus.Clean,
+            "dirty" => HousekeepingStatus.VacantDirty,
+            "clean" => HousekeepingStatus.VacantClean,
             "occupied" => HousekeepingStatus.Occupied,
             "ooo" => HousekeepingStatus.OutOfOrder,
             _ => (HousekeepingStatus?)null,
@@ -162,7 +162,7 @@ public sealed partial class HousekeepingViewModel : ObservableObject
         var rows = b.Rooms
             .Where(c => wanted is null || c.Room.Status == wanted)
             // The run that matters is dirty rooms first, then by number.
-            .OrderBy(c => c.Room.Status == HousekeepingStatus.Dirty ? 0 : 1)
+            .OrderBy(c => c.Room.Status == HousekeepingStatus.VacantDirty ? 0 : 1)
             .ThenBy(c => c.Room.Number, StringComparer.OrdinalIgnoreCase)
             .Select(c => RoomHkRow.From(c, b.LeavingToday.Contains(c.Room.RoomId)))
             .ToList();
@@ -209,10 +209,10 @@ public sealed partial class HousekeepingViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task MarkCleanAsync(RoomHkRow row) => SimpleAsync(row, HousekeepingStatus.Clean);
+    private Task MarkCleanAsync(RoomHkRow row) => SimpleAsync(row, HousekeepingStatus.VacantClean);
 
     [RelayCommand]
-    private Task MarkDirtyAsync(RoomHkRow row) => SimpleAsync(row, HousekeepingStatus.Dirty);
+    private Task MarkDirtyAsync(RoomHkRow row) => SimpleAsync(row, HousekeepingStatus.VacantDirty);
 
     public bool IsNotChange => !ShowChange;
 
@@ -227,7 +227,7 @@ public sealed partial class HousekeepingViewModel : ObservableObject
     [RelayCommand]
     private Task AskBackAsync(RoomHkRow row) => AskChangeAsync(
         row,
-        HousekeepingStatus.Dirty,
+        HousekeepingStatus.VacantDirty,
         "Room " + row?.Number + ": back in service",
         "The room goes back on the list as needing cleaning, so it is checked before a guest is given it.",
         needsNote: false);
@@ -297,14 +297,14 @@ public sealed partial class HousekeepingViewModel : ObservableObject
             // The PIN is wiped after every attempt, accepted or not, so it never stays in memory
             // or on screen.
             Pin.Clear();
-            if (approved.Status != SignInStatus.Accepted)
+            if (approved.Status != SignInStatus.Ok)
             {
                 ChangeError = approved.Status switch
                 {
                     SignInStatus.WrongPin => $"Wrong PIN. {approved.TriesLeft} tries left.",
                     SignInStatus.Locked =>
                         $"Locked for {Math.Ceiling((approved.LockedFor ?? TimeSpan.FromMinutes(1)).TotalMinutes)} minute(s) after too many wrong PINs.",
-                    SignInStatus.NotEntitled => "Only a supervisor or manager can approve this.",
+                    SignInStatus.NotAllowed => "Only a supervisor or manager can approve this.",
                     _ => "That approval was not accepted.",
                 };
                 return;

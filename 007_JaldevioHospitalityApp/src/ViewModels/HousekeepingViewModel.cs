@@ -12,8 +12,8 @@ public sealed record RoomHkRow(Guid RoomId, string Number, string TypeName,
         // Any status not listed, including values added later, falls to the out-of-order label.
         var (key, text) = c.Room.Status switch
         {
-            HousekeepingStatus.Clean => ("clean", "Ready"),
-            HousekeepingStatus.Dirty => ("dirty", "Needs cleaning"),
+            HousekeepingStatus.VacantClean => ("clean", "Ready"),
+            HousekeepingStatus.VacantDirty => ("dirty", "Needs cleaning"),
             HousekeepingStatus.Occupied => ("occupied", "Occupied"),
             _ => ("ooo", "Out of order"),
         };
@@ -30,9 +30,9 @@ public sealed record RoomHkRow(Guid RoomId, string Number, string TypeName,
         // Occupied rooms allow no change. Out of order is only reachable from clean or dirty.
         return new RoomHkRow(c.Room.RoomId, c.Room.Number, c.TypeName, key, text,
             c.Guest?.GuestName ?? "", meta,
-            CanClean: c.Room.Status == HousekeepingStatus.Dirty,
-            CanDirty: c.Room.Status == HousekeepingStatus.Clean,
-            CanOut: c.Room.Status is HousekeepingStatus.Dirty or HousekeepingStatus.Clean,
+            CanClean: c.Room.Status == HousekeepingStatus.VacantDirty,
+            CanDirty: c.Room.Status == HousekeepingStatus.VacantClean,
+            CanOut: c.Room.Status is HousekeepingStatus.VacantDirty or HousekeepingStatus.VacantClean,
             CanBack: c.Room.Status == HousekeepingStatus.OutOfOrder,
             Leaving: leavingToday);
     }

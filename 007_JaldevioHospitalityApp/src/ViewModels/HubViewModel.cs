@@ -155,7 +155,7 @@ public sealed partial class HubViewModel : ObservableObject
         // message.
         if (made is null) { Notice = "The hub is not running."; return; }
 
-        Token = made.Value.Token;
+        Token = made.Value.Code;
         TokenNote = "Type or paste this on the station. It works once and lasts 10 minutes.";
         Notice = "";
         // HasToken reads Token but is not generated with it, so it is raised by hand whenever a
@@ -185,6 +185,9 @@ public sealed partial class HubViewModel : ObservableObject
         // removed.
         await RefreshAsync();
     }
+
+    /// <summary>True while a chosen role waits for confirmation.</summary>
+    public bool Confirming => Pending is not null;
 
     public bool ChoosePort => Pending == TillMode.Hub;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using Jaldevio.Hospitality.Core;
 using Jaldevio.Hospitality.Core.Rooms;
 using Jaldevio.Hospitality.Core.Sales;
 
@@ -46,4 +47,9 @@ public sealed record RatePlanRow(
 }
 
 /// <summary>An item, ready to be picked.</summary>
-public sealed record ItemChoice(Guid Id, string Name, string PriceText, bool Stocked);
+public sealed record ItemChoice(Guid Id, string Name, string PriceText, bool Stocked)
+{
+    /// <summary>A catalogue item; one whose stock is counted is a stocked item.</summary>
+    public static ItemChoice From(CatalogueEntry e) =>
+        new(e.ItemId, e.Name, MoneyText.Format(MinorUnits.ToMinor(e.Price)), e.OnHand is not null);
+}

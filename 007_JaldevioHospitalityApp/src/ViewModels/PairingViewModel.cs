@@ -48,7 +48,7 @@ public sealed partial class PairingViewModel : ObservableObject
             // only Busy ending re-enables the button.
             PairingResult result = await _pairing.PairAsync(BooksUrl, Code, DeviceName, null, CancellationToken.None);
             Message = result.Message;
-            if (result.Status == PairingStatus.Paired)
+            if (result.Status == PairingStatus.Ok)
             {
                 // A sync is kicked off before sign-in only when pairing succeeded; any other
                 // status leaves the user here with the returned message.

@@ -212,7 +212,7 @@ public sealed partial class ReturnViewModel(
 
         // Anyone whose role can approve overrides and who has a PIN.
         Approvers.Clear();
-        foreach (var c in await _people.ListAsync(withInactive: false))
+        foreach (var c in await _people.ListAsync(includeInactive: false))
         {
             // Only people whose role can approve overrides and who have a PIN are listed, since
             // approval is by typing that PIN.

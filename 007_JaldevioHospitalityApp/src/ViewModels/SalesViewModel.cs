@@ -343,7 +343,7 @@ public sealed partial class SalesViewModel : ObservableObject
 
         // Same layout and settings as the real slip, drawn onto a box instead of the
         // printer driver, so a discounted sale shows its discount on this screen too.
-        IReadOnlyList<ReceiptLine> lines = await _printing.LayoutAsync(sale, _tillName, copy: true);
+        IReadOnlyList<ReceiptLine> lines = await _printing.LayoutAsync(sale, _tillName, reprint: true);
         ReceiptPreview = string.Join("\n", lines.Select(l => l.Text));
     }
 
@@ -361,7 +361,7 @@ public sealed partial class SalesViewModel : ObservableObject
         try
         {
             // Reprints are always marked as copies, so a reprint cannot pass for the first slip.
-            PrintResult result = await _printing.PrintSaleAsync(_current, _tillName, copy: true);
+            PrintResult result = await _printing.PrintSaleAsync(_current, _tillName, reprint: true);
             if (result.Ok)
             {
                 // The sale is marked printed only once the printer reports success; a failed print
@@ -503,13 +503,13 @@ public sealed partial class SalesViewModel : ObservableObject
         // The PIN is cleared whether or not the approval succeeds, so a wrong PIN is never left on
         // the pad for the next try.
         Pin.Clear();
-        if (approved.Status != SignInStatus.Success)
+        if (approved.Status != SignInStatus.Ok)
         {
             VoidMessage = approved.Status switch
             {
                 SignInStatus.WrongPin => $"Wrong PIN. {approved.TriesLeft} tries left.",
                 SignInStatus.Locked => $"Locked for {Math.Ceiling(approved.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
-                SignInStatus.NotPermitted => "Only a supervisor or manager can approve a void.",
+                SignInStatus.NotAllowed => "Only a supervisor or manager can approve a void.",
                 _ => "That approval was not accepted.",
             };
             return;

@@ -84,7 +84,7 @@ public sealed class MenuRow : ObservableObject
 
     public CatalogueEntry Item { get; }
     public string Name => Item.Name;
-    public string PriceText => MoneyText.Format(Item.Price.ToMinor());
+    public string PriceText => MoneyText.Format(MinorUnits.ToMinor(Item.Price));
 
     public Station Station
     {

@@ -46,13 +46,13 @@ public sealed partial class SettingsViewModel : ObservableObject
     public IReadOnlyList<KindOption> Kinds { get; } = new[]
     {
         new KindOption(PrinterKind.None, "No printer yet", "Sales still work. Receipts can be seen on screen."),
-        new KindOption(PrinterKind.Windows, "USB or Bluetooth printer (installed in Windows)",
+        new KindOption(PrinterKind.WindowsPrinter, "USB or Bluetooth printer (installed in Windows)",
             "Install the printer in Windows first (Settings > Bluetooth & devices > Printers), then choose it here. Most receipt printers work this way."),
         new KindOption(PrinterKind.Network, "Network printer (cable or Wi-Fi)",
             "Type the printer's IP address, for example 192.168.1.50. The usual port 9100 is assumed."),
         new KindOption(PrinterKind.Serial, "Serial / COM port",
             "For USB-serial and Bluetooth printers that show up as a COM port, for example COM5 or COM5@19200."),
-        new KindOption(PrinterKind.PdfPrinter, "Normal page printer (laser, office, PDF)",
+        new KindOption(PrinterKind.WindowsPage, "Normal page printer (laser, office, PDF)",
             "Prints the receipt as an ordinary page. Use this for printers that are not receipt printers."),
     };
 
@@ -111,7 +111,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         UpdateLine = s.State switch
         {
-            UpdateState.Current => "This is the newest version.",
+            UpdateState.UpToDate => "This is the newest version.",
             UpdateState.Available or UpdateState.Required => UpdateRules.Text(s),
             _ => "Not checked yet. The till asks Jaldevio Books after each sync.",
         };
@@ -131,11 +131,11 @@ public sealed partial class SettingsViewModel : ObservableObject
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             var before = _updates.Latest;
             // forceDownload is passed as true because this check is asked for by hand.
-            var status = await _updates.CheckAsync(cts.Token, forceDownload: true);
+            var status = await _updates.CheckAsync(cts.Token, force: true);
             ShowUpdate(status);
             // Only a check that was unanswered both before and after gets this wording; if an
             // earlier check had an answer, the shown status stays as it is.
-            if (status.State == UpdateState.NotChecked && before.State == UpdateState.NotChecked)
+            if (status.State == UpdateState.Unknown && before.State == UpdateState.Unknown)
                 UpdateLine = "Could not check just now. Jaldevio Books may be offline, or no installer has been published yet.";
         }
         catch (OperationCanceledException)
@@ -298,17 +298,17 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// Kind None needs no target; a null Kind counts as no target either.
     /// </summary>
     public bool NeedsTarget => Kind is not null && Kind.Kind is not PrinterKind.None;
-    public bool TargetIsList => Kind?.Kind is PrinterKind.Windows or PrinterKind.Serial or PrinterKind.PdfPrinter;
+    public bool TargetIsList => Kind?.Kind is PrinterKind.WindowsPrinter or PrinterKind.Serial or PrinterKind.WindowsPage;
     /// <summary>
     /// Every kind but None and PdfPrinter counts as a receipt printer for these options.
     /// </summary>
-    public bool IsEscPos => Kind?.Kind is PrinterKind.Network or PrinterKind.Serial or PrinterKind.Windows;
+    public bool IsEscPos => Kind?.Kind is PrinterKind.Network or PrinterKind.Serial or PrinterKind.WindowsPrinter;
 
     public string TargetLabel => Kind?.Kind switch
     {
         PrinterKind.Network => "Printer address",
         PrinterKind.Serial => "COM port",
-        PrinterKind.PdfPrinter => "Printer (empty = the Windows default)",
+        PrinterKind.WindowsPage => "Printer (empty = the Windows default)",
         _ => "Printer",
     };
 
@@ -322,7 +322,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         Targets.Clear();
         var items = Kind?.Kind switch
         {
-            PrinterKind.Windows or PrinterKind.PdfPrinter => _discovery.WindowsPrinters(),
+            PrinterKind.WindowsPrinter or PrinterKind.WindowsPage => _discovery.WindowsPrinters(),
             PrinterKind.Serial => _discovery.SerialPorts(),
             _ => Array.Empty<string>()
         };

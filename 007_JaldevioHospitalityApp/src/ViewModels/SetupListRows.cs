@@ -84,8 +84,8 @@ public sealed record SetupRoomRow(Guid Id, string Number, Guid TypeId, string Ty
         r.RoomId, r.Number, r.RoomTypeId, typeName, r.Floor ?? "",
         r.Status switch
         {
-            HousekeepingStatus.Ready => "Ready",
-            HousekeepingStatus.Dirty => "To clean",
+            HousekeepingStatus.VacantClean => "Ready",
+            HousekeepingStatus.VacantDirty => "To clean",
             HousekeepingStatus.Occupied => "Occupied",
             _ => "Out of order",
         },

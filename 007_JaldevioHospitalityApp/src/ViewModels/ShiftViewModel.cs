@@ -251,7 +251,7 @@ public sealed partial class ShiftViewModel : ObservableObject
         int waiting = entries.Count(o => o.Status is OutboxStatus.Pending);
         // Error and HeldByBooks entries are counted together as "need attention". Only Pending
         // counts as waiting.
-        int needs = entries.Count(o => o.Status is OutboxStatus.HeldByBooks or OutboxStatus.Error);
+        int needs = entries.Count(o => o.Status is OutboxStatus.Held or OutboxStatus.Refused);
         HasPending = waiting + needs > 0;
         PendingText = waiting == 0 && needs == 0 ? ""
             : needs == 0 ? (waiting == 1 ? "1 close waiting to reach Jaldevio Books" : $"{waiting} closes waiting to reach Jaldevio Books")
@@ -525,7 +525,7 @@ public sealed partial class ShiftViewModel : ObservableObject
                     now,
                     ResultJson: null,
                     LastError: null,
-                    CreatedAt: now);
+                    UpdatedAt: now);
             }
 
             // The close and its outbox entry are handed over together in one call, so there is
@@ -609,7 +609,7 @@ public sealed partial class ShiftViewModel : ObservableObject
             {
                 // Entries with Error status are not made due here, so pressing Refresh does not
                 // resend them. Only Send Now on a single entry does that.
-                if (e.Status is OutboxStatus.Pending or OutboxStatus.HeldByBooks)
+                if (e.Status is OutboxStatus.Pending or OutboxStatus.Held)
                     await _outbox.MakeDueAsync(e.Id, now, cts.Token);
             }
 
@@ -671,7 +671,7 @@ public sealed partial class ShiftViewModel : ObservableObject
         string shift = e.Key.Length <= 6 ? e.Key : e.Key[^6..];
         switch (e.Status)
         {
-            case OutboxStatus.Posted:
+            case OutboxStatus.Sent:
                 // The result is read from the stored JSON. When it is missing or does not parse,
                 // the row still says Posted, just without a voucher number.
                 var r = Result(e);
@@ -686,7 +686,7 @@ public sealed partial class ShiftViewModel : ObservableObject
                     "",
                     false,
                     r is not null && r.Variances is not null && r.Variances.Count > 0);
-            case OutboxStatus.HeldByBooks:
+            case OutboxStatus.Held:
                 return new CloseRow(
                     e.Id,
                     "Shift " + shift,
@@ -695,7 +695,7 @@ public sealed partial class ShiftViewModel : ObservableObject
                         + "  The till checks again every few minutes, or press Refresh.",
                     false,
                     true);
-            case OutboxStatus.Error:
+            case OutboxStatus.Refused:
                 return new CloseRow(
                     e.Id,
                     "Shift " + shift,

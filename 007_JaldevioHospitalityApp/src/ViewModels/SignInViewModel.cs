@@ -68,9 +68,9 @@ public sealed partial class SignInViewModel : ObservableObject
     // What the till currently believes about its link to GalnoNia, and the
     // words for it. The words are derived once, when the answer arrives, so
     // the sheet shows the same thing the line above it does.
-    [ObservableProperty] private BooksLink _booksLink = BooksLink.Checking;
-    [ObservableProperty] private string _booksLinkText = BooksLinkRules.Text(BooksLink.Checking);
-    [ObservableProperty] private string _booksLinkTip = BooksLinkRules.Tip(BooksLink.Checking);
+    [ObservableProperty] private BooksLink _booksLink = BooksLink.Unknown;
+    [ObservableProperty] private string _booksLinkText = BooksLinkRules.Text(BooksLink.Unknown);
+    [ObservableProperty] private string _booksLinkTip = BooksLinkRules.Tip(BooksLink.Unknown);
     [ObservableProperty] private bool _refreshing;
 
     [ObservableProperty]
@@ -221,7 +221,7 @@ public sealed partial class SignInViewModel : ObservableObject
 
         // Selected is read after the await inside the service call only via the captured UserId;
         // the switch below may still use the newer Selected.
-        var result = await _signIn.SignInAsync(Selected.UserId, typed);
+        var result = await _signIn.SignInAsync(Selected.UserId, typed, default);
         // Cleared before branching so the typed PIN leaves the pad on every outcome, including a
         // failed one.
         Pin.Clear();
@@ -237,20 +237,20 @@ public sealed partial class SignInViewModel : ObservableObject
                 Message = $"Wrong PIN. {result.TriesLeft} tries left before a short lock.";
                 break;
 
-            case SignInStatus.LockedOut:
+            case SignInStatus.Locked:
                 // Rounded up so a lock under a minute reads 1 minute, not 0; a missing duration
                 // also shows 1.
                 Message = $"Too many wrong PINs. Try again in {Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s).";
                 break;
 
-            case SignInStatus.NoPinYet:
+            case SignInStatus.NoPin:
                 // The person changed since the list was drawn: they now have no
                 // PIN. Moving them to the choose-your-own step is the same
                 // screen they would see picking them now.
                 await ChooseAsync(Selected);
                 break;
 
-            case SignInStatus.NotEligible:
+            case SignInStatus.NotAllowed:
                 Message = "This person is no longer allowed to use this till.";
                 await LoadAsync();
                 break;
@@ -327,7 +327,7 @@ public sealed partial class SignInViewModel : ObservableObject
 
             Message = outcome.State switch
             {
-                SyncHealth.Idle => People.Count == 0 ? Message : "",
+                SyncHealth.Ok => People.Count == 0 ? Message : "",
                 SyncHealth.Offline =>
                     "GalnoNia could not be reached. The staff list below is the last one the till saved.",
                 _ => outcome.Message
@@ -336,7 +336,7 @@ public sealed partial class SignInViewModel : ObservableObject
         catch (OperationCanceledException)
         {
             // Only the badge is changed; SyncLine keeps the previous outcome's wording.
-            ShowLink(BooksLink.Unreachable);
+            ShowLink(BooksLink.Offline);
             Message = "GalnoNia did not answer in time. The staff list below is the last one the till saved.";
         }
         catch (Exception ex)

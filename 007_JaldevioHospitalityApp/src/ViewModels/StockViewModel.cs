@@ -123,7 +123,7 @@ public sealed partial class StockViewModel : ObservableObject
         // read the whole catalogue in one load.
         while (_more && batch.Count < Page)
         {
-            var page = await _catalogue.SearchPageAsync(q, _cursor, IsAll ? Page : ScanStep, inStockOnly: true);
+            var page = await _catalogue.SearchPageAsync(q, _cursor, IsAll ? Page : ScanStep, sellableOnly: true);
             if (stamp != _stamp)
             {
                 // Leaves IsLoading set, since the newer load that superseded this one will clear
