@@ -52,7 +52,7 @@ public sealed record GuestRow(Guid BookingId, string Title, string RoomText,
             CanCheckIn: pending && b.Arrival <= board.Day,
             CanCancel: pending,
             CanNoShow: pending && board.Day > b.Arrival,
-            CanFolio: b.Status == BookingStatus.CheckedOut);
+            CanFolio: b.Status == BookingStatus.CheckedIn);
     }
 }
 
