@@ -1,5 +1,10 @@
 using Jaldevio.Hospitality.Core;
+using Jaldevio.Hospitality.Core.Dining;
+using Jaldevio.Hospitality.Core.Printing;
+using Jaldevio.Hospitality.Core.Rooms;
+using Jaldevio.Hospitality.Core.Staff;
 using Jaldevio.Hospitality.Data;
+using Jaldevio.Hospitality.Hardware;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -7,7 +12,8 @@ namespace Jaldevio.Hospitality.Tests.Support;
 
 /// <summary>
 /// A till's encrypted database in a temp folder, opened as the App opens it: the data layer
-/// registered with AddHospitalityData, then Initialize. The folder goes on Dispose.
+/// registered with AddHospitalityData and the desks beside it as BuildHost registers them, then
+/// Initialize. The folder goes on Dispose.
 /// </summary>
 public sealed class TestDatabase : IDisposable
 {
@@ -17,14 +23,29 @@ public sealed class TestDatabase : IDisposable
     public HospitalityDatabase Database => Get<HospitalityDatabase>();
 
     /// <param name="folder">An existing till folder to open; a new temp folder when null.</param>
-    public TestDatabase(string? folder = null)
+    /// <param name="time">The till's clock; the system clock when null.</param>
+    public TestDatabase(string? folder = null, TimeProvider? time = null)
     {
         Folder = folder ?? Path.Combine(Path.GetTempPath(), "jaldevio-tests-" + Guid.NewGuid().ToString("N"));
         Options = new HospitalityDatabaseOptions(Path.Combine(Folder, "till.db"), Path.Combine(Folder, "till.key"));
         Services = new ServiceCollection()
-            .AddSingleton(TimeProvider.System)
+            .AddSingleton(time ?? TimeProvider.System)
             .AddSingleton<ISecretProtector, TestSecretProtector>()
             .AddHospitalityData(Options)
+            .AddSingleton<SignInService>()
+            .AddSingleton<IPrintTransportFactory, PrintTransportFactory>()
+            .AddSingleton<ReceiptPrinting>()
+            .AddSingleton<DiningDesk>()
+            .AddSingleton<FrontDeskDesk>()
+            .AddSingleton<FolioDesk>()
+            .AddSingleton<RoomChargeDesk>()
+            .AddSingleton<HousekeepingDesk>()
+            .AddSingleton<NightAuditDesk>()
+            .AddSingleton<RoomSetupDesk>()
+            .AddSingleton<DiningSettings>()
+            .AddSingleton<FrontDeskSettings>()
+            .AddSingleton<DiningSetup>()
+            .AddSingleton<TicketPrinting>()
             .BuildServiceProvider();
         Database.Initialize();
     }
