@@ -27,6 +27,7 @@ public sealed partial class FloorViewModel : ObservableObject
     private HashSet<Guid> _nightItems = new();
     private int _draftGuests = 1;
     private string _tillName = "";
+    private List<TileRow> _allTables = new();
 
     public FloorViewModel(DiningDesk desk, ICatalogueStore catalogue, ICashierStore people, ISyncStateStore state,
         IDeviceStore device, SignInService signIn, TicketPrinting tickets, ReceiptPrinting receipts,
@@ -118,6 +119,10 @@ public sealed partial class FloorViewModel : ObservableObject
             await Shift.LoadAsync();
             _tillName = (await _device.GetAsync())?.TillName ?? "";
             _policy = await _dining.GetServiceChargeAsync();
+            // Read once as the floor opens: guests arrive and leave through the front desk, and
+            // coming back from there makes a new floor.
+            var guests = await _roomCharge.GuestsAsync("");
+            InHouseText = guests.Count == 0 ? "" : guests.Count == 1 ? "1 room in house" : $"{guests.Count} rooms in house";
             await RefreshAsync(false);
         }
         catch (HubUnavailableException)
@@ -138,12 +143,6 @@ public sealed partial class FloorViewModel : ObservableObject
             var board = await _desk.BoardAsync();
             var now = DateTimeOffset.Now;
             _allTables = board.Tables.Select(t => TileRow.From(t, now)).ToList();
-            var sections = _allTables.Select(t => t.Section).Where(s => s.Length > 0)
-                .Distinct().OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
-            if (SectionFilter.Length > 0 && !sections.Contains(SectionFilter)) SectionFilter = "";
-            Fill(Sections, sections.Count < 2 ? [] :
-                [new ChipRow("", "All", SectionFilter.Length == 0), .. sections.Select(s => new ChipRow(s, s, s == SectionFilter))]);
-            HasSections = Sections.Count > 0;
             ShowTables();
 
             Fill(Tabs, board.Tabs.Select(c => TabRow.From(c, now)).ToList());
@@ -152,9 +151,6 @@ public sealed partial class FloorViewModel : ObservableObject
             BoardSummary = _allTables.Count == 0 && Tabs.Count == 0
                 ? ""
                 : $"{free} free  ·  {_allTables.Count - free} in use  ·  {Tabs.Count} tab(s)";
-
-            var guests = await _roomCharge.GuestsAsync("");
-            InHouseText = guests.Count == 0 ? "" : guests.Count == 1 ? "1 room in house" : $"{guests.Count} rooms in house";
 
             if (!keepOrder) CloseOrder();
             else if (_order is { } open)
@@ -177,10 +173,16 @@ public sealed partial class FloorViewModel : ObservableObject
         }
     }
 
-    private List<TileRow> _allTables = new();
-
+    /// <summary>The section chips and the tables of the chosen section.</summary>
     private void ShowTables()
     {
+        var sections = _allTables.Select(t => t.Section).Where(s => s.Length > 0)
+            .Distinct().OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
+        if (SectionFilter.Length > 0 && !sections.Contains(SectionFilter)) SectionFilter = "";
+        Fill(Sections, sections.Count < 2 ? [] :
+            [new ChipRow("", "All", SectionFilter.Length == 0), .. sections.Select(s => new ChipRow(s, s, s == SectionFilter))]);
+        HasSections = Sections.Count > 0;
+
         var shown = _allTables.Where(t => SectionFilter.Length == 0 || t.Section == SectionFilter).ToList();
         Fill(Tables, shown);
         HasTables = Tables.Count > 0;
@@ -191,7 +193,6 @@ public sealed partial class FloorViewModel : ObservableObject
     private void PickSection(ChipRow? chip)
     {
         SectionFilter = chip?.Key ?? "";
-        Fill(Sections, Sections.Select(c => c with { IsOn = c.Key == SectionFilter }).ToList());
         ShowTables();
     }
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using Jaldevio.Hospitality.App.Services;
-using Jaldevio.Hospitality.Core.Hardening;
 using Jaldevio.Hospitality.Data;
 
 namespace Jaldevio.Hospitality.App.Views;
@@ -22,14 +21,8 @@ public partial class RestoreWindow : Window
 
     private void OnRestore(object sender, RoutedEventArgs e)
     {
-        if (!RecoveryCode.IsValid(KeyBox.Text))
-        {
-            MessageText.Text = "The recovery key is not typed correctly. It has 25 letters and digits: check each group against the paper.";
-            return;
-        }
         RestoreButton.IsEnabled = false;
         MessageText.Text = "Restoring...";
-        Directory.CreateDirectory(AppPaths.Folder);
         var result = RecoveryRestore.Restore(FolderBox.Text.Trim(), KeyBox.Text, AppPaths.Database, AppPaths.KeyFile,
             AppPaths.RecoveryFile, new DpapiProtector());
         RestoreButton.IsEnabled = true;
