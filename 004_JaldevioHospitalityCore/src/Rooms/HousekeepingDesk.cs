@@ -39,7 +39,7 @@ namespace Jaldevio.Hospitality.Core.Rooms
                     guest is not null && types.TryGetValue(guest.RoomTypeId, out var t) && t.IsShortStay);
             }).ToList();
             return new HousekeepingBoard(day, cards,
-                inHouse.Where(b => b.RoomId is not null).Select(b => b.RoomId!.Value).ToHashSet());
+                inHouse.Where(b => b.RoomId is not null && b.Departure <= day).Select(b => b.RoomId!.Value).ToHashSet());
         }
 
         /// <summary>Change a room's status. <paramref name="isSupervisor"/> lets cleaning back

@@ -95,6 +95,10 @@ public static class ShiftReport
         {
             Row("  Other", MoneyText.Format(s.OtherMobileMinor));
         }
+        if (s.CardTakingsMinor > 0)
+        {
+            Row("Card", MoneyText.Format(s.CardTakingsMinor));
+        }
         if (s.TipsMinor > 0)
         {
             // Tips sit apart from sales and are labelled so, because they are not turnover.

@@ -430,6 +430,8 @@ public sealed partial class ShiftViewModel : ObservableObject
             + (s.CashRefundsMinor > 0 ? "   refunded in cash: " + MoneyText.Format(s.CashRefundsMinor) : ""));
         SummaryLines.Add("Mobile money: " + MoneyText.Format(s.MobileTakingsMinor)
             + (s.MobileRefundsMinor > 0 ? "   refunded: " + MoneyText.Format(s.MobileRefundsMinor) : ""));
+        if (s.CardTakingsMinor > 0)
+            SummaryLines.Add("Card: " + MoneyText.Format(s.CardTakingsMinor));
         if (s.TipsMinor > 0)
             SummaryLines.Add($"Tips (not sales): {MoneyText.Format(s.TipsMinor)}"
                 + $"   in cash: {MoneyText.Format(s.TipCashMinor)}"

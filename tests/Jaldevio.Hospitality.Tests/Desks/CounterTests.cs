@@ -15,12 +15,12 @@ namespace Jaldevio.Hospitality.Tests.Desks;
 
 public class CounterTests
 {
-    /// <summary>Two sodas at 200.00 sold for cash in the open shift, saved as the till saves a sale.</summary>
-    static async Task<SaleRecord> SellAsync(TestDatabase till, ShiftRecord shift, long cashMinor = 50_000)
+    /// <summary>Two sodas at 200.00 sold in the open shift, for cash unless told, saved as the till saves a sale.</summary>
+    static async Task<SaleRecord> SellAsync(TestDatabase till, ShiftRecord shift, long cashMinor = 50_000, PaymentMethod method = PaymentMethod.Cash)
     {
         var cart = new Cart();
         Assert.True(cart.Add(await till.ItemAsync("Soda", 200m), 2).Ok);
-        var draft = SaleBuilder.Build(cart, [new PaymentEntry(PaymentMethod.Cash, cashMinor)], Guid.NewGuid(),
+        var draft = SaleBuilder.Build(cart, [new PaymentEntry(method, cashMinor)], Guid.NewGuid(),
             till.Get<TimeProvider>().GetUtcNow(), Ann.Id, Ann.Name, shift.ShiftId);
         return await till.Get<ISaleStore>().SaveAsync(draft!, default);
     }
@@ -83,6 +83,7 @@ public class CounterTests
         await shifts.AddMovementAsync(shift.ShiftId, "other_income", 5_000, "donation", now, Ann.Id);
         await shifts.AddMovementAsync(shift.ShiftId, "expense", 2_000, "fuel", now, Ann.Id);
         var sale = await SellAsync(till, shift);
+        await SellAsync(till, shift, 40_000, PaymentMethod.Card);
         await returns.SaveAsync(Return(sale, [], 1m, shift).Draft!);
 
         // As the shift screen closes it: read what the shift holds, build the request, close with it.
@@ -95,8 +96,10 @@ public class CounterTests
         var closed = await shifts.CloseAsync(shift.ShiftId, Ann.Id, Ann.Name, 123_000, now, entry);
 
         var summary = ShiftMath.Summarise(closed, sold, moves, back, voided);
-        Assert.Equal((1, 40_000, 1, 20_000), (summary.SaleCount, summary.GrossMinor, summary.ReturnCount, summary.CashRefundsMinor));
+        Assert.Equal((2, 80_000, 1, 20_000), (summary.SaleCount, summary.GrossMinor, summary.ReturnCount, summary.CashRefundsMinor));
         Assert.Equal(100_000 + 40_000 - 20_000 + 5_000 - 2_000, summary.ExpectedCashMinor);
+        var report = await till.Get<ReceiptPrinting>().LayoutShiftReportAsync(closed, summary, 123_000, "Till 1");
+        Assert.Contains(report, l => l.Text.StartsWith("Card") && l.Text.EndsWith(MoneyText.Format(40_000)));
         Assert.Null(await shifts.GetOpenAsync());
         var queued = Assert.Single(await till.Get<IOutboxStore>().ListAsync(10));
         Assert.Equal(("pos-close", shift.ShiftId, 1), (queued.Kind, queued.Key, await till.Get<IOutboxStore>().CountPendingAsync(default)));

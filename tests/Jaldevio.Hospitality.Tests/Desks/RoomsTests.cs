@@ -209,6 +209,21 @@ public class RoomsTests
     }
 
     [Fact]
+    public async Task Housekeeping_board_marks_only_the_rooms_whose_guest_leaves_today()
+    {
+        using var till = await HotelAsync();
+        var detail = await InHouseAsync(till);                 // Grace leaves in two nights
+        var desk = till.Get<FrontDeskDesk>();
+        var sam = await ReserveAsync(till, detail.Booking.RoomTypeId, detail.Booking.RatePlanId, "Sam", nights: 1);
+        var room = (await desk.RoomsForAsync(sam.BookingId))[0].Room;
+        Assert.Null(await desk.CheckInAsync(sam.BookingId, room.RoomId,
+            new GuestRegistration("Sam", "UG", IdType.NationalId, "CM456", "0772000001", null!, null!, sam.Departure), null));
+        Assert.True((await till.Get<NightAuditDesk>().RunAsync(Ann)).Ok);
+
+        Assert.Equal([room.RoomId], (await till.Get<HousekeepingDesk>().BoardAsync()).LeavingToday);
+    }
+
+    [Fact]
     public async Task Night_audit_previews_posts_the_night_moves_the_day_and_keeps_its_history()
     {
         using var till = await HotelAsync();
