@@ -143,6 +143,9 @@ public sealed class Order
     /// <summary>Lines that are still owing.</summary>
     public IEnumerable<OrderLine> Owing => _lines.Where(l => l.IsOwing);
 
+    /// <summary>Nothing is owing and something was paid, so there is nothing left to collect.</summary>
+    private bool AllPaid => !Owing.Any() && _lines.Any(l => l.SettledSaleId is not null);
+
     public bool HasPending => _lines.Any(l => l.Status == LineStatus.Pending);
     /// <summary>
     /// Counts only lines still in Sent status. Voided lines do not count.
@@ -287,6 +290,7 @@ public sealed class Order
         if (quantity <= 0)
         {
             _lines.RemoveAt(i);
+            if (AllPaid) Status = OrderStatus.Settled;
             return OrderResult.Success;
         }
 
@@ -362,7 +366,10 @@ public sealed class Order
 
         // Voiding the last thing that was being billed leaves the bill
         // empty, and an empty bill has nothing to print.
-        if (!_lines.Any(l => l.IsBillable) && Status == OrderStatus.Billed)
+        // When the rest is already paid, nothing is left to collect and the order is settled.
+        if (AllPaid)
+            Status = OrderStatus.Settled;
+        else if (!_lines.Any(l => l.IsBillable) && Status == OrderStatus.Billed)
             Status = OrderStatus.Open;
 
         return OrderResult.Success;
