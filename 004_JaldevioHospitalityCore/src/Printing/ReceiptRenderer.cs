@@ -117,8 +117,8 @@ public static class ReceiptRenderer
             // This comes to the subtotal less discounts and VAT. For example, 118,000 subtotal, no
             // discount and 18,000 VAT print as 100,000 before VAT.
             Pair("Total before VAT", MoneyText.Format(t.SubtotalMinor - t.DiscountMinor - t.VatMinor));
-            // The rate is a fixed 18 here and does not come from the sale's tax lines.
-            Pair($"VAT {18.00m:0.##}%",
+            // Only standard-rated lines carry VAT, so the rate shown is the standard rate.
+            Pair($"VAT {TaxRules.StandardRate * 100:0.##}%",
                  MoneyText.Format(t.VatMinor));
         }
 
