@@ -269,7 +269,7 @@ public sealed class Folio
         // removing the discount.
         percent = decimal.Round(percent, 2);
 
-        // A removed discount is recorded as a reversal of the record, so it needs the
+        // A removed discount keeps its approver and reason on the line, so it needs the
         // same approval and the same reason as any other change to what a guest owes -
         // otherwise "approval" is only ever enforced on the way up.
         if (percent == 0)
@@ -280,7 +280,9 @@ public sealed class Folio
                 return FrontResult.Fail("Say why the discount is being removed.");
             if (line.DiscountMinor != 0 && approvedBy is null)
                 return FrontResult.Fail("Removing a discount needs a supervisor or manager.");
-            _lines[index] = line with { DiscountMinor = 0, DiscountApprovedBy = null, DiscountReason = null };
+            _lines[index] = line.DiscountMinor == 0
+                ? line with { DiscountMinor = 0, DiscountApprovedBy = null, DiscountReason = null }
+                : line with { DiscountMinor = 0, DiscountApprovedBy = approvedBy, DiscountReason = reason!.Trim() };
             return FrontResult.Success;
         }
 
@@ -300,13 +302,20 @@ public sealed class Folio
         var discountMinor = (long)decimal.Round(
             line.GrossMinor * percent / 100m, 0, MidpointRounding.AwayFromZero);
 
+        // Cutting back an approved discount is held to the same rule as removing it.
+        var reducesApproved = line.DiscountApprovedBy is not null && discountMinor < line.DiscountMinor;
+        if (reducesApproved && string.IsNullOrWhiteSpace(reason))
+            return FrontResult.Fail("Say why the discount is being reduced.");
+        if (reducesApproved && approvedBy is null)
+            return FrontResult.Fail("Reducing an approved discount needs a supervisor or manager.");
+
         _lines[index] = line with
         {
             DiscountMinor = discountMinor,
 
             // A free charge is itself the approval, and says so. The rule is stated in
             // code, not left as someone's memory of what they meant at the time.
-            DiscountApprovedBy = free || DiscountPolicy.NeedsApproval(percent) ? approvedBy : null,
+            DiscountApprovedBy = free || DiscountPolicy.NeedsApproval(percent) || reducesApproved ? approvedBy : null,
             DiscountReason = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim(),
         };
         return FrontResult.Success;
