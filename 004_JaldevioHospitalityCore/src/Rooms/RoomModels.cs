@@ -139,7 +139,7 @@ public static class RateRules
         // Discount the difference rather than the price alone, so an
         // item repriced below a plan's rate can never produce a negative discount.
         return plan.RateMinor > price
-            ? (new NightRate(plan.RateMinor, 0, plan.Name), null)
+            ? (new NightRate(price, 0, plan.Name), null)
             : (new NightRate(price, price - plan.RateMinor, plan.Name), null);
     }
 
