@@ -394,6 +394,13 @@ public partial class App : global::System.Windows.Application
             // this path.
             Shutdown(3);
         }
+        catch (Exception bootFailure)
+        {
+            CloseSplash();
+            Log.Error(bootFailure, "The till could not start");
+            MessageBox.Show("The till could not start: " + bootFailure.Message, "Jaldevio Hospitality", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(1);
+        }
         finally
         {
             // Whatever path boot took, the splash must not be left covering the
@@ -655,18 +662,18 @@ public partial class App : global::System.Windows.Application
         return builder.Build();
     }
 
-    protected override async void OnExit(global::System.Windows.ExitEventArgs e)
+    protected override void OnExit(global::System.Windows.ExitEventArgs e)
     {
         if (_host is not null)
         {
             // Three seconds bounds how long services may take to stop; any error is dropped so
             // logging and the mutex release below still run.
-            try { await _host.StopAsync(TimeSpan.FromSeconds(3)); }
+            try { Task.Run(() => _host.StopAsync(TimeSpan.FromSeconds(3))).GetAwaiter().GetResult(); }
             catch { }
             _host.Dispose();
         }
         Log.Information("Jaldevio Hospitality closed");
-        await Log.CloseAndFlushAsync();
+        Log.CloseAndFlush();
         try
         {
             // Releasing a mutex this process does not own throws ApplicationException, which is
