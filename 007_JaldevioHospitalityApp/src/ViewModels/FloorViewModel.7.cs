@@ -215,7 +215,7 @@ public sealed partial class FloorViewModel : ObservableObject
         await Resync();
     }
 
-    [RelayCommand] private void StaffPins()   { AdminPin = null; _adminPinUnlocked = true; IsDraftOpen = false; IsReceiptOpen = false; Overlay = Overlay.Admin; SetStatus("Security and staff controls."); }
+    [RelayCommand] private void StaffPins()   { AdminPin = null; _adminPinUnlocked = false; IsDraftOpen = false; IsReceiptOpen = false; Overlay = Overlay.Admin; SetStatus("Security and staff controls."); }
     [RelayCommand] private void OpenSettings() { OpenAdminTool(typeof(SettingsView), "Settings"); }
     [RelayCommand] private void OpenSetup() { OpenAdminTool(typeof(SetupView), "Guided setup"); }
     [RelayCommand] private void OpenKitchen() { OpenAdminTool(typeof(KitchenView), "Kitchen boards"); }
@@ -231,7 +231,7 @@ public sealed partial class FloorViewModel : ObservableObject
         _ = LoadFloorAsync();
         SetStatus("New table added ⚙");
     }
-    [RelayCommand] private void OpenManage()  { AdminPin = null; _adminPinUnlocked = true; IsDraftOpen = false; IsReceiptOpen = false; Overlay = Overlay.Admin; SetStatus("Security and staff controls."); }
+    [RelayCommand] private void OpenManage()  { AdminPin = null; _adminPinUnlocked = false; IsDraftOpen = false; IsReceiptOpen = false; Overlay = Overlay.Admin; SetStatus("Security and staff controls."); }
     [RelayCommand] private void CloseManage() => Overlay = Overlay.None;
 
     /// <summary>End the shift: empty the receipt draft and return to the sign-in screen.</summary>
@@ -340,8 +340,9 @@ public sealed partial class FloorViewModel : ObservableObject
         OrderView = OrderView.Floor;
         SetStatus($"{row.Product.Name} now {(percent == 0 ? "full price" : Percent(percent) + " off")}.");
         await Resync();
-        // Index 0 assumes at least one order printer role exists; an empty list throws here.
-        _ = PrintOrderHistoryAsync(AppPrinters.OrderRoles[0]);
+        // The order history prints to the first order printer role, when one exists.
+        if (AppPrinters.OrderRoles.FirstOrDefault() is { } role)
+            _ = PrintOrderHistoryAsync(role);
     }
 
     // ------------------------------------------------------------------
