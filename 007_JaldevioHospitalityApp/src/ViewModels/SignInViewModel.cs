@@ -90,8 +90,8 @@ public sealed partial class SignInViewModel : ObservableObject
     private string? _firstPin;
 
     /// <summary>
-    /// Fire and forget: a second selection can start before the first ChooseAsync finishes, and its
-    /// bootstrap check may then set the title and message last.
+    /// Fire and forget: a second selection can start before the first ChooseAsync finishes, so a
+    /// bootstrap check that returns after the person changed is dropped.
     /// </summary>
     partial void OnSelectedChanged(CashierRecord? value) => ChooseAsync(value);
 
@@ -127,11 +127,11 @@ public sealed partial class SignInViewModel : ObservableObject
 
         // Refreshing the list should not throw away the person you were about to
         // sign in as: the same tap happens after a sync.
+        var all = await _people.ListAsync();
         var keep = Selected?.UserId;
         // Clear fires OnSelectedChanged to null through the bound list, which resets the pad and
         // message before the reload.
         People.Clear();
-        var all = await _people.ListAsync();
         foreach (var person in all)
         {
             People.Add(person);
@@ -179,6 +179,11 @@ public sealed partial class SignInViewModel : ObservableObject
         // least reversible person in the room, breaks that deadlock without
         // letting a cashier mint a manager by tapping before a manager exists.
         var canBootstrap = await _signIn.CanBootstrapAsync(person.UserId);
+        if (!ReferenceEquals(Selected, person))
+        {
+            return;
+        }
+
         if (canBootstrap)
         {
             SettingPin = true;
@@ -251,13 +256,13 @@ public sealed partial class SignInViewModel : ObservableObject
                 break;
 
             case SignInStatus.NotAllowed:
-                Message = "This person is no longer allowed to use this till.";
                 await LoadAsync();
+                Message = "This person is no longer allowed to use this till.";
                 break;
 
             default:
-                Message = "Person not found. Refreshing the list.";
                 await LoadAsync();
+                Message = "Person not found. Refreshing the list.";
                 break;
         }
     }
