@@ -33,7 +33,7 @@ public static class TaxRules
     /// <summary>Human label for a tax class, for receipts and screens.</summary>
     public static string Label(TaxClassification taxClass) => taxClass switch
     {
-        TaxClassification.Standard => "Standard (18%)",
+        TaxClassification.Standard => $"Standard ({StandardRate * 100:0.##}%)",
         TaxClassification.Exempt => "Exempt",
         TaxClassification.ZeroRated => "Zero-rated",
         _ => "Other",
