@@ -649,9 +649,10 @@ public sealed partial class ShiftViewModel : ObservableObject
 
     private async Task LoadClosesAsync()
     {
-        Closes.Clear();
         // The Closes list shows at most 40 entries, while the pending count looks at up to 100.
+        // Read before the list is cleared, so two reloads at once cannot both add their rows.
         var entries = await _outbox.ListAsync(40);
+        Closes.Clear();
         foreach (var e in entries)
             Closes.Add(ToRow(e));
 
