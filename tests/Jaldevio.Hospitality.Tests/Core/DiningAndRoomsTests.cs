@@ -55,6 +55,32 @@ public class DiningAndRoomsTests
         Assert.Equal(OrderStatus.Settled, order.Status);
     }
 
+    [Fact]
+    public void Voiding_or_removing_the_last_unpaid_line_of_a_part_paid_order_settles_it()
+    {
+        var order = Table();
+        order.Add(SaleTests.Item("Tea", 20m), 1, Station.Bar, DateTimeOffset.UnixEpoch);
+        order.Send(DateTimeOffset.UnixEpoch);
+        Assert.True(order.Settle([order.Lines[0].LineId], Guid.NewGuid()).Ok);
+        Assert.True(order.Void(order.Lines[1].LineId, "spilt", Guid.NewGuid()).Ok);
+        Assert.Equal(OrderStatus.Settled, order.Status);
+
+        var added = Table();
+        added.Send(DateTimeOffset.UnixEpoch);
+        added.Add(SaleTests.Item("Tea", 20m), 1, Station.Bar, DateTimeOffset.UnixEpoch);
+        Assert.True(added.Settle([added.Lines[0].LineId], Guid.NewGuid()).Ok);
+        Assert.True(added.SetQuantity(added.Lines[1].LineId, 0).Ok);
+        Assert.Equal(OrderStatus.Settled, added.Status);
+    }
+
+    [Fact]
+    public void A_rate_plan_above_the_catalogue_price_charges_the_price()
+    {
+        var plan = new RatePlan(Guid.NewGuid(), Guid.NewGuid(), "Rack", 120_000, null, null);
+        var (rate, _) = RateRules.For(SaleTests.Item("Room night", 1_000m), plan, new DateOnly(2026, 3, 10));
+        Assert.Equal((100_000L, 0L), (rate.UnitPriceMinor, rate.DiscountMinor));
+    }
+
     [Theory]
     [InlineData("101-103, 105", "101,102,103,105", null)]
     [InlineData("0098-0100; A1", "0098,0099,0100,A1", null)]

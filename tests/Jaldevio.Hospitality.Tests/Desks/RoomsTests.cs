@@ -128,7 +128,9 @@ public class RoomsTests
         Assert.Null(await folios.AddExtraAsync(id, soda, 2m, "minibar", Ann));
         var lines = (await folios.DetailAsync(id))!.Folio.Lines;
         Assert.Null(await folios.ReverseAsync(id, lines.Single(l => l.NightDate == Day.AddDays(1)).LineId, "posted early", Boss, Ann));
-        Assert.Null(await folios.DiscountAsync(id, lines.Single(l => l.Name == "Soda").LineId, 10m, Boss, "regular", default));
+        var sodaLine = lines.Single(l => l.Name == "Soda").LineId;
+        Assert.Null(await folios.DiscountAsync(id, sodaLine, 10m, Boss, "regular", default));
+        Assert.Equal("Reducing an approved discount needs a supervisor or manager.", await folios.DiscountAsync(id, sodaLine, 1m, null, "typo", default));
 
         var after = (await folios.DetailAsync(id))!;
         Assert.Equal(80_000 + 3_600, after.Quote.TotalMinor);
