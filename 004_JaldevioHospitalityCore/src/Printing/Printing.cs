@@ -19,7 +19,7 @@ public interface ISettingsStore
 /// <summary>Delivers ESC/POS bytes to a physical printer.</summary>
 public interface IPrintTransport
 {
-    /// <exception cref="TransportException">Delivery failed — the caller decides skip-and-keep (§15).</exception>
+    /// <exception cref="PrintException">Delivery failed — the caller decides skip-and-keep (§15).</exception>
     Task SendAsync(PrintPayload payload, CancellationToken ct);
 }
 
