@@ -108,9 +108,9 @@ public sealed class RecoveryService(ISecretProtector protector, IDeviceStore dev
                 Directory.CreateDirectory(folder);
                 Write(Path.Combine(folder, "recovery-key.kazirecovery"), text);
             }
-            catch (Exception shareWork) when (shareWork is IOException or UnauthorizedAccessException)
+            catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
             {
-                Serilog.Log.Warning(shareWork, "The recovery file could not be copied to {Folder}", folder);
+                Serilog.Log.Warning(failure, "The recovery file could not be copied to {Folder}", folder);
             }
         }
     }

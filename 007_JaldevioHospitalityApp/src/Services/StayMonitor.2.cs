@@ -20,7 +20,7 @@ public sealed partial class StayMonitor
         {
             var checkOut = await settings.CheckOutTimeAsync();
             var now = clock.GetLocalNow().DateTime;
-            foreach (var late in StayWatch.Check(await folios.InHouseAsync(), checkOut, now).Where(Told))
+            foreach (var late in StayWatch.Check(await folios.InHouseAsync(), checkOut, now).Where(NotYetTold))
             {
                 _told[late.FolioId] = late.Level;
                 alerts.Raise($"Room {late.RoomNumber} is past check-out",

@@ -72,5 +72,5 @@ public sealed partial class StayMonitor(FolioDesk folios, NightAuditDesk audit, 
     /// True when this stay has not been told at its current level yet, e.g. told level 1 and now
     /// level 2.
     /// </summary>
-    private bool Told(Overstay l) => !_told.TryGetValue(l.FolioId, out var shown) || shown < l.Level;
+    private bool NotYetTold(Overstay l) => !_told.TryGetValue(l.FolioId, out var shown) || shown < l.Level;
 }

@@ -13,7 +13,7 @@ public sealed class TillHealthService(ISaleStore sales, IReturnStore returns, IS
 {
     public async Task<IReadOnlyList<HealthNotice>> CheckAsync(CancellationToken ct = default)
     {
-        var passedUtc = clock.GetUtcNow();
+        var nowUtc = clock.GetUtcNow();
         DateTimeOffset? newest = null;
         // Keeps the latest of all stamps seen; nulls are ignored.
         void Note(DateTimeOffset? t) { if (t is { } v && (newest is null || v > newest)) { newest = v; } }
@@ -43,7 +43,7 @@ public sealed class TillHealthService(ISaleStore sales, IReturnStore returns, IS
         var synced = stored.CatalogueSyncedAt is { } a && stored.RosterSyncedAt is { } b ? (DateTimeOffset?)(a > b ? a : b)
             : stored.CatalogueSyncedAt ?? stored.RosterSyncedAt;
 
-        return TillHealth.Check(new HealthInputs(passedUtc, newest, await shifts.GetOpenAsync(ct), free,
+        return TillHealth.Check(new HealthInputs(nowUtc, newest, await shifts.GetOpenAsync(ct), free,
             backups.LastBackupAt, synced, recovery.IsSet));
     }
 }
