@@ -139,7 +139,6 @@ public sealed class BackupService
                 }
 
                 var second = SecondFolder;
-                var note = "";
 
                 if (second is not null)
                 {
@@ -155,10 +154,9 @@ public sealed class BackupService
                     {
                         // The first copy is still safe.
                         Log.Warning(ex, "Copy of the backup to {Folder} failed", second);
-                        note = $" The copy to {second} failed ({ex.Message}). Is the drive plugged in?";
                         // A failed second copy returns early, so the recovery file is not
                         // refreshed for this backup.
-                        return new BackupOutcome(false, "Backed up on this computer." + note);
+                        return new BackupOutcome(false, $"Backed up on this computer. The copy to {second} failed ({ex.Message}). Is the drive plugged in?");
                     }
                 }
 
