@@ -81,7 +81,7 @@ public sealed class HubServer : IAsyncDisposable
         _protector = protector;
         _certificate = certificate;
         // With no options given, the hub listens on port 47821.
-        _options = options ?? new HubServerOptions(47821);
+        _options = options ?? new HubServerOptions(ModeSettings.DefaultPort);
         _time = time ?? TimeProvider.System;
         _log = log;
         _audit = audit;

@@ -3,4 +3,4 @@ namespace Jaldevio.Hospitality.Hub;
 /// <summary>
 /// Default listening port when none is configured.
 /// </summary>
-public sealed record HubServerOptions(int Port = 47821);
+public sealed record HubServerOptions(int Port = ModeSettings.DefaultPort);

@@ -47,7 +47,7 @@ public static class RecoveryRestore
 
         // The recovery file is looked for only at the top of the chosen folder, beside the
         // backups, under this fixed name.
-        var filePath = Path.Combine(backupFolder, "recovery-key.kazirecovery");
+        var filePath = Path.Combine(backupFolder, RecoveryVault.FileName);
         if (!File.Exists(filePath))
             return new(false, "The recovery file (recovery-key.kazirecovery) is not in that folder. It sits next to the backups; choose the folder that has both.", null);
 

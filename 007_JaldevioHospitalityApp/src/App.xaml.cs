@@ -44,7 +44,7 @@ public partial class App : global::System.Windows.Application
     /// <summary>
     /// The role this till plays, read from the mode file when it starts.
     /// </summary>
-    private static global::Jaldevio.Hospitality.Hub.ModeSettings _mode = new(global::Jaldevio.Hospitality.Hub.TillMode.Single, 47821);
+    private static global::Jaldevio.Hospitality.Hub.ModeSettings _mode = new(global::Jaldevio.Hospitality.Hub.TillMode.Single, ModeSettings.DefaultPort);
 
     /// <summary>
     /// How this station reaches its hub, read once when the till starts.
@@ -111,7 +111,7 @@ public partial class App : global::System.Windows.Application
         ShutdownMode = global::System.Windows.ShutdownMode.OnExplicitShutdown;
         // The flag is matched as a whole argument, so only an exact "--restarted" lengthens the
         // wait for the mutex.
-        var restarted = global::System.MemoryExtensions.Contains(e.Args, "--restarted");
+        var restarted = global::System.MemoryExtensions.Contains(e.Args, AppRestart.Flag);
         // One till per machine. A restarted till waits up to ten seconds for the old
         // one to let go; any other second start hits this guard rather than the two
         // altering the database together.
@@ -462,7 +462,7 @@ public partial class App : global::System.Windows.Application
             // update carries on.
             try
             {
-                maintenance.Backup(AppPaths.Backups, "before-update");
+                maintenance.Backup(AppPaths.Backups, Jaldevio.Hospitality.Core.Hardening.BackupWhy.BeforeUpdate);
                 Log.Information("Backed up before the database is updated");
             }
             catch (Exception ex)

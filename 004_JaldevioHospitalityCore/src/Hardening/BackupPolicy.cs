@@ -37,7 +37,7 @@ public static class BackupPolicy
 
     /// <summary>The name a backup of the till taken at this moment, for this reason carries.</summary>
     public static string FileName(DateTimeOffset at, string why)
-        => $"{Prefix}{at.ToUniversalTime().ToString(Stamp, CultureInfo.InvariantCulture)}-{(BackupWhy.All.Contains(why) ? why : "manual")}{Extension}";
+        => $"{Prefix}{at.ToUniversalTime().ToString(Stamp, CultureInfo.InvariantCulture)}-{(BackupWhy.All.Contains(why) ? why : BackupWhy.Manual)}{Extension}";
 
     /// <summary>The moment and the reason a backup's name says, or null for anything that is not one of ours.</summary>
     public static BackupName? Parse(string fileName)
@@ -104,7 +104,7 @@ public static class BackupPolicy
             keep.Add(day.First().Name);
 
         // The ones an update needed, whenever they were taken
-        foreach ((string Name, BackupName Parsed) churn in backups.Where(x => x.Parsed.Why == "before-update").Take(KeepBeforeUpdate))
+        foreach ((string Name, BackupName Parsed) churn in backups.Where(x => x.Parsed.Why == BackupWhy.BeforeUpdate).Take(KeepBeforeUpdate))
             keep.Add(churn.Name);
 
         // Returned newest first, in the same order NewestFirst gives, so the result is stable for

@@ -192,6 +192,6 @@ public sealed class BackupService
         // Checked on every half-hour tick, so it must stay cheap and not back up twice on the same
         // day.
         if (BackupPolicy.IsDue(LastBackupAt, _clock.GetUtcNow()))
-            await BackUpAsync("auto");
+            await BackUpAsync(BackupWhy.Auto);
     }
 }

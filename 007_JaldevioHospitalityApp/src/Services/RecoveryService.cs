@@ -106,7 +106,7 @@ public sealed class RecoveryService(ISecretProtector protector, IDeviceStore dev
             try
             {
                 Directory.CreateDirectory(folder);
-                Write(Path.Combine(folder, "recovery-key.kazirecovery"), text);
+                Write(Path.Combine(folder, RecoveryVault.FileName), text);
             }
             catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
             {

@@ -69,7 +69,7 @@ public sealed partial class PairingViewModel : ObservableObject
     private void UseHub()
     {
         // The mode file is read at startup, so the restart is what makes hub mode apply.
-        ModeFile.Save(AppPaths.ModeFile, new ModeSettings(TillMode.Hub, 47821));
+        ModeFile.Save(AppPaths.ModeFile, new ModeSettings(TillMode.Hub, ModeSettings.DefaultPort));
         AppRestart.Now();
     }
 }

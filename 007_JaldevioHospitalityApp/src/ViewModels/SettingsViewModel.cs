@@ -203,7 +203,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         // Nothing here catches a failure from BackUpAsync; if it throws, BackupBusy stays true and
         // BackUpNowCommand stays disabled.
-        var outcome = await _backups.BackUpAsync("manual");
+        var outcome = await _backups.BackUpAsync(BackupWhy.Manual);
 
         BackupBusy = false;
         BackupMessage = outcome.Message;

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jaldevio.Hospitality.App.Services;
 using Jaldevio.Hospitality.Core;
+using Jaldevio.Hospitality.Core.Hardening;
 using Jaldevio.Hospitality.Core.Outbox;
 using Jaldevio.Hospitality.Core.Printing;
 using Jaldevio.Hospitality.Core.Returns;
@@ -556,7 +557,7 @@ public sealed partial class ShiftViewModel : ObservableObject
             if (entry is not null) _loop.SyncNow();
             // This is not awaited, so the close and the print go ahead without waiting for the
             // backup to finish.
-            _backup.BackUpAsync("shift-close");
+            _backup.BackUpAsync(BackupWhy.ShiftClose);
             await RefreshPendingAsync();
 
             // Prints itself, without the 'Done' having to be pressed.
