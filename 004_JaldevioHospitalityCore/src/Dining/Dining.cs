@@ -20,5 +20,5 @@ public enum Station { Kitchen = 1, Bar = 2, Counter = 3 }
 /// <summary>Free/Occupied/Billed are MATERIALIZED (fast map reads); Reserved is COMPUTED from reservations, not a column write.</summary>
 public enum TableState { Free = 0, Occupied = 1, Billed = 2 }
 
-// ── Restaurant hardening ──
+// ── Kitchen and bar tickets ──
 public enum TicketKind { New = 1, Cancel = 2 }

@@ -209,7 +209,7 @@ public sealed class Order
         // price matches, so two portions with different notes, seats, courses or stations stay
         // separate. Lines carrying a discount are never merged, so a later portion cannot inherit
         // a discount that was approved for the first one.
-        int option = _lines.FindIndex(l =>
+        int mergeIndex = _lines.FindIndex(l =>
             l.Status == LineStatus.Pending
             && l.ItemId == item.ItemId
             && l.UnitPriceMinor == price
@@ -221,18 +221,18 @@ public sealed class Order
 
         // The cap counts billable lines only, and only applies when a new line would be created.
         // Adding to an existing pending line never runs into it.
-        if (option < 0 && _lines.Count(l => l.IsBillable) >= MaxLines)
+        if (mergeIndex < 0 && _lines.Count(l => l.IsBillable) >= MaxLines)
             return OrderResult.Fail($"An order can have up to {MaxLines} lines. Settle part of it first.");
 
-        if (option >= 0)
+        if (mergeIndex >= 0)
         {
             // Quantities are added before the cap is checked. For example, 998 on the line plus 2
             // more gives 1000, which is over 999 and refused, and the line keeps 998.
-            decimal q = _lines[option].Quantity + quantity;
+            decimal q = _lines[mergeIndex].Quantity + quantity;
             if (q > MaxQuantity)
                 return OrderResult.Fail("That quantity is too large.");
 
-            _lines[option] = _lines[option] with { Quantity = q };
+            _lines[mergeIndex] = _lines[mergeIndex] with { Quantity = q };
         }
         else
         {

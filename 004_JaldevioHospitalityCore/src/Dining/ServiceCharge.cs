@@ -111,11 +111,11 @@ public static class Billing
         var seen = new HashSet<Guid>();
         // Each line ID is checked against the owing lines before duplicates are checked. A paid
         // line is therefore reported as "not owing" even if it also appears twice.
-        foreach (var g in groups.SelectMany(g => g))
+        foreach (var lineId in groups.SelectMany(g => g))
         {
-            if (!owing.Contains(g))
+            if (!owing.Contains(lineId))
                 return "One of the items is not owing on this order.";
-            if (!seen.Add(g))
+            if (!seen.Add(lineId))
                 return "An item is in two parts. Each item can be paid only once.";
         }
 
@@ -216,11 +216,11 @@ public static class BillSettlement
         // The cash the till keeps is what the guest paid in cash less the
         // change handed back (invariant 24); the staff money is split
         // between that cash and the digital payments.
-        var change = entries
+        var cashKeptMinor = entries
             .Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.AmountMinor) - status.ChangeMinor;
         // Staff money is divided between the cash the till kept and the digital payments. Mobile
         // money is the only digital method the check below compares against.
-        var (tipCash, tipMobile) = TipRules.Split(bill.StaffMoneyMinor, change);
+        var (tipCash, tipMobile) = TipRules.Split(bill.StaffMoneyMinor, cashKeptMinor);
         // A digital tip entered above the digital amount leaves nothing to
         // reconcile against — refuse rather than record a nonsense report.
         if (tipMobile > entries.Where(p => p.Method == PaymentMethod.MobileMoney)

@@ -98,9 +98,9 @@ public static class TicketRenderer
         foreach (var line in t.Lines)
         {
             // A seat of zero or less means no seat was given, and the seat suffix is left off.
-            var qty = Sales.MoneyText.Quantity(line.Quantity) + " x " + line.Name
+            var itemText = Sales.MoneyText.Quantity(line.Quantity) + " x " + line.Name
                       + (line.Seat > 0 ? $"  (seat {line.Seat})" : "");
-            foreach (var part in ReceiptRenderer.Wrap(qty, w / 2))
+            foreach (var part in ReceiptRenderer.Wrap(itemText, w / 2))
                 lines.Add(new ReceiptLine(part, LineAlign.Left, Bold: true, Large: true));
             // Notes are bold but normal size and indented with ">>", so they read as belonging to
             // the item above.

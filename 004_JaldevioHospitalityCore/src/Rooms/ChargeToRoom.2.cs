@@ -83,9 +83,9 @@ public sealed class RoomChargeDesk
 
             // The decision runs again in full each attempt, so a change made by another desk can
             // turn a retry into a refusal.
-            var (sale, refusal) = ChargeToRoom.Charge(order.Item, lineIds, folio.Item, booking.Item,
+            var (saleId, refusal) = ChargeToRoom.Charge(order.Item, lineIds, folio.Item, booking.Item,
                 approvedBy, day.Current, by.Id, by.Name, time.GetUtcNow(), version);
-            if (sale is null) return refusal;
+            if (saleId is null) return refusal;
 
             try
             {

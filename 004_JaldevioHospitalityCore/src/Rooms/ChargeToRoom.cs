@@ -69,7 +69,6 @@ public static class ChargeToRoom
         if (problem is not null) return (null, problem);
 
         var saleId = Guid.CreateVersion7();
-        var now = at;
 
         // The folio lines are built before the order is settled, but they are added only after the
         // settle succeeds.
@@ -83,7 +82,7 @@ public static class ChargeToRoom
             Source: l.Station == Dining.Station.Kitchen ? ChargeSource.Restaurant : ChargeSource.Bar,
             BusinessDate: businessDate, NightDate: null,
             Note: $"{order.Label} (order {order.Number})",
-            AddedBy: by, AddedByName: byName, At: now, CatalogueVersion: catalogueVersion,
+            AddedBy: by, AddedByName: byName, At: at, CatalogueVersion: catalogueVersion,
             DiscountApprovedBy: l.DiscountApprovedBy, DiscountReason: l.DiscountReason,
             SourceOrderId: order.OrderId)).ToList();
 

@@ -116,13 +116,13 @@ public sealed class FolioDesk
     public async Task<IReadOnlyList<CatalogueEntry>> SearchExtrasAsync(string text, CancellationToken ct = default)
     {
         IReadOnlyList<RoomType> types = await setup.RoomTypesAsync(true, ct);
-        HashSet<Guid> night = types.Select(t => t.NightItemId).ToHashSet();
+        HashSet<Guid> nightItemIds = types.Select(t => t.NightItemId).ToHashSet();
         // Asks for 40 plus one per night item, so that after the night items are removed up to 40
         // extras can still remain.
-        IReadOnlyList<CatalogueEntry> found = await catalogue.SearchAsync(text ?? "", 40 + night.Count, true, ct);
+        IReadOnlyList<CatalogueEntry> found = await catalogue.SearchAsync(text ?? "", 40 + nightItemIds.Count, true, ct);
         // Night items are left out so that a night only reaches the bill through PostNightAsync,
         // priced by room type and rate plan.
-        return found.Where(i => !night.Contains(i.ItemId)).Take(40).ToList();
+        return found.Where(i => !nightItemIds.Contains(i.ItemId)).Take(40).ToList();
     }
 
     /// <summary>A counter extra against an open folio — a mini bar, a laundry item,
@@ -130,10 +130,9 @@ public sealed class FolioDesk
     public async Task<string?> AddExtraAsync(Guid folioId, CatalogueEntry item,
         decimal quantity, string? note, Actor by, CancellationToken ct = default)
     {
-        SyncState st = await state.GetAsync(ct);
         // The catalogue version is recorded with the line so the price can be traced to the
         // catalogue it came from.
-        long version = st.CatalogueVersion;
+        long version = (await state.GetAsync(ct)).CatalogueVersion;
         DateOnly day = await DayAsync(ct);
         return await ChangeAsync(folioId, f => f.AddExtra(item, quantity, day,
             by.Id, by.Name, time.GetUtcNow(), version, note).Problem, ct);
@@ -152,8 +151,7 @@ public sealed class FolioDesk
         IReadOnlyList<CatalogueEntry> items = await catalogue.FindByIdsAsync(types.Select(t => t.NightItemId).ToList(), ct);
         (CatalogueEntry? item, NightRate? rate, string? problem) = new RateBook(types, plans, items).Price(detail.Booking, night);
         if (problem != null) return problem;
-        SyncState st = await state.GetAsync(ct);
-        long version = st.CatalogueVersion;
+        long version = (await state.GetAsync(ct)).CatalogueVersion;
         DateOnly day = await DayAsync(ct);
         // The item and rate are non-null here because Price returned no problem.
         return await ChangeAsync(folioId, f => f.PostNight(item!, rate!, night, day,
@@ -239,8 +237,7 @@ public sealed class FolioDesk
         // The booking is read again to take its current version for the combined save.
         Stored<Booking>? storedBooking = await bookings.GetAsync(detail.Booking.BookingId, ct);
         if (storedBooking == null) return new CheckOutOutcome(null, "That booking no longer exists.");
-        SyncState st = await state.GetAsync(ct);
-        long version = st.CatalogueVersion;
+        long version = (await state.GetAsync(ct)).CatalogueVersion;
         DateTimeOffset now = time.GetUtcNow();
         string? problem;
         // Builds the sale against the folio and deposits read in DetailAsync, under a fresh
@@ -285,8 +282,7 @@ public sealed class FolioDesk
         if (detail == null) return new CheckOutOutcome(null, "That folio no longer exists.");
         Stored<Booking>? storedBooking = await bookings.GetAsync(detail.Booking.BookingId, ct);
         if (storedBooking == null) return new CheckOutOutcome(null, "That booking no longer exists.");
-        SyncState st = await state.GetAsync(ct);
-        long version = st.CatalogueVersion;
+        long version = (await state.GetAsync(ct)).CatalogueVersion;
         DateTimeOffset now = time.GetUtcNow();
         string? problem;
         // Same flow as CheckOutAsync, except the sale is built as a write-off and completion

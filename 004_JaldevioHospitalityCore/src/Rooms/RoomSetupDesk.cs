@@ -261,7 +261,7 @@ public sealed class RoomSetupDesk
                       && string.Equals(p.Name.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase)))
             return "This room type already has a rate plan with that name.";
         await store.SaveRatePlanAsync(new RatePlan(
-            existing?.RatePlanId ?? Guid.NewGuid(), typeId, name.Trim(), rateMinor, from, to, daysMask & 127, existing?.IsActive ?? true), ct);
+            existing?.RatePlanId ?? Guid.NewGuid(), typeId, name.Trim(), rateMinor, from, to, daysMask & RateRules.AllDays, existing?.IsActive ?? true), ct);
         return null;
     }
 
