@@ -5,7 +5,7 @@ using Jaldevio.Hospitality.Core.Sales;
 
 namespace Jaldevio.Hospitality.Core.Dining;
 
-// ServiceChargePolicy is the building's answer to B5.05: whether the bill
+// ServiceChargePolicy is the building's answer to whether the bill
 // carries a service charge, and how much. It is administrative — the
 // manager sets it once and every till in the building applies the same
 // rate — so it belongs with the rest of the building's policies
@@ -16,7 +16,7 @@ namespace Jaldevio.Hospitality.Core.Dining;
 public sealed record ServiceChargePolicy(int Percent)
 {
     // 0 is the default: a till often serves takeaway, where no charge is
-    // owed (B5.08). 30 is a cap we chose ourselves; whether to allow higher
+    // owed. 30 is a cap we chose ourselves; whether to allow higher
     // belongs to whoever owns the building, so it is centralised here.
     public const int MaxPercent = 30;
 
@@ -26,9 +26,9 @@ public sealed record ServiceChargePolicy(int Percent)
     /// </summary>
     public bool Enabled => Percent > 0;
 
-    // The one place the allowed range is stated (B7.08): the settings
+    // The one place the allowed range is stated: the settings
     // panel's inline error, and the receiving till's confinement of a
-    // building charge (B10.09) both use this check, so the two cannot
+    // building charge both use this check, so the two cannot
     // drift apart.
     public string? Validate() =>
         Percent is < 0 or > MaxPercent

@@ -104,8 +104,8 @@ public static class BackupPolicy
             keep.Add(day.First().Name);
 
         // The ones an update needed, whenever they were taken
-        foreach ((string Name, BackupName Parsed) churn in backups.Where(x => x.Parsed.Why == BackupWhy.BeforeUpdate).Take(KeepBeforeUpdate))
-            keep.Add(churn.Name);
+        foreach ((string Name, BackupName Parsed) beforeUpdate in backups.Where(x => x.Parsed.Why == BackupWhy.BeforeUpdate).Take(KeepBeforeUpdate))
+            keep.Add(beforeUpdate.Name);
 
         // Returned newest first, in the same order NewestFirst gives, so the result is stable for
         // the same input and time.

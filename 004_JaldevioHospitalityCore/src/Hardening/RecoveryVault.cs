@@ -39,14 +39,14 @@ public static class RecoveryVault
         byte[] pub = key.ExportSubjectPublicKeyInfo();
         byte[] priv = key.ExportPkcs8PrivateKey();
         byte[] salt = RandomNumberGenerator.GetBytes(16);
-        byte[] pn = RandomNumberGenerator.GetBytes(12);
+        byte[] privNonce = RandomNumberGenerator.GetBytes(12);
         byte[] stretched = Stretch(normalized, salt, Rounds);
 
         var privCipher = new byte[priv.Length];
         var privTag = new byte[16];
         // The public key is in the associated data, so pairing this private key with a different
         // public key in the file fails to open.
-        using (var aes = new AesGcm(stretched, 16)) aes.Encrypt(pn, priv, privCipher, privTag, Aad(pub));
+        using (var aes = new AesGcm(stretched, 16)) aes.Encrypt(privNonce, priv, privCipher, privTag, Aad(pub));
         // Plain private key bytes and the derived key are wiped once sealed; only the ciphertext
         // leaves this method.
         CryptographicOperations.ZeroMemory(priv);
@@ -57,12 +57,12 @@ public static class RecoveryVault
             V = Version,
             Made = now.ToString("o"),
             Till = tillName,
-            Pub = B(pub),
-            Salt = B(salt),
+            Pub = Base64(pub),
+            Salt = Base64(salt),
             Rounds = Rounds,
-            PrivNonce = B(pn),
-            PrivCipher = B(privCipher),
-            PrivTag = B(privTag),
+            PrivNonce = Base64(privNonce),
+            PrivCipher = Base64(privCipher),
+            PrivTag = Base64(privTag),
             DbKey = Seal(pub, databaseKey),
             DeviceSecret = deviceSecret is null ? null : Seal(pub, deviceSecret)
         };
@@ -172,7 +172,7 @@ public static class RecoveryVault
         // under one key.
         using (var aes = new AesGcm(dek, 16)) aes.Encrypt(n, plainBytes, cipher, tag, Binding);
 
-        var sealed_ = new Sealed { K = B(key.Encrypt(dek, RSAEncryptionPadding.OaepSHA256)), N = B(n), C = B(cipher), T = B(tag) };
+        var sealed_ = new Sealed { K = Base64(key.Encrypt(dek, RSAEncryptionPadding.OaepSHA256)), N = Base64(n), C = Base64(cipher), T = Base64(tag) };
         CryptographicOperations.ZeroMemory(dek);
         CryptographicOperations.ZeroMemory(plainBytes);
         return sealed_;
@@ -197,7 +197,7 @@ public static class RecoveryVault
     /// </summary>
     private static byte[] Aad(byte[] pub) => Binding.Concat(pub).ToArray();
 
-    private static string B(byte[] bytes) => Convert.ToBase64String(bytes);
+    private static string Base64(byte[] bytes) => Convert.ToBase64String(bytes);
 
     private sealed class FileDto
     {

@@ -4,10 +4,10 @@ using System.Linq;
 
 namespace Jaldevio.Hospitality.Core.Hardening;
 
-// TillHealth decides what the till tells its staff about its own condition
-// (B7.07). It is the same idea as printer health: facts in, findings out,
+// TillHealth decides what the till tells its staff about its own condition.
+// It is the same idea as printer health: facts in, findings out,
 // the shell draws the panel. The numbers below are ours until pilots say
-// otherwise (BUILD_PLAN decision 23).
+// otherwise.
 //
 // A notice's level decides who acts: Warning notices are for anyone working
 // the till that day; Problem notices are where money is at risk —
@@ -50,23 +50,23 @@ public static class TillHealth
     public const long DiskWarnBytes = 1_000_000_000; // 1 GB
     public const long DiskProblemBytes = 200_000_000; // 200 MB
 
-    public static IReadOnlyList<HealthNotice> Check(HealthInputs i)
+    public static IReadOnlyList<HealthNotice> Check(HealthInputs inputs)
     {
         var notices = new List<HealthNotice>();
 
         // Most specific first so the one sentence that explains a quiet till
         // is not buried.
-        if (i.NewestRecordAt is { } newest && newest - i.Now > ClockTolerance)
+        if (inputs.NewestRecordAt is { } newest && newest - inputs.Now > ClockTolerance)
             notices.Add(new HealthNotice(NoticeLevel.Problem, "clock",
                 $"This computer's clock looks wrong: the last record on this till is " +
-                $"from {Local(newest)}, but the clock says {Local(i.Now)}. Set the date " +
+                $"from {Local(newest)}, but the clock says {Local(inputs.Now)}. Set the date " +
                 $"and time in Windows before you carry on selling."));
 
-        if (i.OpenShift is { } shift)
+        if (inputs.OpenShift is { } shift)
         {
             // This can be negative when the shift's OpenedAt is later than Now. Both comparisons
             // then fail and no shift notice is added.
-            var open = i.Now - shift.OpenedAt;
+            var open = inputs.Now - shift.OpenedAt;
             if (open >= ShiftProblem)
                 notices.Add(new HealthNotice(NoticeLevel.Problem, "shift_old",
                     $"This shift has been open since {Local(shift.OpenedAt)}. Close it and " +
@@ -79,7 +79,7 @@ public static class TillHealth
 
         // When free space is unknown (null), nothing is reported; an unknown value is never
         // treated as low.
-        if (i.FreeDiskBytes is { } free)
+        if (inputs.FreeDiskBytes is { } free)
         {
             if (free < DiskProblemBytes)
                 notices.Add(new HealthNotice(NoticeLevel.Problem, "disk_full",
@@ -91,27 +91,27 @@ public static class TillHealth
         }
 
         // A missing backup always gets a notice, unlike a missing sync time, which stays silent.
-        if (i.LastBackupAt is null)
+        if (inputs.LastBackupAt is null)
             notices.Add(new HealthNotice(NoticeLevel.Warning, "backup_none",
                 "The till's data has not been backed up yet. A backup is made automatically " +
                 "once a day while the till is open."));
-        else if (i.Now - i.LastBackupAt.Value >= BackupWarn)
+        else if (inputs.Now - inputs.LastBackupAt.Value >= BackupWarn)
             notices.Add(new HealthNotice(NoticeLevel.Warning, "backup_old",
-                $"The last backup of the till's data was on {Local(i.LastBackupAt.Value)}. " +
+                $"The last backup of the till's data was on {Local(inputs.LastBackupAt.Value)}. " +
                 $"Open Settings and press Back up now."));
 
-        // B8.04. Most owners have no recovery key, and the till says so where
+        // Most owners have no recovery key, and the till says so where
         // everyone on it can see, so it never arrives as a surprise on the
         // day the computer dies. Calm, not alarming: the remedy is on the
         // same line.
-        if (i.RecoveryKeySet == false)
+        if (inputs.RecoveryKeySet == false)
             notices.Add(new HealthNotice(NoticeLevel.Warning, "recovery_none",
                 "No recovery key has been made. If this computer breaks, shifts that have not " +
                 "reached Jaldevio Books cannot be recovered on another computer. A manager can " +
                 "make one in Settings."));
 
         // A null LastSyncAt adds no notice, so a till that has never synced says nothing here.
-        if (i.LastSyncAt is { } synced && i.Now - synced >= SyncWarn)
+        if (inputs.LastSyncAt is { } synced && inputs.Now - synced >= SyncWarn)
             notices.Add(new HealthNotice(NoticeLevel.Warning, "sync_old",
                 $"The till last refreshed from Jaldevio Books on {Local(synced)}. Check the " +
                 $"internet connection: prices and staff may be out of date."));

@@ -25,9 +25,7 @@ public static class BillRenderer
 
         // Clock and zone are injectable so the printed date can be fixed when testing; otherwise
         // system time in the local zone.
-        var now = clock ?? TimeProvider.System;
-        var tz = zone ?? TimeZoneInfo.Local;
-        var at = TimeZoneInfo.ConvertTime(now.GetUtcNow(), tz);
+        var at = TimeZoneInfo.ConvertTime((clock ?? TimeProvider.System).GetUtcNow(), zone ?? TimeZoneInfo.Local);
         Row("Order", order.Number.ToString());
         Row("Table", order.Label);
         if (order.Covers > 0) Row("Guests", order.Covers.ToString());
@@ -66,7 +64,7 @@ public static class BillRenderer
             Row($"VAT {Sales.TaxRules.StandardRate * 100m:0.##}% included", MoneyText.Format(goods.VatMinor));
         // TOTAL is built to half the columns because the large flag doubles its width when
         // printed.
-        b.Add(new ReceiptLine(ReceiptRenderer.TwoColumns("TOTAL", "UGX " + MoneyText.Format(bill.PayableMinor), w / 2),
+        b.Add(new ReceiptLine(ReceiptRenderer.TwoColumns("TOTAL", ReceiptRenderer.Currency + " " + MoneyText.Format(bill.PayableMinor), w / 2),
             Bold: true, Large: true));
         b.Add(ReceiptLine.Blank);
         // Footer lines are split on newlines, trimmed, and blank ones dropped. A null footer

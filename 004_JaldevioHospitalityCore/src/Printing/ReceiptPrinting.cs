@@ -26,16 +26,16 @@ public sealed class ReceiptPrinting
     /// The "printer" and "receipt" keys used here must match the ones the save methods write under.
     /// </summary>
     public async Task<PrinterProfile> GetProfileAsync(CancellationToken ct = default)
-        => PrinterProfile.FromJson(await _settings.GetAsync("printer", ct));
+        => PrinterProfile.FromJson(await _settings.GetAsync(SettingKeys.Printer, ct));
 
     public async Task<ReceiptSettings> GetReceiptSettingsAsync(CancellationToken ct = default)
-        => ReceiptSettings.FromJson(await _settings.GetAsync("receipt", ct));
+        => ReceiptSettings.FromJson(await _settings.GetAsync(SettingKeys.Receipt, ct));
 
     public Task SaveProfileAsync(PrinterProfile p, CancellationToken ct = default)
-        => _settings.SetAsync("printer", PrinterProfile.ToJson(p), ct);
+        => _settings.SetAsync(SettingKeys.Printer, PrinterProfile.ToJson(p), ct);
 
     public Task SaveReceiptSettingsAsync(ReceiptSettings s, CancellationToken ct = default)
-        => _settings.SetAsync("receipt", ReceiptSettings.ToJson(s), ct);
+        => _settings.SetAsync(SettingKeys.Receipt, ReceiptSettings.ToJson(s), ct);
 
     /// <summary>What the receipt layout looks like - for the preview pane and tests.</summary>
     public async Task<IReadOnlyList<ReceiptLine>> LayoutAsync(

@@ -77,9 +77,8 @@ public static class ReceiptRenderer
         if (sale.IsVoided) Wrapped("*** VOIDED ***", bold: true, large: true);
         if (reprint) Wrapped("*** COPY ***", bold: true);
 
-        var tz = zone ?? TimeZoneInfo.Local;
         // A time zone can be passed in so tests get the same date text on any machine.
-        var at = TimeZoneInfo.ConvertTime(sale.At, tz);
+        var at = TimeZoneInfo.ConvertTime(sale.At, zone ?? TimeZoneInfo.Local);
         Pair("Receipt", sale.ReceiptNo);
         Pair("Date", at.ToString("dd MMM yyyy HH:mm"));
         Pair("Served by", sale.CashierName);

@@ -56,7 +56,7 @@ public static class ReturnRenderer
         Dash();
         // Large text prints double width, so this row is laid out for half the columns; on a
         // 48-column printer it fits into 24.
-        lines.Add(new ReceiptLine(ReceiptRenderer.TwoColumns("REFUND", "UGX " + MoneyText.Format(r.TotalMinor), width / 2),
+        lines.Add(new ReceiptLine(ReceiptRenderer.TwoColumns("REFUND", ReceiptRenderer.Currency + " " + MoneyText.Format(r.TotalMinor), width / 2),
                                   LineAlign.Left, Bold: true, Large: true));
         Dash();
         LeftRight(r.RefundMethod == PaymentMethod.Cash ? "Refunded in cash" : $"Refunded by {r.Provider} Money", MoneyText.Format(r.TotalMinor));

@@ -51,7 +51,7 @@ public sealed class TicketPrinting(ISettingsStore settings, IPrintTransportFacto
         // Only an own printer of kind None falls back to the shared "printer" setting; any other
         // kind is used even if the shared one is also set.
         return own.Kind != PrinterKind.None ? own
-            : PrinterProfile.FromJson(await settings.GetAsync("printer", ct));
+            : PrinterProfile.FromJson(await settings.GetAsync(SettingKeys.Printer, ct));
     }
 
     /// <summary>

@@ -117,8 +117,8 @@ public static class ReturnRules
 
             string reference = (d.Reference ?? "").Trim();
             // Length is judged after trimming, so padding cannot satisfy the minimum.
-            if (reference.Length < 4) return "Type the transaction ID of the mobile money refund.";
-            if (reference.Length > 40) return "That transaction ID is too long.";
+            if (reference.Length < MobileProviders.MinReference) return "Type the transaction ID of the mobile money refund.";
+            if (reference.Length > MobileProviders.MaxReference) return "That transaction ID is too long.";
 
             // The whole return total counts against the wallet limit, not just this line.
             if (d.TotalMinor > MobileRefundable(sale, earlier))

@@ -141,13 +141,13 @@ public static class RoomRenderers
             Pair("  includes VAT", MoneyText.Format(q.Totals.VatMinor));
         }
 
-        Pair("Total", "UGX " + MoneyText.Format(q.TotalMinor), true);
+        Pair("Total", ReceiptRenderer.Currency + " " + MoneyText.Format(q.TotalMinor), true);
         if (q.DepositAppliedMinor > 0)
         {
             Pair("Deposit paid", "-" + MoneyText.Format(q.DepositAppliedMinor));
         }
 
-        Pair("Due", "UGX " + MoneyText.Format(q.DueMinor), true);
+        Pair("Due", ReceiptRenderer.Currency + " " + MoneyText.Format(q.DueMinor), true);
         return o;
 
         void Pair(string l, string r, bool bold = false) =>

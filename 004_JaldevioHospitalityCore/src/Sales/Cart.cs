@@ -92,7 +92,7 @@ public sealed class Cart
         var i = _lines.FindIndex(l => l.LineId == lineId);
         if (i < 0) return CartResult.Fail("That line is no longer in the sale.");
 
-        if (percent is < 0 or > 100m)
+        if (percent is < 0 or > DiscountPolicy.MaxPercent)
             return CartResult.Fail("A discount is between 0% and 100%.");
 
         // The policy check below sees the rounded percent, so 5.004 becomes 5.00 and is judged as
@@ -100,7 +100,7 @@ public sealed class Cart
         percent = decimal.Round(percent, 2);
 
         if (DiscountPolicy.NeedsApproval(percent) && approvedBy is null)
-            return CartResult.Fail($"A discount above {5m:0.##}% needs a supervisor or manager.");
+            return CartResult.Fail($"A discount above {DiscountPolicy.CashierLimitPercent:0.##}% needs a supervisor or manager.");
 
         _lines[i] = _lines[i] with
         {

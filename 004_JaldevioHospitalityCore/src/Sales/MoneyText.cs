@@ -23,7 +23,7 @@ public static class MoneyText
         // parse fail and null is returned.
         if (!decimal.TryParse(normal, NumberStyles.AllowDecimalPoint, Invariant, out var d)) return null;
         // Amounts with more than two decimals are refused rather than rounded.
-        if (d <= 0 || decimal.Round(d, 2) != d || d > 999_999_999_999L) return null;
+        if (d <= 0 || decimal.Round(d, MinorUnits.Scale) != d || d > 999_999_999_999L) return null;
         return MinorUnits.ToMinor(d);
     }
 

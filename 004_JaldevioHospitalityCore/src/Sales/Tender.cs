@@ -77,11 +77,11 @@ public static class Tender
                 return "Choose MTN, Airtel or Other.";
             }
             var reference = (next.Reference ?? "").Trim();
-            if (reference.Length < 4)
+            if (reference.Length < MobileProviders.MinReference)
             {
                 return "Type the transaction ID from the mobile money message.";
             }
-            if (reference.Length > 40)
+            if (reference.Length > MobileProviders.MaxReference)
             {
                 return "That transaction ID is too long.";
             }
@@ -145,7 +145,7 @@ public static class Tender
         PaymentMethod.Deposit => p with
         {
             Provider = null,
-            Reference = string.IsNullOrWhiteSpace(p.Reference) ? null : p.Reference.Trim()!
+            Reference = string.IsNullOrWhiteSpace(p.Reference) ? null : p.Reference.Trim()
         },
         _ => p with { Provider = null, Reference = null }
     };

@@ -148,10 +148,10 @@ public static class CloseBuilder
     {
         // No credits are passed, so the cap here weighs sold lines alone. The result can merge
         // differently from Build's sold lines for the same shift.
-        return Lines(sales, Array.Empty<ReturnRecord>()).Lines;
+        return Lines(sales, Array.Empty<ReturnRecord>()).Sold;
     }
 
-    private static (List<PosCloseLineDto> Lines, List<PosCloseLineDto> Credited) Lines(
+    private static (List<PosCloseLineDto> Sold, List<PosCloseLineDto> Credited) Lines(
         IReadOnlyList<SaleRecord> sales, IReadOnlyList<ReturnRecord> returns)
     {
         // ONE decision about merging, taken over both sides together: if the
@@ -166,7 +166,7 @@ public static class CloseBuilder
         // The cap is checked against the line count each side would have if only whole quantities
         // merged. Crossing it on the combined total merges both sides. For example, 1500 sold plus
         // 600 credited is 2100, so both merge.
-        bool mergeAll = Separate(sold) + Separate(credited) > MaxLines;
+        bool mergeAll = LineCountMergingWholeOnly(sold) + LineCountMergingWholeOnly(credited) > MaxLines;
         return (Merge(sold, mergeAll), Merge(credited, mergeAll));
     }
 
@@ -175,7 +175,7 @@ public static class CloseBuilder
         // Lines with whole quantities merge by one key; a fractional quantity
         // goes one-for-one as written. When the cap forces it, every line
         // merges by that key.
-        var split = mergeAll ? all : all.Where(x => x.Quantity == decimal.Truncate(x.Quantity)).ToList();
+        var merging = mergeAll ? all : all.Where(x => x.Quantity == decimal.Truncate(x.Quantity)).ToList();
         // When every line merges, nothing is left to go one-for-one.
         var single = mergeAll
             ? new List<Fact>()
@@ -184,7 +184,7 @@ public static class CloseBuilder
         // Groups are ordered by item, price and version so repeated builds list the lines in the
         // same order.
         foreach (IGrouping<(Guid ItemId, long UnitPriceMinor, TaxClassification TaxClass, long Version), Fact>
-            group in split.GroupBy(x =>
+            group in merging.GroupBy(x =>
                 (x.ItemId, x.UnitPriceMinor, x.TaxClass, x.Version))
                 .OrderBy(g => g.Key.ItemId).ThenBy(g => g.Key.UnitPriceMinor)
                 .ThenBy(g => g.Key.Version))
@@ -210,7 +210,7 @@ public static class CloseBuilder
     }
 
     /// <summary>The number of lines a close carries when only whole quantities merge.</summary>
-    private static int Separate(List<Fact> all)
+    private static int LineCountMergingWholeOnly(List<Fact> all)
     {
         // This must count the same way Merge builds lines when not merging everything: one per
         // distinct key among whole quantities, plus one per fractional line.

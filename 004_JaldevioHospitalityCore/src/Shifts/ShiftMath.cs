@@ -28,13 +28,13 @@ public static class ShiftMath
             // Mobile tips are taken out of mobile payments first, in payment order, so provider
             // totals hold sale money only. Example: tip 500 over payments of 300 and 1000 gives 0
             // and 800 to the providers.
-            var mobileAmount = s.TipMobileMinor; // tip attributed first
+            var mobileTipLeft = s.TipMobileMinor; // tip attributed first
             foreach (var p in s.Payments.Where(p => p.Method == PaymentMethod.MobileMoney))
             {
                 // Split the payment's mobile portion across the tip and the provider pool.
-                var portion = Math.Min(mobileAmount, p.AmountMinor);
-                mobileAmount -= portion;
-                var provPortion = p.AmountMinor - portion;
+                var tipPortion = Math.Min(mobileTipLeft, p.AmountMinor);
+                mobileTipLeft -= tipPortion;
+                var provPortion = p.AmountMinor - tipPortion;
                 // Providers are matched by name ignoring case; any other or null provider falls
                 // into the other pool.
                 if (string.Equals(p.Provider, "MTN", StringComparison.OrdinalIgnoreCase)) mobileMtn += provPortion;

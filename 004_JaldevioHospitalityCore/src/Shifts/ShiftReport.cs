@@ -151,9 +151,9 @@ public static class ShiftReport
 
         void Centre(string t, bool bold = false)
         {
-            foreach (var w2 in ReceiptRenderer.Wrap(t, w))
+            foreach (var part in ReceiptRenderer.Wrap(t, w))
             {
-                o.Add(new ReceiptLine(w2, LineAlign.Center, bold));
+                o.Add(new ReceiptLine(part, LineAlign.Center, bold));
             }
         }
 
