@@ -58,8 +58,7 @@ public static class DatabaseKey
 
         // GetFullPath first so a bare file name still yields a directory; GetDirectoryName returns
         // null only for a root path, which a key file path is not.
-        var directory = Path.GetDirectoryName(Path.GetFullPath(keyFilePath))!;
-        Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(keyFilePath))!);
 
         // 32 random bytes give 64 lowercase hex characters, e.g. "3fa0…" of length 64; that
         // string, not the raw bytes, is the database key returned and stored.
@@ -89,8 +88,7 @@ public static class DatabaseKey
     /// </summary>
     public static void Install(string keyFilePath, ISecretProtector protector, string key)
     {
-        var directory = Path.GetDirectoryName(Path.GetFullPath(keyFilePath))!;
-        Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(keyFilePath))!);
 
         // Same temp-then-move as GetOrCreate, and it replaces any existing key file; installing
         // over a key that still opens a database strands that database.

@@ -74,7 +74,7 @@ public sealed class DatabaseMaintenance
             using var command = connection.CreateCommand();
 
             // quick_check and not integrity_check, because this runs on the way
-            // to the first query and integrity_check on a full BillLine table
+            // to the first query and integrity_check on a full SaleLine table
             // takes a while. It still decrypts every page it looks at, which is
             // most of what makes a damaged file unreadable. ADR-0012.
             command.CommandText = "PRAGMA quick_check;";
@@ -148,8 +148,8 @@ public sealed class DatabaseMaintenance
     /// Write a copy of the database into the backups folder.
     ///
     /// The copy goes through SQLite's backup API, so it is taken while the till
-    /// is running and is internally consistent even with LiveWriter's lines
-    /// arriving between pages. Copying the file with File.Copy would not be.
+    /// is running and is internally consistent even with sales being written
+    /// between pages. Copying the file with File.Copy would not be.
     ///
     /// The copy is checked before it is kept. A backup that does not open
     /// because the disk was half full at the time is the sort of file nobody

@@ -27,7 +27,7 @@ public sealed class TicketRow
     /// <summary>
     /// New tickets start at status 1, matching the value ToRow sets.
     /// </summary>
-    public int Status { get; set; } = 1;
+    public int Status { get; set; } = (int)Core.TicketStatus.New;
     public string LinesJson { get; set; } = "[]";
     public DateTimeOffset? PrintedAt { get; set; } public DateTimeOffset? ReadyAt { get; set; }
 }
@@ -52,7 +52,7 @@ public sealed class RatePlanRow
     /// <summary>
     /// Seven bits set by default, one per weekday, so a new plan applies on every day.
     /// </summary>
-    public DateOnly? FromDate { get; set; } public DateOnly? ToDate { get; set; } public int DaysMask { get; set; } = 0b1111111; public bool IsActive { get; set; } = true;
+    public DateOnly? FromDate { get; set; } public DateOnly? ToDate { get; set; } public int DaysMask { get; set; } = Core.Rooms.RateRules.AllDays; public bool IsActive { get; set; } = true;
 }
 public sealed class BookingRow
 {

@@ -98,7 +98,7 @@ internal static class Map
     {
         TicketId = t.TicketId, OrderId = t.OrderId, OrderNumber = t.OrderNumber, Label = t.Label,
         WaiterName = t.WaiterName, Station = (int)t.Station, Course = t.Course, Kind = (int)t.Kind,
-        At = t.At, LinesJson = Write(t.Lines), Status = 1
+        At = t.At, LinesJson = Write(t.Lines), Status = (int)TicketStatus.New
     };
 
     /// <summary>

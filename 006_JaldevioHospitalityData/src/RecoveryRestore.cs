@@ -49,7 +49,7 @@ public static class RecoveryRestore
         // backups, under this fixed name.
         var filePath = Path.Combine(backupFolder, RecoveryVault.FileName);
         if (!File.Exists(filePath))
-            return new(false, "The recovery file (recovery-key.kazirecovery) is not in that folder. It sits next to the backups; choose the folder that has both.", null);
+            return new(false, $"The recovery file ({RecoveryVault.FileName}) is not in that folder. It sits next to the backups; choose the folder that has both.", null);
 
         RecoveryContents contents;
         // The recovery file yields the database key; every backup below is tried with it, so a

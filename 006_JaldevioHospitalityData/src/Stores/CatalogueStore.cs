@@ -13,7 +13,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
 {
     /// <summary>Ids bound per IN clause or ExecuteDelete, kept well under SQLite's
     /// bind-parameter limit.</summary>
-    private const int Chunk = 500;
+    private const int ChunkSize = 500;
 
     public async Task<CatalogueApplyResult> ApplyAsync(CatalogueChangesResponse response, CancellationToken ct)
     {
@@ -36,7 +36,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
             // or tracked.
             var local = await db.Items.AsNoTracking().Select(x => x.ItemId).ToListAsync(ct);
             var removeIds = local.Where(id => !keep.Contains(id)).ToList();
-            foreach (var chunk in removeIds.Chunk(Chunk))
+            foreach (var chunk in removeIds.Chunk(ChunkSize))
             {
                 var batch = chunk.ToList();
                 // ExecuteDeleteAsync runs straight against the database inside the open
@@ -51,7 +51,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
         // Rows added during the loop go into this map too, so a second change for the same new id
         // updates that row instead of adding a duplicate.
         var rows = new Dictionary<Guid, ItemRow>();
-        foreach (var idBatch in ids.Chunk(Chunk))
+        foreach (var idBatch in ids.Chunk(ChunkSize))
         {
             var batch = idBatch.ToList();
             foreach (var row in await db.Items.Include(x => x.Barcodes).Where(x => batch.Contains(x.ItemId)).ToListAsync(ct))
@@ -251,7 +251,7 @@ public sealed class CatalogueStore(IDbContextFactory<HospitalityDbContext> facto
     {
         // The InAdvice test runs in memory after ToListAsync because it is a C# method, not part
         // of the SQL query.
-        var pending = (await db.Outbox.AsNoTracking().Where(o => o.Kind == "pos-close")
+        var pending = (await db.Outbox.AsNoTracking().Where(o => o.Kind == OutboxKinds.PosClose)
             .Select(o => new { o.Key, o.Status, o.UpdatedAt }).ToListAsync(ct))
             .Where(c => !StockRules.InAdvice(c.Status == (int)OutboxStatus.Sent, c.UpdatedAt, adviceAt))
             .Select(c => c.Key).ToList();

@@ -19,8 +19,8 @@ public sealed class ReturnStore(IDbContextFactory<HospitalityDbContext> factory,
 
         // The shift must still be open; returns against a closed shift are refused before any
         // other work.
-        var shift = await db.Shifts.AnyAsync(x => x.ShiftId == draft.ShiftId && x.OpenFlag == 1, ct);
-        if (!shift) throw new InvalidOperationException("That shift is closed. Open a new shift to make a return.");
+        if (!await db.Shifts.AnyAsync(x => x.ShiftId == draft.ShiftId && x.OpenFlag == 1, ct))
+            throw new InvalidOperationException("That shift is closed. Open a new shift to make a return.");
 
         var sale = await db.Sales.AsNoTracking().Include(s => s.Lines).Include(s => s.Payments)
             .FirstOrDefaultAsync(s => s.SaleId == draft.SaleId, ct)

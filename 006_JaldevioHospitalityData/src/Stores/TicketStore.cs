@@ -14,11 +14,11 @@ public sealed class TicketStore : ITicketStore
         await using var db = await factory.CreateDbContextAsync(ct);
         // a ticket still belongs on a screen only while the kitchen is not finished with it: New or
         // Ready (1 New → 2 Ready), with Done the way out.
-        int? st = station.HasValue ? (int?)station : default;   // explicit widening to EF's translatable type
-        const int settled = (int)OrderStatus.Settled, written = (int)OrderStatus.WrittenOff, cancelled = (int)OrderStatus.Cancelled;
+        int? st = (int?)station;   // the station as the int EF compares with
+        const int settled = (int)OrderStatus.Settled, writtenOff = (int)OrderStatus.WrittenOff, cancelled = (int)OrderStatus.Cancelled;
         const int kindNew = (int)TicketKind.New;
-        var over = db.Orders.Where(o => o.Status == settled || o.Status == written || o.Status == cancelled).Select(o => new { o.OrderId, o.Status });
-        // Drops tickets whose order is settled, written or cancelled. A cancelled order hides only
+        var over = db.Orders.Where(o => o.Status == settled || o.Status == writtenOff || o.Status == cancelled).Select(o => new { o.OrderId, o.Status });
+        // Drops tickets whose order is settled, written off or cancelled. A cancelled order hides only
         // its New tickets, so other kinds stay listed. The status filter keeps just New and Ready.
         var rows = await db.Tickets.AsNoTracking()
             .Where(t => (t.Status == (int)TicketStatus.New || t.Status == (int)TicketStatus.Ready)
