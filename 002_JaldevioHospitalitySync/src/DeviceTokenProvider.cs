@@ -20,7 +20,7 @@ public sealed class DeviceTokenProvider : IDeviceTokenProvider
 
 	private string? _token;
 	private DateTimeOffset? _expires;
-	private string? _rejected;
+	private string? _rejectionMessage;
 
 	public DeviceTokenProvider(IDeviceStore devices, IBooksApi api, TimeProvider clock)
 	{
@@ -34,7 +34,7 @@ public sealed class DeviceTokenProvider : IDeviceTokenProvider
 	{
 		_token = null;
 		_expires = null;
-		_rejected = null;
+		_rejectionMessage = null;
 	}
 
 	public async Task<TokenLease> GetAsync(CancellationToken ct)
@@ -49,11 +49,11 @@ public sealed class DeviceTokenProvider : IDeviceTokenProvider
 
 			// The refusal sticks until Invalidate clears it; the device check runs first so an
 			// unpaired till still gets the pairing message.
-			if (_rejected is not null)
+			if (_rejectionMessage is not null)
 			{
 				// Jaldevio already refused this secret once. Asking again only hammers the book-keeping
 				// with the same bad request until someone pairs the till.
-				throw new DeviceRejectedException(_rejected);
+				throw new DeviceRejectedException(_rejectionMessage);
 			}
 
 			if (_token is null || TokenRules.NeedsRefresh(_expires, _clock.GetUtcNow()))
@@ -74,7 +74,7 @@ public sealed class DeviceTokenProvider : IDeviceTokenProvider
 				{
 					// The server's message is kept so later calls repeat the same words without
 					// another request.
-					_rejected = ex.Message;
+					_rejectionMessage = ex.Message;
 					// Any other failure leaves the old token and expiry in place and lets the
 					// exception through.
 					_token = null;

@@ -37,8 +37,7 @@ public sealed class PairingService(
 
         if (!Uri.TryCreate(trimmed, UriKind.Absolute, out var uri)) { return null; }
 
-        var local = uri.IsLoopback;
-        if (uri.Scheme != Uri.UriSchemeHttps && !(local && uri.Scheme == Uri.UriSchemeHttp)) { return null; }
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.IsLoopback && uri.Scheme == Uri.UriSchemeHttp)) { return null; }
 
         // A pairing address names where the API lives, not a page within it.
         if (!string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment)) { return null; }
@@ -92,7 +91,7 @@ public sealed class PairingService(
                 name,
                 "windows",
                 hardwareId,
-                "hospitality"), ct);
+                Core.Shifts.CloseBuilder.AppCode), ct);
 
             // The secret from pairing is exchanged at once for tenant, till and outlet details; if
             // this call fails nothing has been saved and the pairing result is a failure even

@@ -91,7 +91,6 @@ public sealed class TillSyncService(
     {
         try {
             var lease = await tokens.GetAsync(ct);
-            var changes = 0;
 
             // 1. Roster. It has to land before the first catalogue pull too:
             // a till can be switched on for the very first time while the shop
@@ -104,10 +103,9 @@ public sealed class TillSyncService(
             await Mark(s => s with { RosterSyncedAt = clock.GetUtcNow() }, ct);
 
             // 2. Products.
-            var (applied, problem) = await SyncCatalogueAsync(lease, ct);
+            var (changes, problem) = await SyncCatalogueAsync(lease, ct);
             // A catalogue problem doesn't stop the pass; stock advice is still fetched and the
             // problem reported at the end.
-            changes = applied;
 
             // 3. Stock advice: a coffee running out wants saying before the
             // lunch rush, not after it.

@@ -93,11 +93,11 @@ public sealed class HubChannel : IDisposable
             // Unix seconds; the hub can only accept this if the till's and the hub's clocks
             // roughly agree.
             var timestamp = _time.GetUtcNow().ToUnixTimeSeconds();
-            request.Headers.Add("X-Jaldevio-Station", _link.StationId.ToString());
-            request.Headers.Add("X-Jaldevio-Time", timestamp.ToString());
+            request.Headers.Add(HubSigning.StationHeader, _link.StationId.ToString());
+            request.Headers.Add(HubSigning.TimeHeader, timestamp.ToString());
             // The signature covers the station, time, verb, path and the exact body bytes, so none
             // of them can change after signing without the check failing.
-            request.Headers.Add("X-Jaldevio-Sig",
+            request.Headers.Add(HubSigning.SignatureHeader,
                 HubSigning.Sign(_link.Secret, _link.StationId, timestamp, "POST", path, body));
         }
         return await ExchangeAsync(_http, request, ct);

@@ -18,7 +18,7 @@ public class HubProxy : DispatchProxy
     [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage("Trimming", "IL2080",
         Justification = nameof(HubProxies.Create),
         Scope = "member")]
-    static readonly MethodInfo Generic = typeof(HubChannel).GetMethods()
+    static readonly MethodInfo GenericCallAsync = typeof(HubChannel).GetMethods()
         .Single(m => m.Name == nameof(HubChannel.CallAsync) && m.IsGenericMethodDefinition);
 
     HubChannel? _channel;
@@ -42,15 +42,15 @@ public class HubProxy : DispatchProxy
         // and the remaining values keep their order for the hub.
         var rest = args ?? [];
         CancellationToken ct = rest.OfType<CancellationToken>().FirstOrDefault();
-        var real = rest.Where(a => a is not CancellationToken).ToArray();
+        var hubArgs = rest.Where(a => a is not CancellationToken).ToArray();
         // Only Task and Task<T> are handled; any other return type fails when its type arguments
         // are read.
         if (method.ReturnType == typeof(Task))
-            return _channel!.CallAsync(_service, method.Name, real, ct);
+            return _channel!.CallAsync(_service, method.Name, hubArgs, ct);
         // The generic CallAsync is made for T from Task<T>, and its Task<T?> is returned
         // unchanged, so the caller awaits the hub's answer.
-        return Generic.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0])
-            .Invoke(_channel, [_service, method.Name, real, ct]);
+        return GenericCallAsync.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0])
+            .Invoke(_channel, [_service, method.Name, hubArgs, ct]);
     }
 }
 

@@ -239,7 +239,7 @@ public sealed class HubServer : IAsyncDisposable
         }
         var h = ctx.Request.Headers;
         // All three headers must be present and parse before any registry lookup is made.
-        if (!Guid.TryParse(h["X-Jaldevio-Station"], out var stationId) || !long.TryParse(h["X-Jaldevio-Time"], out var seconds) || string.IsNullOrEmpty(h["X-Jaldevio-Sig"]))
+        if (!Guid.TryParse(h[HubSigning.StationHeader], out var stationId) || !long.TryParse(h[HubSigning.TimeHeader], out var seconds) || string.IsNullOrEmpty(h[HubSigning.SignatureHeader]))
         {
             await Reply(ctx, StatusCodes.Status401Unauthorized, Error("unauthorized", "This request is not signed."));
             return;
@@ -257,7 +257,7 @@ public sealed class HubServer : IAsyncDisposable
         // reply does not reveal which check failed.
         var known = await FindAsync(stationId, now, ctx.RequestAborted);
         if (known is null || known.Station.Revoked
-            || !HubSigning.Verify(known.Secret, stationId, seconds, ctx.Request.Method, ctx.Request.Path.Value ?? "", body, h["X-Jaldevio-Sig"]!))
+            || !HubSigning.Verify(known.Secret, stationId, seconds, ctx.Request.Method, ctx.Request.Path.Value ?? "", body, h[HubSigning.SignatureHeader]!))
         {
             await Reply(ctx, StatusCodes.Status401Unauthorized,
                 Error("unauthorized", "This station is not paired with the hub, or its pairing was removed. Pair it again."));
@@ -306,13 +306,13 @@ public sealed class HubServer : IAsyncDisposable
         {
             var parameters = info.GetParameters();
             // CancellationToken is passed in, not sent: it is the hub's to own.
-            var client = parameters.Where(p => p.ParameterType != typeof(CancellationToken)).ToArray();
+            var sentParameters = parameters.Where(p => p.ParameterType != typeof(CancellationToken)).ToArray();
             using var doc = JsonDocument.Parse(body);
             // The expected count leaves out CancellationToken parameters. A method (int,
             // CancellationToken) takes a one-element array.
-            if (doc.RootElement.ValueKind != JsonValueKind.Array || doc.RootElement.GetArrayLength() != client.Length)
+            if (doc.RootElement.ValueKind != JsonValueKind.Array || doc.RootElement.GetArrayLength() != sentParameters.Length)
             {
-                await Reply(ctx, StatusCodes.Status422UnprocessableEntity, Error("invalid", $"{service}/{method} takes {client.Length} argument(s)."));
+                await Reply(ctx, StatusCodes.Status422UnprocessableEntity, Error("invalid", $"{service}/{method} takes {sentParameters.Length} argument(s)."));
                 return;
             }
             args = new object?[parameters.Length];

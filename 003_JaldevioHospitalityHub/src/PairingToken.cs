@@ -35,7 +35,7 @@ public sealed record PairingToken(string Host, int Port, string Thumbprint, stri
             var raw = Encoding.UTF8.GetString(Convert.FromBase64String(b64));
             var parts = raw.Split('|');
             // A host containing '|' splits into more than four parts and the token is refused.
-            if (parts.Length != 4 || !int.TryParse(parts[1], out var port) || port is < 1 or > 65535) return null;
+            if (parts.Length != 4 || !int.TryParse(parts[1], out var port) || port is < 1 or > ModeSettings.MaxPort) return null;
             // Thumbprint must be 64 characters, the hex length of a SHA-256 hash; it is
             // upper-cased to match Thumbprint's output.
             if (parts[0].Length == 0 || parts[2].Length != 64 || parts[3].Length == 0) return null;
