@@ -13,41 +13,41 @@ public sealed record GuestRow(Guid BookingId, string Title, string RoomText,
     /// <summary>
     /// Invariant culture keeps day and month names in English whatever the desk's locale.
     /// </summary>
-    static string D(DateOnly d) => d.ToString("ddd d MMM", Inv);
+    static string ShortDate(DateOnly d) => d.ToString("ddd d MMM", Inv);
 
     public static GuestRow From(Booking b, DeskBoard board, string tab)
     {
-        string? no = b.RoomId is Guid id
+        string? roomNumber = b.RoomId is Guid id
             ? board.Rooms.FirstOrDefault(r => r.Room.RoomId == id)?.Room.Number : null;
-        string type = board.Types.FirstOrDefault(
+        string typeName = board.Types.FirstOrDefault(
             t => t.RoomTypeId == b.RoomTypeId)?.Name ?? "";
         string party = b.Adults + (b.Adults == 1 ? " adult" : " adults")
             + (b.Children > 0 ? $", {b.Children} {(b.Children == 1 ? "child" : "children")}" : "");
-        RoomType? ty = board.Types.FirstOrDefault(t => t.RoomTypeId == b.RoomTypeId);
+        RoomType? roomType = board.Types.FirstOrDefault(t => t.RoomTypeId == b.RoomTypeId);
         // Short-stay types show their own stay text instead of a night count, since nights would
         // read 0 for same-day stays.
-        string length = ty is { IsShortStay: true } ? ty.StayText
+        string length = roomType is { IsShortStay: true } ? roomType.StayText
             : b.Nights + (b.Nights == 1 ? " night" : " nights");
         string flag = "";
         // Only one warning shows; an overdue arrival or departure outranks the overbooking note,
         // so an overbooked late guest reads "Was due".
         if (tab == "arrivals" && b.Arrival < board.Day)
-            flag = "Was due " + D(b.Arrival);
+            flag = "Was due " + ShortDate(b.Arrival);
         else if ((tab == "inhouse" || tab == "departures") && b.Departure < board.Day)
-            flag = "Should have left " + D(b.Departure);
+            flag = "Should have left " + ShortDate(b.Departure);
         else if (b.Overbooked)
             flag = "Overbooked: no room was free when this was taken";
-        string meta = ty is { IsShortStay: true }
-            ? $"{D(b.Arrival)}  ·  {length}  ·  {party}"
-            : $"{D(b.Arrival)} to {D(b.Departure)}  ·  {length}  ·  {party}";
+        string meta = roomType is { IsShortStay: true }
+            ? $"{ShortDate(b.Arrival)}  ·  {length}  ·  {party}"
+            : $"{ShortDate(b.Arrival)} to {ShortDate(b.Departure)}  ·  {length}  ·  {party}";
         // Blank phone is dropped so no dangling separator appears, e.g. "Booking #412" alone
         // rather than "Booking #412  ·  ".
         string contact = string.Join("  ·  ",
             new[] { $"Booking #{b.Number}", b.Phone }.Where(s => !string.IsNullOrWhiteSpace(s)));
         bool pending = b.Status == BookingStatus.Reserved;
         return new GuestRow(b.BookingId, b.GuestName ?? "",
-            no is null ? (type.Length > 0 ? type + ", no room yet" : "No room yet")
-                : "Room " + no + (type.Length > 0 ? "  ·  " + type : ""),
+            roomNumber is null ? (typeName.Length > 0 ? typeName + ", no room yet" : "No room yet")
+                : "Room " + roomNumber + (typeName.Length > 0 ? "  ·  " + typeName : ""),
             meta, contact, flag, flag.Length > 0,
             CanCheckIn: pending && b.Arrival <= board.Day,
             CanCancel: pending,

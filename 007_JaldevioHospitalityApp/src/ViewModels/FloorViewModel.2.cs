@@ -187,9 +187,9 @@ public sealed partial class FloorViewModel : ObservableObject
         // with items, its existing guest count is kept.
         if (order.Covers != guests && !order.Lines.Any())
         {
-            var moved = await _desk.SetCoversAsync(order.OrderId, guests);
+            var coversResult = await _desk.SetCoversAsync(order.OrderId, guests);
             // A failed cover change is ignored: the item is still added to the order as opened.
-            if (moved.Ok) order = moved.Order!;
+            if (coversResult.Ok) order = coversResult.Order!;
         }
         // The item goes in at quantity 1 on the current seat; further taps use MoreAsync to raise
         // the quantity.
@@ -434,10 +434,8 @@ public sealed partial class FloorViewModel : ObservableObject
         PayScopeText = lines is null
             ? ""
             : $"Paying for {lines.Count} of {_order.Owing.Count()} items. The rest of the order stays open.";
-        var policy = await _dining.GetServiceChargeAsync();
-        _policy = policy;
-        var tips = await _dining.TipsEnabledAsync();
-        ShowTip = tips;
+        _policy = await _dining.GetServiceChargeAsync();
+        ShowTip = await _dining.TipsEnabledAsync();
         Notice = "";
         // Earlier tenders are cleared, since they were checked against another bill.
         _payments.Clear();

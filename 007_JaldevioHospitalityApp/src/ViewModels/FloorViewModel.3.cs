@@ -177,7 +177,7 @@ public sealed partial class FloorViewModel : ObservableObject
         // A note is kept to 120 characters; a phrase that would go past that is not added.
         var joined = current.Length == 0 ? phrase : current + ", " + phrase;
         // If joining would pass 120 characters, the note is left as it was, trimmed.
-        NoteText = joined.Length <= 120 ? joined : current;
+        NoteText = joined.Length <= Order.MaxNoteLength ? joined : current;
     }
 
     [RelayCommand] private void ClearNote() => NoteText = "";
@@ -200,7 +200,7 @@ public sealed partial class FloorViewModel : ObservableObject
         // decimal point parses the same on every till.
         if (decimal.TryParse(DiscountPercentText.Trim().TrimEnd('%'),
                 System.Globalization.NumberStyles.Number, Inv, out percent))
-            return percent is >= 0 and <= 100;
+            return percent is >= 0 and <= DiscountPolicy.MaxPercent;
         return false;
     }
 
@@ -270,14 +270,14 @@ public sealed partial class FloorViewModel : ObservableObject
         Guid? by = null;
         if (DiscountPolicy.NeedsApproval(percent))
         {
-            var (people, why) = await ApproveWithPinAsync(
+            var (approverId, why) = await ApproveWithPinAsync(
                 "Only a supervisor or manager can approve a discount this large.");
-            if (people is null)
+            if (approverId is null)
             {
                 DiscountMessage = why ?? "";
                 return;
             }
-            by = people;
+            by = approverId;
         }
 
         var (orderId, line) = (order.OrderId, _discountLine);
@@ -339,7 +339,7 @@ public sealed partial class FloorViewModel : ObservableObject
         RoomTotalText = MoneyText.Format(total);
         // Room charges above this total in minor units need a supervisor PIN before they are
         // accepted.
-        RoomNeedsApproval = total > 20_000_000;
+        RoomNeedsApproval = total > ChargeToRoom.ApprovalLimitMinor;
         RoomMessage = "";
         SelectedGuest = null;
         Pin.Clear();
@@ -379,14 +379,14 @@ public sealed partial class FloorViewModel : ObservableObject
         Guid? by = null;
         if (RoomNeedsApproval)
         {
-            var (people, why) = await ApproveWithPinAsync(
+            var (approverId, why) = await ApproveWithPinAsync(
                 "Only a supervisor or manager can approve a bill this large being charged to a room.");
-            if (people is null)
+            if (approverId is null)
             {
                 RoomMessage = why ?? "";
                 return;
             }
-            by = people;
+            by = approverId;
         }
 
         // Person is taken as set here because charging is only reachable from a signed-in floor.
@@ -403,11 +403,11 @@ public sealed partial class FloorViewModel : ObservableObject
                 return;
             }
 
-            var when = SelectedGuest.RoomText + " (" + SelectedGuest.GuestName + ")";
+            var chargedTo = SelectedGuest.RoomText + " (" + SelectedGuest.GuestName + ")";
             Stage = FloorStage.Board;
             // The order is closed before the notice is set so the confirmation survives the close.
             CloseOrder();
-            Notice = $"Charged {RoomTotalText} to {when}. The guest pays it when they check out.";
+            Notice = $"Charged {RoomTotalText} to {chargedTo}. The guest pays it when they check out.";
         }
         catch (Exception ex) when (ex is Jaldevio.Hospitality.Core.ConcurrencyConflictException
                                        or Jaldevio.Hospitality.Hub.HubUnavailableException)
@@ -437,7 +437,7 @@ public sealed partial class FloorViewModel : ObservableObject
 
     /// <summary>Someone else's PIN, asked only for this one action. A null id always comes with
     /// the reason it was not given.</summary>
-    private async Task<(Guid? People, string? Why)> ApproveWithPinAsync(string notAllowed)
+    private async Task<(Guid? ApproverId, string? Why)> ApproveWithPinAsync(string notAllowed)
     {
         if (SelectedApprover is null) return (null, "Choose who is approving.");
         if (Pin.Digits.Length == 0) return (null, $"{SelectedApprover.DisplayName} must type their PIN.");

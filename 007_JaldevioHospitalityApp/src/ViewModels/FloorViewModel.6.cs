@@ -51,9 +51,9 @@ public sealed partial class FloorViewModel : ObservableObject
     public partial int SplitWays { get; set; } = 2;
     [ObservableProperty] public partial string SplitHint { get; set; }
     /// <summary>
-    /// The pay scope starts as ScopeCurrent.
+    /// The pay scope starts as WholeOrderScope.
     /// </summary>
-    [ObservableProperty] public partial string PayScopeText { get; set; } = ScopeCurrent;
+    [ObservableProperty] public partial string PayScopeText { get; set; } = WholeOrderScope;
 
     [ObservableProperty] public partial bool HasSeatChips { get; set; }
 

@@ -111,13 +111,13 @@ public sealed partial class FloorViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(CardApprovalCode)) { SetStatus("Enter the approval code to continue.", showPay: true); return; }
         // A configured pin pad address sends the sale to that terminal. Without one, the card
         // gateway approves the request directly.
-        var pos = _svc.Configuration["Hardware:PinPad"] ?? null;
+        var pinPadAddress = _svc.Configuration["Hardware:PinPad"] ?? null;
         var request = CardTerminalRequest.ForSale(_sale.Ticket.Total, CardApprovalCode, CardApprovalReference, _sale.Ticket.Number);
-        if (!string.IsNullOrWhiteSpace(pos))
+        if (!string.IsNullOrWhiteSpace(pinPadAddress))
         {
-            var pin = new TcpPinPad(pos);
-            SetStatus($"Waiting for the {pin.Terminal.Name} to confirm…");
-            var result = await pin.SubmitAsync(request);
+            var pinPad = new TcpPinPad(pinPadAddress);
+            SetStatus($"Waiting for the {pinPad.Terminal.Name} to confirm…");
+            var result = await pinPad.SubmitAsync(request);
             // A refusal leaves _card, the typed codes and the sale untouched and skips the resync.
             if (result.Outcome != CardTerminalOutcome.Approved) { SetStatus($"Not approved: {result.Message}"); return; }
             // The typed approval code and reference are replaced by the values the terminal
@@ -186,7 +186,7 @@ public sealed partial class FloorViewModel : ObservableObject
         await FinaliseSaleAsync();
         OrderView = OrderView.Floor;
         BeginReceipt("Use the Shown bill button in the sales tray to send the selected order bill again.", phaseToConfirm: false);
-        if (ReprintFolio is { } tail) await ReprintAfterPaymentAsync(tail);
+        if (ReprintFolio is { } folio) await ReprintAfterPaymentAsync(folio);
         await StartSplitCheckoutAsync(paidAs);
     }
     [RelayCommand] private async Task PrintAgainAsync() { if (LastSale is { } s) await PosPromptCommand.ExecuteAsync(new PosPrompt("Pay", "Choose a payment method before printing and recording this cheque.", new(DateTimeOffset.UtcNow, s.Folio with { Printed = false }, s.Lines, s.Payments, Locale, QrLink.ToPayUrl(Dynamic, s.Folio), "POINT" + new string('.', 42) + "TAP TO PAY", LocalPlace, true))); }

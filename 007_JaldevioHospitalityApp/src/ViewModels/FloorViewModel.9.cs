@@ -19,7 +19,7 @@ namespace Jaldevio.Hospitality.App.ViewModels;
 public sealed partial class FloorViewModel : ObservableObject
 {
     /// <summary>An empty pay scope: the payment is for the whole order.</summary>
-    private const string ScopeCurrent = "";
+    private const string WholeOrderScope = "";
 
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(10) };
     private readonly List<PaymentEntry> _payments = new();

@@ -49,10 +49,10 @@ public sealed record FolioLineRow(Guid LineId, string Title, string Meta, string
             var tag = l.IsReversal ? "Reversal: " + l.ReverseReason
                 : reversed.TryGetValue(l.LineId, out var rev) ? "Reversed: " + rev.ReverseReason
                 : l.DiscountMinor > 0 ? "Discount " + MoneyText.Format(l.DiscountMinor) : "";
-            var canReverse = !standing.Contains(l.LineId);
+            var notStanding = !standing.Contains(l.LineId);
             return new FolioLineRow(l.LineId, l.Name, meta,
                 MoneyText.Quantity(l.Quantity), MoneyText.Format(l.NetMinor), tag, tag.Length > 0,
-                (canReverse && !l.IsReversal) || l.IsReversal, standing.Contains(l.LineId),
+                (notStanding && !l.IsReversal) || l.IsReversal, standing.Contains(l.LineId),
                 l.NetMinor);
         }).ToList();
     }

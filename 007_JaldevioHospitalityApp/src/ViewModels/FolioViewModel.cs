@@ -450,16 +450,16 @@ public sealed partial class FolioViewModel : ObservableObject
         {
             if (SelectedApprover is null) { ReverseError = "Choose who is approving."; return; }
             if (Pin.Digits.Length == 0) { ReverseError = SelectedApprover.DisplayName + " must type their PIN."; return; }
-            var ok = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
+            var approval = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
             // The PIN is cleared straight after the attempt, whatever the result, so a typed PIN
             // never stays for a second try.
             Pin.Clear();
-            if (ok.Status != SignInStatus.Ok)
+            if (approval.Status != SignInStatus.Ok)
             {
-                ReverseError = ok.Status switch
+                ReverseError = approval.Status switch
                 {
-                    SignInStatus.WrongPin => $"Wrong PIN. {ok.TriesLeft} tries left.",
-                    SignInStatus.Locked => $"Locked for {Math.Ceiling(ok.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                    SignInStatus.WrongPin => $"Wrong PIN. {approval.TriesLeft} tries left.",
+                    SignInStatus.Locked => $"Locked for {Math.Ceiling(approval.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
                     SignInStatus.NotAllowed => "Only a supervisor or manager can approve this.",
                     _ => "That approval was not accepted.",
                 };

@@ -313,10 +313,10 @@ public sealed partial class FrontDeskViewModel : ObservableObject
 
     public string NameLabel => RequireDetails ? "Guest name" : "Guest name (optional)";
     public string PhoneLabel => RequireDetails ? "Phone" : "Phone (optional)";
-    public string SaveBookingText => BookCheckInNow && !BookIsShortLater ? "Book and check in" : "Save booking";
+    public string SaveBookingText => BookCheckInNow && !BookStartsLater ? "Book and check in" : "Save booking";
 
     // A stay that starts later cannot be checked in until its day comes.
-    private bool BookIsShortLater => BookArrival is DateTime d && DateOnly.FromDateTime(d) > _board?.Day;
+    private bool BookStartsLater => BookArrival is DateTime d && DateOnly.FromDateTime(d) > _board?.Day;
     public bool BookIsShort => BookType?.IsShortStay ?? false;
     public bool BookIsOvernight => !BookIsShort;
     public string BookStayLabel => BookIsShort ? "Length of stay" : "Nights";
@@ -324,7 +324,7 @@ public sealed partial class FrontDeskViewModel : ObservableObject
     /// <summary>Why the stay charge was not added, if it was not; added to the check-in notice.</summary>
     private string _arrivalNote = "";
 
-    public bool CanCheckInNow => !BookIsShortLater;
+    public bool CanCheckInNow => !BookStartsLater;
 
     // A short stay is one trip, not a number of nights, so there is nothing to count.
     public string BookStayText => BookType?.IsShortStay == true
@@ -522,8 +522,8 @@ public sealed partial class FrontDeskViewModel : ObservableObject
     {
         // The new booking is looked for on the refreshed board. If it is not among today's
         // arrivals, only a saved notice is shown.
-        var today = _board?.Arrivals.FirstOrDefault(b => b.BookingId == created.BookingId);
-        var row = today is null ? null : GuestRow.From(today, _board!, "arrivals");
+        var arrival = _board?.Arrivals.FirstOrDefault(b => b.BookingId == created.BookingId);
+        var row = arrival is null ? null : GuestRow.From(arrival, _board!, "arrivals");
         if (row is null) { Notice = $"Booking #{created.Number} saved for {created.GuestName}."; return; }
 
         // Without required details the guest gets the first clean room the desk offers, with an

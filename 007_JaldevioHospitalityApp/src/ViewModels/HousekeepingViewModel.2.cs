@@ -293,17 +293,17 @@ public sealed partial class HousekeepingViewModel : ObservableObject
                 ChangeError = SelectedApprover.DisplayName + " must type their PIN.";
                 return;
             }
-            var approved = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
+            var approval = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
             // The PIN is wiped after every attempt, accepted or not, so it never stays in memory
             // or on screen.
             Pin.Clear();
-            if (approved.Status != SignInStatus.Ok)
+            if (approval.Status != SignInStatus.Ok)
             {
-                ChangeError = approved.Status switch
+                ChangeError = approval.Status switch
                 {
-                    SignInStatus.WrongPin => $"Wrong PIN. {approved.TriesLeft} tries left.",
+                    SignInStatus.WrongPin => $"Wrong PIN. {approval.TriesLeft} tries left.",
                     SignInStatus.Locked =>
-                        $"Locked for {Math.Ceiling((approved.LockedFor ?? TimeSpan.FromMinutes(1)).TotalMinutes)} minute(s) after too many wrong PINs.",
+                        $"Locked for {Math.Ceiling((approval.LockedFor ?? TimeSpan.FromMinutes(1)).TotalMinutes)} minute(s) after too many wrong PINs.",
                     SignInStatus.NotAllowed => "Only a supervisor or manager can approve this.",
                     _ => "That approval was not accepted.",
                 };

@@ -11,24 +11,24 @@ namespace Jaldevio.Hospitality.App.ViewModels;
 
 public sealed partial class StationRow : ObservableObject
 {
-    private readonly HubStation _s;
+    private readonly HubStation _station;
     private readonly Func<StationRow, Task> _revoke;
 
     public StationRow(HubStation s, DateTimeOffset now, Func<StationRow, Task> revoke)
     {
-        _s = s;
+        _station = s;
         _revoke = revoke;
-        Id = _s.StationId;
-        Name = _s.Name;
-        Revoked = _s.Revoked;
+        Id = _station.StationId;
+        Name = _station.Name;
+        Revoked = _station.Revoked;
         // Invariant culture keeps month names in English whatever the PC's language, for example
         // "Paired 3 Mar 2025".
-        PairedText = "Paired " + _s.PairedAt.ToLocalTime().ToString("d MMM yyyy", CultureInfo.InvariantCulture);
+        PairedText = "Paired " + _station.PairedAt.ToLocalTime().ToString("d MMM yyyy", CultureInfo.InvariantCulture);
         // A removed station shows "Removed" whatever its last contact; a station that has never
         // connected has no LastSeenAt.
-        SeenText = _s.Revoked
+        SeenText = _station.Revoked
             ? "Removed"
-            : _s.LastSeenAt is null ? "Has not connected yet" : Ago(now - _s.LastSeenAt.Value);
+            : _station.LastSeenAt is null ? "Has not connected yet" : Ago(now - _station.LastSeenAt.Value);
     }
 
     public Guid Id { get; }
@@ -36,7 +36,7 @@ public sealed partial class StationRow : ObservableObject
     public bool Revoked { get; }
 
     /// <summary>True while the station has not been removed.</summary>
-    public bool IsActive => !_s.Revoked;
+    public bool IsActive => !_station.Revoked;
     public string PairedText { get; }
     public string SeenText { get; }
 

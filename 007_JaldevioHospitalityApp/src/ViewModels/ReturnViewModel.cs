@@ -342,16 +342,16 @@ public sealed partial class ReturnViewModel(
         try
         {
             // The supervisor proves who they are by typing their own PIN.
-            var ok = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
+            var approval = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
             // Cleared straight after the check, whatever the outcome, so a wrong PIN is not left
             // to be resent and a right one cannot approve a second return.
             Pin.Clear();
-            if (ok.Status != SignInStatus.Ok)
+            if (approval.Status != SignInStatus.Ok)
             {
-                Message = ok.Status switch
+                Message = approval.Status switch
                 {
-                    SignInStatus.WrongPin => $"Wrong PIN. {ok.TriesLeft} tries left.",
-                    SignInStatus.Locked => $"Locked for {Math.Ceiling(ok.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                    SignInStatus.WrongPin => $"Wrong PIN. {approval.TriesLeft} tries left.",
+                    SignInStatus.Locked => $"Locked for {Math.Ceiling(approval.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
                     SignInStatus.NotAllowed => "Only a supervisor or manager can approve a return.",
                     _ => "That approval was not accepted.",
                 };

@@ -205,9 +205,9 @@ public sealed partial class RoomSetupViewModel : ObservableObject
         OvernightTypes.Clear();
         // Short-stay types are left out: a short stay can only be placed inside an overnight type,
         // never inside another short stay.
-        foreach (var plan in ActiveTypes.Where(a => !a.IsShortStay))
+        foreach (var type in ActiveTypes.Where(a => !a.IsShortStay))
         {
-            OvernightTypes.Add(plan);
+            OvernightTypes.Add(type);
         }
         // Settings are assigned while this flag is set so the change handlers skip saving: without
         // it, every reload would write the three settings straight back and post their messages

@@ -499,16 +499,16 @@ public sealed partial class SalesViewModel : ObservableObject
             return;
         }
 
-        SignInResult approved = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
+        SignInResult approval = await _signIn.ApproveAsync(SelectedApprover.UserId, Pin.Digits);
         // The PIN is cleared whether or not the approval succeeds, so a wrong PIN is never left on
         // the pad for the next try.
         Pin.Clear();
-        if (approved.Status != SignInStatus.Ok)
+        if (approval.Status != SignInStatus.Ok)
         {
-            VoidMessage = approved.Status switch
+            VoidMessage = approval.Status switch
             {
-                SignInStatus.WrongPin => $"Wrong PIN. {approved.TriesLeft} tries left.",
-                SignInStatus.Locked => $"Locked for {Math.Ceiling(approved.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                SignInStatus.WrongPin => $"Wrong PIN. {approval.TriesLeft} tries left.",
+                SignInStatus.Locked => $"Locked for {Math.Ceiling(approval.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
                 SignInStatus.NotAllowed => "Only a supervisor or manager can approve a void.",
                 _ => "That approval was not accepted.",
             };

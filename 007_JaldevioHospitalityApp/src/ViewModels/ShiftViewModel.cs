@@ -287,20 +287,20 @@ public sealed partial class ShiftViewModel : ObservableObject
         var person = _session.Person;
         if (person is null) return;
 
-        long float0 = 0;
+        long floatMinor = 0;
         // A blank float, or exactly "0", opens with an empty drawer without going through the
         // parser.
         if (!string.IsNullOrWhiteSpace(FloatText) && FloatText.Trim() != "0")
         {
             var parsed = MoneyText.ParseMinor(FloatText);
             if (parsed is null) { Message = "Type the cash in the drawer as an amount, for example 50,000 (or 0 if it is empty)."; return; }
-            float0 = parsed.Value;
+            floatMinor = parsed.Value;
         }
 
         try
         {
             DateTimeOffset now = _clock.GetUtcNow();
-            Current = await _shifts.OpenAsync(person.UserId, person.DisplayName, float0, now, await BusinessDateAsync());
+            Current = await _shifts.OpenAsync(person.UserId, person.DisplayName, floatMinor, now, await BusinessDateAsync());
         }
         catch (InvalidOperationException ex)
         {
