@@ -449,7 +449,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         if (!int.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Integer, Inv, out var percent)
             || new ServiceChargePolicy(percent).Validate() is not null)
         {
-            return "Type a whole number from 0 to 30.";
+            return $"Type a whole number from 0 to {ServiceChargePolicy.MaxPercent}.";
         }
         // A fixed sample bill; the charge comes from TipRules, the same rule the bill uses, so the
         // sentence matches what a guest pays.

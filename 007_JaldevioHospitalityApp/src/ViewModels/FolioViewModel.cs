@@ -28,7 +28,7 @@ public sealed partial class FolioViewModel : ObservableObject
     /// This is in minor units. Lines whose size is strictly above it need an approver; a line
     /// exactly at it does not.
     /// </summary>
-    private const long ManagerApprovalThresholdMinor = 5000000;
+    private const long ManagerApprovalThresholdMinor = Folio.ReversalApprovalLimitMinor;
 
     private readonly FolioDesk _desk;
     private readonly ICashierStore _people;

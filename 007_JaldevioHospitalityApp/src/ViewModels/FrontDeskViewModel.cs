@@ -434,9 +434,9 @@ public sealed partial class FrontDeskViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The stepper is capped at 365 nights and does nothing for a short stay, which stays at one.
+    /// The stepper is capped at Booking.MaxNights nights and does nothing for a short stay, which stays at one.
     /// </summary>
-    [RelayCommand] private void NightsPlus() { if (BookIsOvernight && BookNights < 365) BookNights++; }
+    [RelayCommand] private void NightsPlus() { if (BookIsOvernight && BookNights < Booking.MaxNights) BookNights++; }
     [RelayCommand] private void NightsMinus() { if (BookIsOvernight && BookNights > 1) BookNights--; }
 
     [RelayCommand]
@@ -584,7 +584,7 @@ public sealed partial class FrontDeskViewModel : ObservableObject
         CheckInMeta = row.Meta + (RequireDetails ? "" : "  ·  Pick a room. Guest details are optional.");
 
         // A default walk-in name is not copied into the form, so staff type the real name.
-        RegName = booking.GuestName == "Walk-in guest" ? "" : booking.GuestName;
+        RegName = booking.GuestName == Booking.WalkInName ? "" : booking.GuestName;
         RegPhone = booking.Phone ?? "";
         // Nationality is prefilled only where details are required, so an optional registration is
         // not sent with a guessed nationality.

@@ -23,7 +23,7 @@ public sealed record RatePlanRow(
 
     /// <summary>The days a plan runs, as the receptionist would write them — <c>"Every day"</c> when it runs them
     /// all (and says so, rather than naming the seven), else the ones it runs, Monday-first.</summary>
-    public static string DaysOf(int mask) => (mask & 127) == 127
+    public static string DaysOf(int mask) => (mask & RateRules.AllDays) == RateRules.AllDays
         ? "Every day"
         : string.Join(", ", Week.Where(w => (mask & RateRules.Bit(w.Day)) != 0).Select(w => w.Label));
 

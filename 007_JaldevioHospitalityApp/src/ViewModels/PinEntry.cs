@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Jaldevio.Hospitality.Core.Security;
 
 namespace Jaldevio.Hospitality.App.ViewModels;
 
@@ -17,7 +18,7 @@ public sealed partial class PinEntry : ObservableObject
     {
         // Accepts one ASCII digit per call and at most 8 in total; anything else is ignored
         // silently.
-        if (!string.IsNullOrEmpty(d) && d.Length == 1 && char.IsAsciiDigit(d[0]) && Digits.Length < 8)
+        if (!string.IsNullOrEmpty(d) && d.Length == 1 && char.IsAsciiDigit(d[0]) && Digits.Length < PinPolicy.MaxLength)
             Digits += d;
     }
 

@@ -485,7 +485,7 @@ public sealed partial class RoomSetupViewModel : ObservableObject
             // to the desk.
             if (!int.TryParse(StayHoursText.Trim(), System.Globalization.NumberStyles.None, Inv, out stayHours) || stayHours < 1)
             {
-                FormError = "Type how many hours a short stay lasts (1 to 12).";
+                FormError = $"Type how many hours a short stay lasts (1 to {SetupRules.MaxStayHours}).";
                 return;
             }
             if (SharesWith is null)
@@ -696,7 +696,7 @@ public sealed partial class RoomSetupViewModel : ObservableObject
 
     /// <summary>
     /// Each ticked weekday sets its own bit from RateRules.Bit, so all seven ticked gives the same
-    /// mask as 127 passed to SetDays in NewPlan.
+    /// mask as RateRules.AllDays passed to SetDays in NewPlan.
     /// </summary>
     private int DaysMask() =>
         (DayMon ? RateRules.Bit(DayOfWeek.Monday) : 0) | (DayTue ? RateRules.Bit(DayOfWeek.Tuesday) : 0)
@@ -733,7 +733,7 @@ public sealed partial class RoomSetupViewModel : ObservableObject
             FromDate = null;
             ToDate = null;
             // Every weekday is ticked for a new plan.
-            SetDays(127);
+            SetDays(RateRules.AllDays);
             IsPlanForm = true;
         });
         OnPropertyChanged(nameof(PlanFormTitle));

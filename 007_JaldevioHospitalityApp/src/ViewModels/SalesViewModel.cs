@@ -423,8 +423,7 @@ public sealed partial class SalesViewModel : ObservableObject
         Approvers.Clear();
         // Only people holding a role that can approve overrides and who have a PIN are offered;
         // anyone without a PIN could never complete the approval.
-        IReadOnlyList<CashierRecord> people = await _people.ListAsync(false);
-        foreach (CashierRecord p in people)
+        foreach (CashierRecord p in await _people.ListAsync(false))
         {
             if (TillRoles.CanApproveOverrides(TillRoles.Parse(p.Role)) && p.HasPin)
             {
@@ -485,7 +484,7 @@ public sealed partial class SalesViewModel : ObservableObject
         }
         if (ReasonNote.NoteRequired(SelectedVoidReason) && string.IsNullOrWhiteSpace(VoidNote))
         {
-            VoidMessage = "Say what happened in the note.";
+            VoidMessage = ReasonNote.NoteNeededMessage;
             return;
         }
         if (SelectedApprover is null)

@@ -184,8 +184,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             // The list is cleared before the await, so old notices vanish even if the check then
             // fails and only a warning is logged.
             Notices.Clear();
-            var notices = await _health.CheckAsync();
-            foreach (var n in notices)
+            foreach (var n in await _health.CheckAsync())
                 Notices.Add((n.Level == NoticeLevel.Problem ? "Problem: " : "Note: ") + n.Text);
         }
         catch (Exception ex)

@@ -299,8 +299,7 @@ public sealed partial class ShiftViewModel : ObservableObject
 
         try
         {
-            DateTimeOffset now = _clock.GetUtcNow();
-            Current = await _shifts.OpenAsync(person.UserId, person.DisplayName, floatMinor, now, await BusinessDateAsync());
+            Current = await _shifts.OpenAsync(person.UserId, person.DisplayName, floatMinor, _clock.GetUtcNow(), await BusinessDateAsync());
         }
         catch (InvalidOperationException ex)
         {
@@ -519,7 +518,7 @@ public sealed partial class ShiftViewModel : ObservableObject
                 PosCloseRequest request = CloseBuilder.Build(device, shift, sales, moves, counted, now, returns, voided);
                 entry = new OutboxEntry(
                     Guid.NewGuid(),
-                    "pos-close",
+                    OutboxKinds.PosClose,
                     shift.ShiftId,
                     JsonSerializer.Serialize(request, BooksApi.Json),
                     OutboxStatus.Pending,

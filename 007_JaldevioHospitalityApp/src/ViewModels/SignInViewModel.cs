@@ -106,8 +106,7 @@ public sealed partial class SignInViewModel : ObservableObject
     {
         // Changed may be raised off the UI thread; the marshal is skipped entirely when there is
         // no running Application.
-        var app = Application.Current;
-        app?.Dispatcher.InvokeAsync(async () =>
+        Application.Current?.Dispatcher.InvokeAsync(async () =>
         {
             SyncLine = o.Message;
             ShowLink(BooksLinkRules.From(o.State));

@@ -77,10 +77,9 @@ public sealed record TicketCardRow(
             l.Note + (l.Seat > 0 ? (string.IsNullOrWhiteSpace(l.Note) ? "" : "  ·  ") + $"seat {l.Seat}" : "")))
             .ToList();
 
-        var title = t.Label;
-        var metaTitle = $"#{t.OrderNumber}  ·  {title}";
+        var title = $"#{t.OrderNumber}  ·  {t.Label}";
         return new TicketCardRow(
-            t.TicketId, metaTitle,
+            t.TicketId, title,
             t.WaiterName,
             t.Station == Station.Bar ? "Bar" : "Kitchen",
             t.Course > 1 ? $"Course {t.Course}" : "",
