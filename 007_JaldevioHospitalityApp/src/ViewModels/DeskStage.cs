@@ -7,10 +7,10 @@ public enum DeskStage
     /// The first member, so a new DeskStage value is the board, not a booking.
     /// </summary>
     Board,
-    /// <summary>Booking a reservation or a walk-in — a person and a room (migration-090).</summary>
+    /// <summary>Booking a reservation or a walk-in — a person and a room.</summary>
     Book,
     CheckIn,
-    /// <summary>Raising the reason-first cap (migration-105).</summary>
+    /// <summary>Raising the reason-first cap.</summary>
     Reason,
     /// <summary>Signing the reason-first cap off — a manager or the owner only.</summary>
     Approve

@@ -106,11 +106,10 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     public string TableTitle => HasTable ? "Edit table" : "New table";
 
     /// <summary>The section form's own heading, because calling every section "Edit table" told a manager renaming
-    /// "The terrace" nothing about which form he was in (manager/floor-plan polish).</summary>
+    /// "The terrace" nothing about which form he was in.</summary>
     public string SectionTitle => HasSection ? "Edit section" : "New section";
 
-    /// <summary>What the switch button says right now; a button that sets its own value misleads (plan, "Button labels
-    /// are calls to action but Toggle* can show the opposite meaning").</summary>
+    /// <summary>What the switch button says right now; a button that sets its own value misleads.</summary>
     public string TableToggleText => TableIsActive ? "Switch off" : "Switch on";
 
     /// <summary>The same, for a section.</summary>
@@ -126,7 +125,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     public string TreeSummary => SectionCountText + "  ·  " + TableCountText;
 
     /// <summary>True while there is nothing to show, which decides whether the manager sees a "build your floor" hint
-    /// or a blank tree (retail manager/why-is-screen-empty.md: a still screen with no reason reads as broken).</summary>
+    /// or a blank tree: a still screen with no reason reads as broken.</summary>
     public bool HasNoTables => Tables.Count == 0;
 
     /// <summary>The same, for the section tree.</summary>
@@ -136,7 +135,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     public bool IsEmptyFloor => Tables.Count == 0 && Sections.Count == 0;
 
     // ------------------------------------------------------------------------------------------------------
-    // The floor plan (plan Phase 5): sections, tables, and whether each is switched on.
+    // The floor plan: sections, tables, and whether each is switched on.
 
     private Guid? _sectionId;
     private Guid? _tableId;
@@ -147,7 +146,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     public ObservableCollection<SectionRow> SectionChoices { get; } = new();
     /// <summary>Every table.</summary>
     public ObservableCollection<SetupTableRow> Tables { get; } = new();
-    /// <summary>The floor as a tree: each section with its tables, then the loose ones (plan 6.1 and 6.2).</summary>
+    /// <summary>The floor as a tree: each section with its tables, then the loose ones.</summary>
     public ObservableCollection<SetupGroup> Tree { get; } = new();
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(SectionTitle))] private bool _hasSection;
@@ -155,14 +154,12 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     [ObservableProperty] private bool _isSectionForm;
     [ObservableProperty] private bool _isTableForm;
 
-    /// <summary>The section being edited's name. Its active switch is a button beside Save and Cancel (plan, "Buttons next
-    /// to Save and Cancel belong to the same form").</summary>
+    /// <summary>The section being edited's name. Its active switch is a button beside Save and Cancel.</summary>
     [ObservableProperty] private string _sectionName = "";
     [ObservableProperty] private string _sectionOrderText = "1";
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(SectionToggleText))] private bool _sectionIsActive = true;
 
-    /// <summary>The table being edited's name, seats, section, and active switch (plan, "Table editor" and "Active means
-    /// guests can sit at it now").</summary>
+    /// <summary>The table being edited's name, seats, section, and active switch.</summary>
     [ObservableProperty] private string _tableName = "";
     [ObservableProperty] private string _tableSeatsText = "4";
     [ObservableProperty] private SectionRow _tableSection = SectionRow.None;
@@ -196,7 +193,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
             Tables.Add(SetupTableRow.From(t, t.SectionId is { } id && names.TryGetValue(id, out var n) ? n : ""));
         }
 
-        // The tree the page shows instead of a flat list (plan Phase 6): a section card, its tables, and a button under
+        // The tree the page shows instead of a flat list: a section card, its tables, and a button under
         // it. Tables with no section, or whose section is no longer there, fall into a group of their own rather than
         // vanishing.
         Tree.Clear();
@@ -277,8 +274,8 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     [RelayCommand]
     private async Task SaveSectionAsync()
     {
-        // An order that will not read as a number must say so on this form (manager/section-not-saved.md: the error used
-        // to land on the other banner, where the save button never was).
+        // An order that will not read as a number must say so on this form, next to its save button,
+        // not on the page banner.
         if (!int.TryParse(SectionOrderText.Trim(), System.Globalization.NumberStyles.Integer, Inv, out var order))
         {
             FormError = "Type the order as a number, for example 1.";
@@ -318,7 +315,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         IsTableForm = true;
     }
 
-    /// <summary>Edits a table from the tree: its name, seats, section and availability (plan Phase 6.3).</summary>
+    /// <summary>Edits a table from the tree: its name, seats, section and availability.</summary>
     [RelayCommand]
     private void EditTable(SetupTableRow? row)
     {
@@ -367,7 +364,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     }
 
     // ------------------------------------------------------------------------------------------------------
-    // The menu (plan Phase 5): search, and which printer each item's ticket goes to.
+    // The menu: search, and which printer each item's ticket goes to.
 
     /// <summary>The menu as the screen shows it.</summary>
     public ObservableCollection<MenuRow> Menu { get; } = new();
@@ -429,7 +426,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     private Task AllCounterAsync() => AssignAsync(Menu.ToList(), Station.Counter);
 
     // ------------------------------------------------------------------------------------------------------
-    // The service charge and how a bill ends (plan Phase 7).
+    // The service charge and how a bill ends.
 
     /// <summary>The saved percentage, shown when the page opens.</summary>
     [ObservableProperty] private string _servicePercentText = "0";
@@ -489,7 +486,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     }
 
     // ------------------------------------------------------------------------------------------------
-    // Printers: which printer the kitchen and the bar use (plan Phase 9).
+    // Printers: which printer the kitchen and the bar use.
 
     public IReadOnlyList<StationOption> Stations { get; } =
     [
@@ -558,7 +555,7 @@ public sealed partial class DiningSetupViewModel : ObservableObject
     public bool NeedsTarget => Kind is { Kind: not PrinterKind.None };
 
     /// <summary>True for a connector whose choices live in Windows rather than being typed: a printer already installed,
-    /// or a serial port the operating system shows (plan Phase 9).</summary>
+    /// or a serial port the operating system shows.</summary>
     public bool TargetIsList => Kind?.Kind is PrinterKind.WindowsPrinter or PrinterKind.Serial
         or PrinterKind.WindowsPage;
 
@@ -579,8 +576,8 @@ public sealed partial class DiningSetupViewModel : ObservableObject
         // not in the new list.
         var keep = Target;
         Targets.Clear();
-        // The printers Windows knows about, offered as a list rather than typed from memory (plan Phase 9: "Choose printer
-        // from Windows", because a cashier cannot be expected to know a printer's name). The choice is still editable.
+        // The printers Windows knows about, offered as a list rather than typed from memory, because a cashier
+        // cannot be expected to know a printer's name. The choice is still editable.
         var choices = Kind?.Kind switch
         {
             PrinterKind.WindowsPrinter or PrinterKind.WindowsPage => _discovery.WindowsPrinters(),

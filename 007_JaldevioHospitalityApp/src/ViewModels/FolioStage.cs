@@ -14,6 +14,6 @@ public enum FolioStage
     /// Follows Pay in the settling flow.
     /// </summary>
     Done,
-    /// <summary>Write off balance (migration-087).</summary>
+    /// <summary>Write off balance.</summary>
     WriteOff
 }

@@ -10,6 +10,6 @@ public enum OverrideKind
     VoidLine,
     CompLine,
     CancelOrder,
-    /// <summary>Write off an account balance short of the drawer (migration-087).</summary>
+    /// <summary>Write off an account balance short of the drawer.</summary>
     WriteOff
 }

@@ -7,7 +7,7 @@ public enum ReturnStage
     /// The first member, so an unset ReturnStage means no return is in progress.
     /// </summary>
     None,
-    /// <summary>Asking which till the sale is on — a manager returns from any till (migration-099).</summary>
+    /// <summary>Asking which till the sale is on — a manager returns from any till.</summary>
     Find,
     Choose,
     Done

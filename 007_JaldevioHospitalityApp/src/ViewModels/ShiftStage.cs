@@ -13,6 +13,6 @@ public enum ShiftStage
     Close,
     /// <summary>Aprop short close — the short is put on the floor and waited out.</summary>
     Closed,
-    /// <summary>A manager closing someone else's drawer (migration-101). Sees the figure.</summary>
+    /// <summary>A manager closing someone else's drawer. Sees the figure.</summary>
     Closes
 }
