@@ -400,15 +400,17 @@ public sealed partial class ReturnViewModel(
 
     private async Task PrintAsync(bool reprint)
     {
-        if (_current is null) return;
+        // Held here, so a Finish tapped during the print cannot leave nothing to mark printed.
+        var saved = _current;
+        if (saved is null) return;
         PrintStatus = "Printing...";
         PrintFailed = false;
-        var r = await _printing.PrintReturnAsync(_current, _tillName, reprint);
+        var r = await _printing.PrintReturnAsync(saved, _tillName, reprint);
         if (r.Ok)
         {
             // The return is marked printed only when the printer reports success; a failed print
             // leaves it unmarked and shows PrintAgain.
-            await _returns.MarkPrintedAsync(_current.ReturnId);
+            await _returns.MarkPrintedAsync(saved.ReturnId);
             PrintStatus = "Refund slip printed.";
         }
         else

@@ -351,7 +351,10 @@ public sealed partial class SalesViewModel : ObservableObject
     [RelayCommand]
     private async Task PrintAsync()
     {
-        if (_current is null)
+        // The sale is held here, as the void does, so a row tapped during the print is not the
+        // one marked printed.
+        SaleRecord? sale = _current;
+        if (sale is null)
         {
             return;
         }
@@ -361,12 +364,12 @@ public sealed partial class SalesViewModel : ObservableObject
         try
         {
             // Reprints are always marked as copies, so a reprint cannot pass for the first slip.
-            PrintResult result = await _printing.PrintSaleAsync(_current, _tillName, reprint: true);
+            PrintResult result = await _printing.PrintSaleAsync(sale, _tillName, reprint: true);
             if (result.Ok)
             {
                 // The sale is marked printed only once the printer reports success; a failed print
                 // leaves it unmarked.
-                await _sales.MarkPrintedAsync(_current.SaleId);
+                await _sales.MarkPrintedAsync(sale.SaleId);
                 Status = "Receipt printed.";
             }
             else
